@@ -1,0 +1,37 @@
+using Mivavia.Fio;
+using System;
+using System.Collections.Generic;
+using Newtonsoft.Json;
+
+
+namespace Mivavia.Formats.Index
+{
+    [System.Diagnostics.CodeAnalysis.SuppressMessage("Style", "IDE0230:Inlineanweisung verwenden", Justification = "<Ausstehend>")]
+    public class V1Writer : IWriter
+    {
+        IFile file;
+
+        public V1Writer(IFile file)
+        {
+            this.file = file;
+        }
+
+        /// <summary>
+        /// Always writes apiversion "v1" and an empty entries list; the entries passed in are not
+        /// written.
+        /// </summary>
+        public void WriteWithDataEntry(string absPathSavefile, List<DataEntry> listDataEntry)
+        {
+            file.Tree.SetElement("apiversion", "v1");
+            var jsonEntries = new List<object>();
+
+            file.Tree.SetList("entries", jsonEntries);
+           
+            // The output format is given as "yaml" explicitly rather than taken from the file
+            // name.
+            file.Writer.Write(absPathSavefile, file.Tree, "yaml");
+
+
+        }
+    }
+}

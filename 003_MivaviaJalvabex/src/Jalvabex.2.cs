@@ -1,0 +1,106 @@
+using Mivavia.Fio;
+using Mivavia.Fio.Exceptions;
+using Mivavia.Logging;
+using Mivavia.OSEnv;
+using Mivavia.Package;
+using Mivavia.Project.BatchEngine;
+using Mivavia.Project.Executor;
+using Mivavia.Jalvabex.Dispatcher;
+using Mivavia.Jalvabex.Network;
+using Mivavia.Jalvabex.Network.Model;
+using static Mivavia.Jalvabex.Network.Model.PackageOverview;
+using System;
+using System.Collections.Generic;
+using ConsoleTables;
+
+namespace Mivavia.Jalvabex
+{
+    public partial class Jalvabex
+    {
+        public void Version()
+        {
+            Log.Info(Manager.channelDefault, "This work is licensed under Creative Commons Attribution - NoDerivatives 4.0 International License(see https://creativecommons.org/licenses/by-nd/4.0/legalcode for more details). " + "\n" + "© KubeOps GmbH, Example Street 1, 00000 Sampletown - Germany, 2022", false);
+        }
+
+        /// <summary>
+        /// Reads every stored deployment and prints one markdown row per deployment. The third
+        /// column is headed "PublicHub" but shows "public" or "private" from the IsPrivate flag.
+        /// </summary>
+        public void List()
+        {
+            Storage storage = new Storage(this.Config);
+            List<StorageDataMapper> deploymentList = storage.GetAllDeployments();
+            ConsoleTable consoleTable = new ConsoleTable("Deployment", "Package", "PublicHub");
+            string IsPrivate;
+            foreach (StorageDataMapper item in deploymentList)
+            {
+                IsPrivate = item.IsPrivate == false ? "public" : "private";
+                consoleTable.AddRow(item.DeploymentName, item.Package, IsPrivate);
+            }
+            consoleTable.Write(ConsoleTables.Format.MarkDown);
+        }
+
+        private Network.Network GetNetwork()
+        {
+            // The "2" is passed to the Network constructor as it stands; the user directory and
+            // spec hub come from the config.
+            Network.Network network = new Network.Network(this.Config.GetUserDirectory(), this.Config.GetSpecHub(), "2", AppVersion, AppSessionUID);
+
+            return network;
+        }
+        /// <summary>
+        /// Returns the first six hex characters of a new GUID without dashes, e.g. "3f2a9c". A
+        /// dashless GUID always has 32 characters, so the length check always passes.
+        /// </summary>
+        private string GenerateNamespaceName()
+        {
+            string namespaceName = Guid.NewGuid().ToString().Replace("-", "");
+            if (namespaceName.Length > 5)
+            {
+                namespaceName = namespaceName.Remove(6);
+            }
+            return namespaceName;
+        }
+
+        /// <summary>
+        /// Returns a deployment name that is not yet stored. A blank or whitespace name is replaced
+        /// with a generated one, and a name the caller gave that already exists throws at once.
+        /// </summary>
+        private string ValidateOrGenerateStorageNamespace ( string deploymentname )
+        {
+            Storage storage = new Storage( this.Config );
+            bool generated = false;
+            // when deploymentname is empty or null it will get an automatically generated name
+            if (string.IsNullOrEmpty(deploymentname) || deploymentname.Trim().Length == 0)
+            {
+                generated = true;
+                deploymentname = GenerateNamespaceName();
+            }
+            // if deploymentname already used exception otherwise deploymentname is sufficient to be used
+            else if (storage.ExistsDeploymentByDeploymentname(deploymentname))
+            {
+                throw new AppException(99, "Deployment name " + deploymentname + " already exists. Please choose a new deployment name");
+            }
+            // validation of deploymentname, while deploymentname already exists, generating new one
+            for ( int i = 0; i < 10; i++ )
+            {
+                if ( storage.ExistsDeploymentByDeploymentname ( deploymentname ) == false )
+                {
+                    return deploymentname;
+                }
+                else if ( generated == true)
+                {
+                    deploymentname = GenerateNamespaceName();
+                }
+                else if (i == 10)
+                {
+                    throw new AppException(99, "Namespace generator run to long. Please define a Namespace for the Installation.");
+                }
+            }
+            // Reached only when all ten generated names collided; the last generated name is
+            // returned without a further check.
+            return deploymentname;
+        }
+
+    }
+}

@@ -1,0 +1,109 @@
+using Mivavia.Fio;
+using Mivavia.Fio.Exceptions;
+using Mivavia.Jalvabex.Data;
+using System;
+using System.IO;
+
+namespace Mivavia.Jalvabex.Observer
+{
+    /// <summary>
+    /// Rejects any operation whose package or user file declares an apiversion outside the list for
+    /// that operation. Each handler throws AppException 99 on an unknown value and does nothing on
+    /// a known one.
+    /// </summary>
+    internal class APIChecker : IObserver<Install>, IObserver<Build>, IObserver<Data.Pull>, IObserver<Push>, IObserver<Delete>, IObserver<Data.Update>
+    {
+        public void OnCompleted()
+        {
+        }
+
+        public void OnError(Exception error)
+        {
+        }
+
+        public void OnNext(Install value)
+        {
+            // Install and Pull accept package v2, v3 and v4.
+            switch ( value.PackageTree.GetElement("apiversion") )
+            {
+                case "mivavia/jalvabex/package/v2":
+                    break;
+                case "mivavia/kubeops/jalvabex/package/v3":
+                    break;
+                case "mivavia/kubeops/jalvabex/package/v4":
+                    break;
+                default:
+                    throw new AppException( 99, "Apiversion is not supported." );
+            }
+        }
+
+         public void OnNext(Build value)
+        {
+            // Build checks the user file's apiversion, not a package apiversion.
+            switch ( value.Tree.GetElement("apiversion") )
+            {
+                case "mivavia/kubeops/jalvabex/user/v1":
+                    break;
+                case "mivavia/kubeops/jalvabex/user/v2":
+                    break;
+                default:
+                    throw new AppException( 99, "Apiversion is not supported." );
+            }
+        }
+
+        public void OnNext(Data.Pull value)
+        {
+            switch ( value.PackageTree.GetElement("apiversion") )
+            {
+                case "mivavia/jalvabex/package/v2":
+                    break;
+                case "mivavia/kubeops/jalvabex/package/v3":
+                    break;
+                case "mivavia/kubeops/jalvabex/package/v4":
+                    break;
+                default:
+                    throw new AppException( 99, "Apiversion is not supported." );
+            }
+        }
+
+        public void OnNext(Data.Push value)
+        {
+            // Push reads package.yaml from the push workspace itself rather than from a supplied
+            // tree, and it accepts only v3 and v4. The stream opened here is not disposed.
+            FileStream isPackagefile = System.IO.File.OpenRead( value.PushWorkspaceInfo.Path + "/package.yaml");
+            ITree packageTree = FileValidator.Validate(isPackagefile);
+            switch ( packageTree.GetElement("apiversion") )
+            {
+                case "mivavia/kubeops/jalvabex/package/v3":
+                    break;
+                case "mivavia/kubeops/jalvabex/package/v4":
+                    break;
+                default:
+                    throw new AppException ( 99, "Apiversion is not supported." );
+            }
+        }
+
+        public void OnNext(Data.Update value)
+        {
+            // Update and Delete require package v4.
+            switch ( value.PackageTree.GetElement("apiversion") )
+            {
+                case "mivavia/kubeops/jalvabex/package/v4":
+                    break;
+                default:
+                    throw new AppException( 99, "Apiversion is not supported." );
+            }
+        }
+
+        public void OnNext(Data.Delete value)
+        {
+            switch ( value.PackageTree.GetElement("apiversion") )
+            {
+                case "mivavia/kubeops/jalvabex/package/v4":
+                    break;
+                default:
+                    throw new AppException( 99, "Apiversion is not supported." );
+            }
+        }
+    }
+}

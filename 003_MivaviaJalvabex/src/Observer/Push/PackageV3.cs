@@ -1,0 +1,316 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+
+using Mivavia.Jalvabex.Data;
+using Mivavia.Workspace;
+using Mivavia.Fio;
+using Mivavia.Archive;
+using Mivavia.Logging;
+using Mivavia.Container;
+
+using Mivavia.Jalvabex.Network;
+using Mivavia.Project.BatchEngine;
+
+namespace Mivavia.Jalvabex.Observer.Push
+{
+    /**
+    * Push Handling of Jalvabex
+    * v3 uses upload and built package
+    *
+    *
+    *
+    **/
+    class PackageV3 : IObserver<Data.Push> {
+		private Mivavia.Logging.Manager Log = Mivavia.Logging.Manager.Instance;
+
+		/// <summary>
+		/// Every character is drawn from a fixed set and the first may not be '-', so a value that
+		/// passes cannot be read by podman as an option or split into extra arguments.
+		/// </summary>
+		private static readonly Regex ImageReferencePattern = new Regex(@"^[A-Za-z0-9._/:@][A-Za-z0-9._/:@-]*$");
+
+		public void OnCompleted() {
+		}
+
+		public void OnError(Exception error) {
+		}
+
+		/**
+		 * Handels the data pushed by Observable.OnNext(T value)
+		 * @param value Data.Push, contains push parameters
+		 **/
+		public void OnNext(Data.Push value) {
+			Log.Debug1("push", "Workspace: batch"+value.PushWorkspaceInfo.Path);
+
+			ITree tree=FileValidator.Validate(System.IO.File.OpenRead(value.PushWorkspaceInfo.Path+"/package.yaml"));
+
+			// Packages with any other apiversion are left to other observers and produce no upload
+			// here.
+			if(tree.GetElement("apiversion")!="mivavia/kubeops/jalvabex/package/v3")
+				return;
+
+			string dir=value.PushWorkspaceInfo.Path+"/package.yaml";
+
+			//-----Registry	
+
+			ITree dispResponse=value.Network.GetDispatcherResponse();
+			if(dispResponse==null)
+				throw new AppException(0, "Login Service is currently not available. Please try again later.");
+			Mivavia.Jalvabex.Network.AuthenticationID a=value.Network.GetAuthenticationID();
+
+			// The prefix ends in "<username>/" so it can be placed directly before an image name.
+			string registryPrefix=string.Empty;
+
+			//test, if publicHub and user !=null
+			if(a!=null && value.PublicHub) {
+				// A null Username makes ToLower throw NullReferenceException, which is reported to
+				// the user as missing login.
+				try{
+					registryPrefix=dispResponse.GetElement("public_registry");
+					registryPrefix+=a.Username.ToLower()+"/";
+					Log.Info("push", "Push to public Registry "+registryPrefix);
+				} catch(NullReferenceException) {
+					throw new AppException(400, "Push command requires login.");
+				}
+			}
+			//test, if !publicHub
+			else {
+				// This branch also runs when no user is logged in; a null AuthenticationID then
+				// fails here and surfaces as a login error.
+				try{
+					registryPrefix=dispResponse.GetElement("private_registry");
+					registryPrefix+=a.Username.ToLower()+"/";
+					Log.Info("push", "Push to Private Registry "+registryPrefix);
+				} catch(NullReferenceException) {
+					throw new AppException(400, "Push command requires login.");
+				}
+			}
+
+			Log.Debug1("push", "batch.yaml registry retag");
+			string temFilePath=value.PushWorkspaceInfo.Path+"/installation.batch";
+			if(System.IO.File.Exists(temFilePath))
+			{
+				Mivavia.Workspace.Manager wst=new Mivavia.Workspace.Manager(value.PushWorkspaceInfo.Path, true);
+				Mivavia.Workspace.Info wsfInfo=wst.CreateAndExtractTgz("installbatch", System.IO.File.OpenRead(temFilePath));
+				Log.Debug1("push", "Workspace: batch"+wsfInfo.Path);
+				string fileBatchPath=wsfInfo.Path+"/batch.yaml";
+				Mivavia.Fio.File fb=new Mivavia.Fio.File();
+				fb.Reader.Read(fileBatchPath);
+				//rewrite container
+				if(fb.Tree.GetSubTree("import").GetAllKeys().FirstOrDefault(s=>s.Contains("containers"))==null)
+				{
+					Log.Info("jalvabex", "Property 'import.containers' does not exist.");
+				}
+				else
+				{
+					Log.Info("jalvabex", "rewrite container includes");
+					ITree subTree=fb.Tree.GetSubTree("import.containers");
+					IList<string> batchHostKeys=subTree.GetAllKeys();
+					IList<string> batchKeys=new List<string>();
+					// Stepping by two assumes each container contributes exactly two keys, for
+					// example "web.image" and "web.tag", so index 0 yields "web" and index 2 the
+					// next container. A container with more or fewer keys shifts the pairing.
+					for (int i = 0; i < batchHostKeys.Count; i+=2) {
+						string container_name = batchHostKeys[i].Split('.')[0];
+						batchKeys.Add(container_name);
+					}
+					foreach(string s in batchKeys)
+					{
+						string imageName=subTree.GetSubTree(s).GetElement("image");
+						Log.Info("jalvabex", "from: "+imageName);
+						imageName=registryPrefix+imageName;
+						Log.Info("jalvabex", "rewrite to: "+imageName);
+						//rewrite
+						fb.Tree.SetElement(new[]{"import", "containers", s, "image"}, imageName);
+					}
+					fb.Writer.Write(fileBatchPath, fb.Tree);
+				}
+
+				Mivavia.Project.BatchEngine.Action a1=new Mivavia.Project.BatchEngine.Action(value.Config.GetSpecPlugins().FullName, new Mivavia.Workspace.Manager(wsfInfo.Path, true), new Tree());
+
+				Stream batchStream = System.IO.File.OpenRead(fileBatchPath);
+
+				a1.Build(batchStream);
+				batchStream.Close();
+
+				// The rebuilt batch is copied one level up, out of the extraction folder, before
+				// Cleanup removes that folder.
+				System.IO.File.Copy($"{wsfInfo.Path}/installation.batch", $"{wsfInfo.Path}/../installation.batch", true);
+				wst.Cleanup();
+			}
+
+			// Set only when the package declares both containers and files; otherwise the original
+			// stream is uploaded unchanged.
+			bool retagPkg=false;
+			Log.Debug1("push", "package.yaml registry retag");
+			Mivavia.Fio.File fp=new Mivavia.Fio.File();
+			fp.Reader.Read(dir);
+			//rewrite container
+			if(fp.Tree.GetSubTree("includes").GetAllKeys().FirstOrDefault(s=>s.Contains("containers"))==null)
+			{
+				Log.Info("jalvabex", "Property 'includes.containers' does not exist.");
+			}
+			else
+			{
+				Log.Info("jalvabex", "rewrite container includes");
+				ITree subTree2=fp.Tree.GetSubTree("includes.containers");
+				IList<string> host_keys=subTree2.GetAllKeys();
+				IList<string> keys=new List<string>();
+				// NEW CONTAINERS LIST
+				PodmanManager pm2=new PodmanManager();
+				// Same two-keys-per-container assumption as for batch.yaml; each key's part before
+				// the first '.' is the container name.
+				for (int i = 0; i < host_keys.Count; i+=2) {
+					string container_name = host_keys[i].Split('.')[0];
+					keys.Add(container_name);
+				}
+				string images = pm2.RunProcessString("podman", "images", false);
+				Log.Debug1("jalvabex", images);
+				string[] image_list = images.Split(Environment.NewLine);
+				foreach(string s in keys)
+				{
+					string imageName=subTree2.GetSubTree(s).GetElement("image");
+					string imageVersion=subTree2.GetSubTree(s).GetElement("tag");
+
+					Log.Debug1("jalvabex", "from: "+imageName);
+					string imageNameNew=registryPrefix+imageName;
+					Log.Debug1("jalvabex", "rewrite to: "+imageNameNew);
+					// Name, registry-prefixed name and tag are all checked before any of them is
+					// put into a podman command line; one bad entry ends the whole push, and
+					// neither file has been rewritten or uploaded yet.
+					if(!IsSafeImageReference(imageName) || !IsSafeImageReference(imageNameNew) || !IsSafeImageReference(imageVersion))
+					{
+						Log.Error("jalvabex", "Invalid image reference: "+imageName+":"+imageVersion);
+						return;
+					}
+					if (pm2.CheckPodman())
+					{
+					  // TAG THE CONTAINERS TO THE PRIVATE REGISTRY if the user owns the registry
+					  //check if container exist. 
+					  try{
+						bool download_container = false;
+						// The names are escaped so dots and other characters in them match
+						// literally. The pattern expects repository and tag as the first two
+						// whitespace-separated columns of each line of the 'podman images'
+						// listing.
+						string regex_image = "^("+Regex.Escape(imageName)+")\\s+("+Regex.Escape(imageVersion)+")\\s+.*";
+						Regex r = new Regex(regex_image);
+						Log.Debug3("jalvabex", $"Regex pattern: {regex_image}");
+						foreach (string line in image_list)
+						{
+							Log.Debug3("jalvabex", "image: " + line);
+							Log.Debug3("jalvabex", "regex is match: " + r.IsMatch(line).ToString() + "\n");
+
+							if (r.IsMatch(line))
+							{
+								// Despite its name, true here means the image is already present
+								// locally and the pull is skipped.
+								download_container = true;
+								Log.Debug1("jalvabex","Image "+imageName+":"+imageVersion+" is locally available. Skipping 'podman pull'...");
+								break;
+							}
+						}
+						if(!download_container){
+							string cm1 = "pull " + imageName+":"+imageVersion;
+							Log.Debug1("jalvabex", cm1);
+							string exe1 = pm2.RunProcessString("podman", "pull " + imageName + ":" + imageVersion, false);
+							// Failure is detected only by this text appearing in podman's output,
+							// so an error worded differently is treated as success.
+							Regex r1 = new Regex(@"(?s:.)*(Error: error pulling image)(?s:.)*");
+							if (r1.IsMatch(exe1))
+							{
+								Log.Error("jalvabex", "Pulling image failed! \n" + exe1);
+								return;
+							}
+							else
+							{
+								Log.Debug1("jalvabex", "OutPutPull: " + exe1);
+							}
+						}
+						// The new tag keeps the original version; only the name gains the registry
+						// prefix, for example "app:1.2" becomes "<prefix>app:1.2".
+						string cm2 =                          "tag " + imageName + ":" + imageVersion + " " + imageNameNew + ":" + imageVersion;
+						Log.Debug1("jalvabex", cm2);
+						string exe2 = pm2.RunProcessString("podman", "tag " + imageName + ":" + imageVersion + " " + imageNameNew + ":" + imageVersion, false);
+						Regex r2 = new Regex(@"(?s:.)*(Error: unable to find)(?s:.)*");
+						if (r2.IsMatch(exe2))
+						{
+							Log.Error("jalvabex", "Tagging image failed! \n" + exe2);
+							return;
+						}
+						else
+						{
+							Log.Debug1("jalvabex", "OutPutTag: " + exe2);
+						}
+						string cm3 =                                                          "push " + imageNameNew + ":" + imageVersion;
+						Log.Debug1("jalvabex", cm3);
+						string exe3 = pm2.RunProcessString("podman", "push " + imageNameNew + ":" + imageVersion, false);
+						Regex r3 = new Regex(@"(?s:.)*(Error: unable to find)(?s:.)*");
+						if (r3.IsMatch(exe3))
+						{
+							Log.Error("jalvabex", "Pushing image failed! \n" + exe3);
+							return;
+						}
+						else
+						{
+							Log.Debug1("jalvabex", "OutPutPush: " + exe3);
+						}
+					  } catch(Exception e) {
+						throw new AppException(0,e.Message);
+					  }
+					} else {
+						Log.Warning("push", "Podman installation required.");
+						return;
+					}
+					//rewrite
+					fp.Tree.SetElement(new[]{"includes", "containers", s, "image"}, imageNameNew);
+				}
+				// Written only after every image has been tagged and pushed, so package.yaml never
+				// points at an image that failed to reach the registry.
+				fp.Writer.Write(dir, fp.Tree);
+
+				//Upload Package
+				if(fp.Tree.GetSubTree("includes").GetAllKeys().FirstOrDefault(s=>s.Contains("files"))!=null)
+				{
+					ITree temSubTree=fp.Tree.GetSubTree("includes.files");
+					IList<string> pKeys=temSubTree.GetAllKeys();
+					Dictionary<string, string> fsDic=new Dictionary<string, string>();
+					foreach(string s in pKeys)
+					{
+						string f2=temSubTree.GetElement(s);
+						// Each archive entry is keyed by its path relative to the workspace; a
+						// file listed twice makes Add throw.
+						fsDic.Add(f2, value.PushWorkspaceInfo.Path+Path.DirectorySeparatorChar+f2);
+					}
+					Tgz.Compress(value.PushWorkspaceInfo.Path+Path.DirectorySeparatorChar+"package.upload", fsDic);
+					retagPkg=true;
+				}
+			}
+			//package or new package.upload
+			string upPath=string.Empty;
+			// When retagging happened but package.upload is missing, nothing is uploaded and no
+			// error is raised.
+			if(retagPkg)
+			{
+				upPath=value.PushWorkspaceInfo.Path+"/package.upload";
+				if(System.IO.File.Exists(upPath))
+				{
+                  value.Network.Push(System.IO.File.OpenRead(upPath), value.PublicHub);
+				}
+			}
+			//only batch exist
+			else
+			{
+				value.Network.Push(value.Filestream, value.PublicHub);
+			}
+		}
+
+		private static bool IsSafeImageReference(string reference)
+		{
+			return reference!=null && ImageReferencePattern.IsMatch(reference);
+		}
+	}
+}

@@ -1,0 +1,78 @@
+using Mivavia.Collections.Generics;
+using Mivavia.Fio;
+using Mivavia.Logging;
+using Mivavia.Project.BatchEngine;
+using Mivavia.Project.Executor;
+using Mivavia.Jalvabex.Data;
+using System;
+
+namespace Mivavia.Jalvabex.Observer.Update
+{
+    /// <summary>
+    /// Runs the update batch instructions of a v4 package. It silently skips packages with any
+    /// other apiversion so that other version handlers can serve them.
+    /// </summary>
+    public class PackageV4 : IObserver<Data.Update>
+    {
+        private Manager Log = Manager.Instance;
+        public void OnCompleted()
+        {
+        }
+
+        public void OnError(System.Exception error)
+        {
+        }
+
+        public void OnNext(Data.Update value)
+        {
+            // Check if apiversion is supported for this update
+            if (value.PackageTree.GetElement("apiversion") != "mivavia/kubeops/jalvabex/package/v4")
+            {
+                return;
+            }
+
+            // Only null is rejected here; an empty deployment name passes.
+            if (value.Deploymentname == null)
+            {
+                throw new AppException(0, "Package cannot be updated because of missing required option --dname");
+            }
+            // Path of the package.yaml of the package to update
+
+            string packageFile = value.WorkspaceInfo.Path + "/package.yaml";
+            Log.Debug2(Manager.channelDefault, "readPackageFile: " + packageFile, false);
+            // Setting hostvariables for the action
+            Tree BatchEngineParams = new Tree();
+
+            string abspluginpath = value.Config.GetSpecPlugins().FullName;
+            Log.Debug2(Manager.channelDefault, "getSpecPlugin: " + abspluginpath, false);
+            BatchEngineParams.SetElement("abspluginpath", abspluginpath);
+
+            string absworkingpath = value.WorkspaceInfo.Path + "/";
+            BatchEngineParams.SetElement("absworkingpath", absworkingpath);
+            Log.Debug2(Manager.channelDefault, "workspace: " + absworkingpath, false);
+
+            string absconfigpath = value.Config.GetUserDirectory().FullName;
+            BatchEngineParams.SetElement("absconfigpath", absconfigpath);
+            Log.Debug2(Manager.channelDefault, "userDirectoryPath: " + absconfigpath, false);
+
+            string absconfigfilepath = value.Config.GetUserDirectory().FullName + "config.yaml";
+            BatchEngineParams.SetElement("absconfigfilepath", absconfigfilepath);
+            Log.Debug2(Manager.channelDefault, "configfile: " + absconfigfilepath, false);
+
+            BatchEngineParams.SetElement("namespace", value.Namespacename);
+            Log.Debug2(Manager.channelDefault, "namespace: " + value.Namespacename, false);
+
+            // Setting up BatchEngine
+            ITree instructions = value.PackageTree.GetSubTree("update.batchengine");
+
+            String file = (string)instructions.GetElement("file");
+            Log.Debug2(Manager.channelDefault, "file: " + file, false);
+
+            Project.BatchEngine.Action batchEngine = new Project.BatchEngine.Action(value.Config.GetSpecPlugins().FullName, new Mivavia.Workspace.Manager(value.WorkspaceInfo.Path, true), BatchEngineParams);
+
+            // The instruction file stream opened here is passed to Run and is not closed in this
+            // method.
+            batchEngine.Run(System.IO.File.OpenRead (value.WorkspaceInfo.Path + "/" + file), value.ListFilestream, value.WorkspaceInfo.Path);
+        }
+    }
+}
