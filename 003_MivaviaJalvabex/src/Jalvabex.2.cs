@@ -1,14 +1,7 @@
 using Mivavia.Fio;
-using Mivavia.Fio.Exceptions;
 using Mivavia.Logging;
-using Mivavia.OSEnv;
-using Mivavia.Package;
 using Mivavia.Project.BatchEngine;
-using Mivavia.Project.Executor;
-using Mivavia.Jalvabex.Dispatcher;
 using Mivavia.Jalvabex.Network;
-using Mivavia.Jalvabex.Network.Model;
-using static Mivavia.Jalvabex.Network.Model.PackageOverview;
 using System;
 using System.Collections.Generic;
 using ConsoleTables;
@@ -20,6 +13,36 @@ namespace Mivavia.Jalvabex
         public void Version()
         {
             Log.Info(Manager.channelDefault, "This work is licensed under Creative Commons Attribution - NoDerivatives 4.0 International License(see https://creativecommons.org/licenses/by-nd/4.0/legalcode for more details). " + "\n" + "© KubeOps GmbH, Example Street 1, 00000 Sampletown - Germany, 2022", false);
+        }
+
+        /// <summary>
+        /// Writes a package.yaml whose tasks apply template.yaml through the kubectl plugin, and the
+        /// template.yaml, into the current folder; `jalvabex lint` and `jalvabex build` take them as
+        /// they are. An existing package.yaml is left alone.
+        /// </summary>
+        public void Create()
+        {
+            string packagePath = System.IO.Path.Combine(System.IO.Directory.GetCurrentDirectory(), "package.yaml");
+            string templatePath = System.IO.Path.Combine(System.IO.Directory.GetCurrentDirectory(), "template.yaml");
+            if (System.IO.File.Exists(packagePath))
+            {
+                throw new AppException(0, packagePath + " already exists.");
+            }
+            string section = "  includes:\n    files:\n    - template\n  tasks:\n  - kubectl:\n      operation: {0}\n      file: template\n";
+            System.IO.File.WriteAllText(packagePath,
+                "apiversion: mivavia/kubeops/jalvabex/user/v2\n" +
+                "name: mypackage\n" +
+                "description: my first jalvabex package\n" +
+                "version: 0.1.0\n" +
+                "includes:\n  files:\n    template: template.yaml\n" +
+                "installation:\n" + string.Format(section, "apply") +
+                "update:\n" + string.Format(section, "apply") +
+                "delete:\n" + string.Format(section, "delete"));
+            System.IO.File.WriteAllText(templatePath,
+                "# The values of mypackage; pass your own file with: jalvabex install -p package.jalvabex -f values.yaml\n" +
+                "name: mypackage\n" +
+                "replicas: \"1\"\n");
+            Log.Info(Manager.channelDefault, "Created " + packagePath + " and " + templatePath + ".");
         }
 
         /// <summary>

@@ -1,5 +1,4 @@
 using Mivavia.Fio;
-using Mivavia.OSEnv;
 using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
 using System.Linq;

@@ -27,7 +27,7 @@ namespace Mivavia.Formats.Package
         /// <summary>
         /// Gets instance of the logging manager.
         /// </summary>
-        public Manager Log { get; }
+        public Mivavia.Logging.Manager Log { get; }
 
         #endregion
 
@@ -42,7 +42,7 @@ namespace Mivavia.Formats.Package
             this.file = file;
 
             // The logging manager is the shared instance, not one created per reader.
-            Log = Manager.Instance;
+            Log = Mivavia.Logging.Manager.Instance;
         }
 
         /// <summary>
@@ -109,7 +109,7 @@ namespace Mivavia.Formats.Package
             IList<string> keys = subTree.GetAllKeys();
             foreach (var key in keys)
             {
-                files.Add(key, subTree.GetElement(key).Value);
+                files.Add(key, subTree.GetElement(key));
             }
             return files;
         }
@@ -206,7 +206,7 @@ namespace Mivavia.Formats.Package
                 // The key is looked up under the top-level "includes.files", so every name in the
                 // installation list must also be declared there. Add throws if the same name
                 // appears twice in the list.
-                installationFiles.Add(keyFixed, file.Tree.GetElement("includes.files." + keyFixed).Value);
+                installationFiles.Add(keyFixed, file.Tree.GetElement("includes.files." + keyFixed));
             }
             return installationFiles;
         }
@@ -408,7 +408,7 @@ namespace Mivavia.Formats.Package
                 keyFixed = keyFixed.Remove(0, 1);
                 keyFixed = keyFixed.Remove(keyFixed.Length - 1);
                 // Update file names also resolve against the top-level "includes.files" section.
-                updateFiles.Add(keyFixed, file.Tree.GetElement("includes.files." + keyFixed).Value);
+                updateFiles.Add(keyFixed, file.Tree.GetElement("includes.files." + keyFixed));
             }
             return updateFiles;
         }
@@ -446,7 +446,7 @@ namespace Mivavia.Formats.Package
                 keyFixed = keyFixed.Remove(keyFixed.Length - 1);
                 // Uninstall file names also resolve against the top-level "includes.files"
                 // section.
-                uninstallFiles.Add(keyFixed, file.Tree.GetElement("includes.files." + keyFixed).Value);
+                uninstallFiles.Add(keyFixed, file.Tree.GetElement("includes.files." + keyFixed));
             }
             return uninstallFiles;
         }
@@ -613,6 +613,20 @@ namespace Mivavia.Formats.Package
             task.SetList("tasks", t);
 
             return task;
+        }
+        public Dictionary<string, string> GetInstallation()
+        {
+            throw new NotSupportedException();
+        }
+
+        public Dictionary<string, string> GetUpdate()
+        {
+            throw new NotSupportedException();
+        }
+
+        public Dictionary<string, string> GetUninstall()
+        {
+            throw new NotSupportedException();
         }
         #endregion
     }

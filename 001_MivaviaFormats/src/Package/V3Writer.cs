@@ -145,6 +145,51 @@ namespace Mivavia.Formats.Package
             }
         }
 
+        public void SetInstallationFilesKeys(IList<object> installation_files)
+        {
+            throw new NotSupportedException();
+        }
+
+        public void SetInstallationContainerKeys(IList<object> container)
+        {
+            throw new NotSupportedException();
+        }
+
+        public void SetTasks(IList<object> tasks)
+        {
+            throw new NotSupportedException();
+        }
+
+        public void SetUpdateTasks(IList<object> update_tasks)
+        {
+            throw new NotSupportedException();
+        }
+
+        public void SetUninstallTasks(IList<object> deinstallation_tasks)
+        {
+            throw new NotSupportedException();
+        }
+
+        public void SetUpdateFilesKeys(IList<object> installation_files)
+        {
+            throw new NotSupportedException();
+        }
+
+        public void SetUpdateContainerKeys(IList<object> update_container)
+        {
+            throw new NotSupportedException();
+        }
+
+        public void SetUninstallContainerKeys(IList<object> deinstall_container)
+        {
+            throw new NotSupportedException();
+        }
+
+        public void SetUninstallFilesKeys(IList<object> deinstall_files)
+        {
+            throw new NotSupportedException();
+        }
+
         public void Save(string filename)
         {
             file.Writer.Write(filename);

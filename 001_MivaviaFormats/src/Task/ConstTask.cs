@@ -139,6 +139,7 @@ namespace Mivavia.Formats.Task
         {
             // Stamps the v1 apiversion on each save, so callers need not set it.
             this.file.Tree.SetElement("apiversion", "mivavia/jalvabex/taskrunner/v1");
+            this.file.Writer.Write(absPath);
             return null;
         }
     }

@@ -12,14 +12,14 @@ namespace Mivavia.Jalvabex.Data
     public class Delete
     {
         public readonly Config Config;
-        public readonly Workspace WorkspaceInfo;
+        public readonly Mivavia.Workspace.Info WorkspaceInfo;
         public readonly ITree PackageTree;
         public readonly List<FileStream> ListFilestream;
         public readonly string Namespacename;
         public readonly string Deploymentname;
         public Delete(
             Config config,
-            Workspace workspaceInfo,
+            Mivavia.Workspace.Info workspaceInfo,
             ITree packageTree,
             List<FileStream> listFilestream,
             string namespacename,

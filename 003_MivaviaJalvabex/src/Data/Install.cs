@@ -12,7 +12,7 @@ namespace Mivavia.Jalvabex.Data
     public class Install
     {
         public readonly Config Config;
-        public readonly Workspace WorkspaceInfo;
+        public readonly Mivavia.Workspace.Info WorkspaceInfo;
         public readonly ITree PackageTree;
         public readonly List<FileStream> ListFilestream;
         public readonly string Namespacename;
@@ -24,7 +24,7 @@ namespace Mivavia.Jalvabex.Data
 
         public Install(
             Config config,
-            Workspace workspaceInfo,
+            Mivavia.Workspace.Info workspaceInfo,
             ITree packageTree,
             List<FileStream> listFilestream,
             string namespacename,

@@ -23,7 +23,7 @@ namespace Mivavia.Jalvabex.Data
 		/// <summary>
 		/// logging lib
 		/// </summary>
-		private Manager Log = Manager.Instance;
+		private Mivavia.Logging.Manager Log = Mivavia.Logging.Manager.Instance;
 
 		public readonly string Username = string.Empty;
 		public readonly string Password = string.Empty;

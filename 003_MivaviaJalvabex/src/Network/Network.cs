@@ -8,7 +8,6 @@ using Mivavia.Jalvabex.Service.Dispatcher.Format;
 using Mivavia.Workspace;
 using System.Net.Http.Headers;
 using System.Text;
-using Mivavia.Jalvabex.Service.Utility;
 
 namespace Mivavia.Jalvabex.Network
 {
@@ -111,7 +110,7 @@ namespace Mivavia.Jalvabex.Network
             // later fail or refuse.
             string authenticationFilepath = userDirectory.FullName + "/authentication.yaml";
 
-            if (File.Exists(authenticationFilepath))
+            if (System.IO.File.Exists(authenticationFilepath))
             {
                 IFile authenticationFile = new Mivavia.Fio.File();
                 authenticationFile.Reader.Read(authenticationFilepath);
@@ -377,7 +376,7 @@ namespace Mivavia.Jalvabex.Network
             // WebException.
             webClient.DownloadFileTaskAsync(new Uri(dstackageURL), dstackageLocalfile).GetAwaiter().GetResult();
             // The caller owns the returned stream and must dispose it.
-            return File.OpenRead(dstackageLocalfile);
+            return System.IO.File.OpenRead(dstackageLocalfile);
         }
 
         /// <summary>

@@ -1,5 +1,4 @@
 using Mivavia.Fio;
-using Mivavia.Fio.Exceptions;
 using Mivavia.Jalvabex.Data;
 using System;
 using System.IO;
@@ -11,7 +10,7 @@ namespace Mivavia.Jalvabex.Observer
     /// that operation. Each handler throws AppException 99 on an unknown value and does nothing on
     /// a known one.
     /// </summary>
-    internal class APIChecker : IObserver<Install>, IObserver<Build>, IObserver<Data.Pull>, IObserver<Push>, IObserver<Delete>, IObserver<Data.Update>
+    internal class APIChecker : IObserver<Data.Install>, IObserver<Data.Build>, IObserver<Data.Pull>, IObserver<Data.Push>, IObserver<Data.Delete>, IObserver<Data.Update>
     {
         public void OnCompleted()
         {
@@ -21,7 +20,7 @@ namespace Mivavia.Jalvabex.Observer
         {
         }
 
-        public void OnNext(Install value)
+        public void OnNext(Data.Install value)
         {
             // Install and Pull accept package v2, v3 and v4.
             switch ( value.PackageTree.GetElement("apiversion") )
@@ -37,7 +36,7 @@ namespace Mivavia.Jalvabex.Observer
             }
         }
 
-         public void OnNext(Build value)
+         public void OnNext(Data.Build value)
         {
             // Build checks the user file's apiversion, not a package apiversion.
             switch ( value.Tree.GetElement("apiversion") )

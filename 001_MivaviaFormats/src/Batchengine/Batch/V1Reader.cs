@@ -20,7 +20,7 @@ namespace Mivavia.Formats.Batchengine.Batch
         /// </summary>
         private IFile file;
 
-        readonly Manager Log;
+        readonly Mivavia.Logging.Manager Log;
         
         /// <summary>
         /// Use a IFile as datasource
@@ -30,7 +30,7 @@ namespace Mivavia.Formats.Batchengine.Batch
         {
             // Log must be set before Validate runs, because Validate writes each schema error
             // through it.
-            Log = Manager.Instance;
+            Log = Mivavia.Logging.Manager.Instance;
             this.file = file;
             // Validation runs in the constructor, so a V1Reader never exists for a file that
             // failed the schema check.
@@ -115,7 +115,7 @@ namespace Mivavia.Formats.Batchengine.Batch
                 var TreeKeys = Tree.GetAllKeys();
                 foreach(string key in TreeKeys){
                     // Dictionary.Add throws if GetAllKeys ever yields the same key twice.
-                    DictFiles.Add(key, Tree.GetElement(key).Value);
+                    DictFiles.Add(key, Tree.GetElement(key));
                 }
             return DictFiles;
         }
@@ -204,7 +204,7 @@ namespace Mivavia.Formats.Batchengine.Batch
             }
                 var TreeKeys = Tree.GetAllKeys();
                 foreach(string key in TreeKeys){
-                    DictFiles.Add(key, Tree.GetElement(key).Value);
+                    DictFiles.Add(key, Tree.GetElement(key));
                 }
             return DictFiles;
         }
@@ -318,7 +318,7 @@ namespace Mivavia.Formats.Batchengine.Batch
                                 if(!IsValid){
 
                         foreach(string strError in errorMessages){
-                        Log.Error(Manager.channelDefault ,strError);
+                        Log.Error(Mivavia.Logging.Manager.channelDefault ,strError);
                         }
                         throw new Exception("batch.yaml format not valid. Please check the format of batch.yaml.");
                                 }                                

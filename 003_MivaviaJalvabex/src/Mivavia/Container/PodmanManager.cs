@@ -13,7 +13,7 @@ namespace Mivavia.Container
         /// error text when the exit code is not zero. Callers cannot tell the two apart by the
         /// return value alone.
         /// </summary>
-        public string RunProcessString(string fileNameArg, string arguments, bool showOutput)
+        public string RunProcessString(string fileNameArg, string arguments, bool showOutput = false)
         {
             var message = "";
             var processStartInfo = new ProcessStartInfo

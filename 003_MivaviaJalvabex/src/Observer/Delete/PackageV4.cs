@@ -3,8 +3,6 @@ using System.IO;
 
 using Mivavia.Logging;
 using Mivavia.Fio;
-using Mivavia.Lib;
-using Mivavia.Sql.Select;
 using Mivavia.Project.BatchEngine;
 
 namespace Mivavia.Jalvabex.Observer.Delete
@@ -76,7 +74,7 @@ namespace Mivavia.Jalvabex.Observer.Delete
 
 			Mivavia.Project.BatchEngine.Action action = new Mivavia.Project.BatchEngine.Action(value.Config.GetSpecPlugins().FullName, new Mivavia.Workspace.Manager(value.WorkspaceInfo.Path, true), provider);
 			action.Run (
-				File.OpenRead(value.WorkspaceInfo.Path + "/" + file),
+				System.IO.File.OpenRead(value.WorkspaceInfo.Path + "/" + file),
 				value.ListFilestream,
 				value.WorkspaceInfo.Path
 			);

@@ -105,7 +105,7 @@ namespace Mivavia.Jalvabex.Observer.Pull
             System.Collections.Generic.IList<string> containerPathList = containers.GetAllKeys();
             System.Collections.Generic.IList<string> containerList = new System.Collections.Generic.List<string>();
 
-            Container.PodmanManager podman = new Container.PodmanManager();
+            Mivavia.Container.PodmanManager podman = new Mivavia.Container.PodmanManager();
             // remove additionally attributes
             for (int x = 0; x < containerPathList.Count; x += 2)
             {

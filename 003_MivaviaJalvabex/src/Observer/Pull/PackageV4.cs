@@ -5,7 +5,6 @@ using System.IO;
 using System.Text.RegularExpressions;
 
 using Mivavia.Jalvabex.Data;
-using Mivavia.Jalvabex.Dispatcher;
 using Mivavia.Container;
 using Mivavia.Logging;
 

@@ -4,19 +4,12 @@ using System.Collections.Generic;
 using System.Text.RegularExpressions;
 
 using Mivavia.Fio;
-using Mivavia.WebService;
 using Mivavia.Project;
 using Mivavia.Project.BatchEngine;
-using Mivavia.Host;
-using Mivavia.OCI.Image.Store;
-using Mivavia.OCI.Distribution.Layout;
 using Mivavia.Workspace;
-using Mivavia.Sexy.Info;
-using Mivavia.Sexy.Registry;
 using Mivavia.Container;
 
 using Mivavia.Jalvabex.Data;
-using Mivavia.Jalvabex.Dispatcher;
 using Mivavia.Jalvabex.Network;
 
 using System.IO;

@@ -1,8 +1,6 @@
-using Mivavia.Collections.Generics;
 using Mivavia.Fio;
 using Mivavia.Logging;
 using Mivavia.Project.BatchEngine;
-using Mivavia.Project.Executor;
 using Mivavia.Jalvabex.Data;
 using System;
 
