@@ -6,6 +6,7 @@ using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Schema;
 using YamlDotNet.Core;
 using YamlDotNet.RepresentationModel;
+using YamlDotNet.Serialization;
 
 namespace Mivavia.Fio
 {
@@ -96,23 +97,21 @@ namespace Mivavia.Fio
         public void Write(string path, ITree tree, string format = "yaml")
         {
             using StreamWriter writer = new StreamWriter(path);
-            new YamlStream(new YamlDocument(ToNode(tree.Map))).Save(writer, false);
+            new SerializerBuilder().WithQuotingNecessaryStrings().Build().Serialize(writer, ToObject(tree.Map));
         }
 
-        private static YamlNode ToNode(JToken token)
+        private static object ToObject(JToken token)
         {
             switch (token)
             {
                 case JObject map:
-                    return new YamlMappingNode(map.Properties().Select(property => new KeyValuePair<YamlNode, YamlNode>(new YamlScalarNode(property.Name), ToNode(property.Value))));
+                    return map.Properties().ToDictionary(property => property.Name, property => ToObject(property.Value));
                 case JArray list:
-                    return new YamlSequenceNode(list.Select(ToNode));
+                    return list.Select(ToObject).ToList();
                 case JValue { Type: JTokenType.Null }:
-                    return new YamlScalarNode("");
+                    return null;
                 default:
-                    string text = token.Type == JTokenType.String ? (string)token : token.ToString(Formatting.None);
-                    // Quoted so that they read back as these strings, not as an empty value.
-                    return new YamlScalarNode(text) { Style = text is "" or "~" or "null" ? ScalarStyle.DoubleQuoted : ScalarStyle.Any };
+                    return token.Type == JTokenType.String ? (string)token : token.ToString(Formatting.None);
             }
         }
     }

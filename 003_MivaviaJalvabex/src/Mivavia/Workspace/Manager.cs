@@ -33,13 +33,13 @@ namespace Mivavia.Workspace
         }
 
         /// <summary>
-        /// Unpacks a gzip-compressed tar archive into a new folder; a stream that is no such archive
-        /// throws.
+        /// Unpacks a gzip-compressed tar archive into a new folder and closes the stream, so that
+        /// the archive can be replaced afterwards; a stream that is no such archive throws.
         /// </summary>
         public Info CreateAndExtractTgz(string name, Stream stream)
         {
             Info info = Create(name);
-            using GZipStream unzipped = new GZipStream(stream, CompressionMode.Decompress, true);
+            using GZipStream unzipped = new GZipStream(stream, CompressionMode.Decompress);
             TarFile.ExtractToDirectory(unzipped, info.Path, true);
             return info;
         }
