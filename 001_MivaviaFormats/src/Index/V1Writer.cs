@@ -2,6 +2,8 @@ using Mivavia.Fio;
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using System.Linq;
 
 
 namespace Mivavia.Formats.Index
@@ -17,13 +19,12 @@ namespace Mivavia.Formats.Index
         }
 
         /// <summary>
-        /// Always writes apiversion "v1" and an empty entries list; the entries passed in are not
-        /// written.
+        /// Always writes apiversion "v1" and the entries passed in, one map of their properties each.
         /// </summary>
         public void WriteWithDataEntry(string absPathSavefile, List<DataEntry> listDataEntry)
         {
             file.Tree.SetElement("apiversion", "v1");
-            var jsonEntries = new List<object>();
+            var jsonEntries = listDataEntry.Select(entry => (object)JObject.FromObject(entry)).ToList();
 
             file.Tree.SetList("entries", jsonEntries);
            
