@@ -148,8 +148,15 @@ namespace Mivavia.Project.BatchEngine
             process.ErrorDataReceived += (sender, line) => { if (line.Data != null) Log.Warning("batchengine", line.Data); };
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
-            process.StandardInput.Write(input);
-            process.StandardInput.Close();
+            try
+            {
+                process.StandardInput.Write(input);
+                process.StandardInput.Close();
+            }
+            catch (IOException)
+            {
+                // The plugin ended without reading its input; its exit code tells how it went.
+            }
             process.WaitForExit();
             return process.ExitCode;
         }
