@@ -91,7 +91,7 @@ namespace Mivavia.Jalvabex.Tests
             Mivavia.Project.BatchEngine.Action action = new Mivavia.Project.BatchEngine.Action(plugins, new Mivavia.Workspace.Manager(folder, true), new Tree());
             string header = "apiversion: mivavia/kubeops/batchengine/batch/v2\ndescription: d\nversion: 1\n";
             Assert.ThrowsAny<Exception>(() => action.Build(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(header + "run: []\n"))));
-            Assert.ThrowsAny<Exception>(() => action.Build(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(header + "name: x\nrun: nothing\n"))));
+            Assert.ThrowsAny<Exception>(() => action.Build(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(header + "name: x\nrun:\n  kubectl: {}\n"))));
             Assert.ThrowsAny<Exception>(() => action.Build(new MemoryStream(System.Text.Encoding.UTF8.GetBytes("apiversion: v9\nname: x\nrun: []\n"))));
         }
     }

@@ -117,7 +117,7 @@ namespace Mivavia.Jalvabex.Tests
             Assert.True(File.Exists(sandbox.Cluster("default", "manifest.yaml")));
 
             string v2 = sandbox.Write("v2/package.yaml", "apiversion: mivavia/jalvabex/package/v2\nname: ancient\ndescription: a package v2\nversion: 0.9.0\n" +
-                "includes:\n  files:\n  - secret: secret.yaml\ninstallation:\n  tasks:\n  - kubectl:\n      operation: apply\n      file: secret\n");
+                "includes:\n  files:\n  - secret: secret.yaml\n  containers:\n    web:\n      image: nginx\n      tag: \"1\"\ninstallation:\n  tasks:\n  - kubectl:\n      operation: apply\n      file: secret\n");
             string secret = sandbox.Write("v2/secret.yaml", "kind: Secret\n");
             Tgz.Compress(Path.Combine(sandbox.Work, "ancient.jalvabex"), new Dictionary<string, string> { { "package.yaml", v2 }, { "secret.yaml", secret } });
             sandbox.Jalvabex("install", "-p", "ancient.jalvabex", "--dname", "v2");

@@ -28,6 +28,8 @@ namespace Mivavia.Jalvabex.Tests
             Assert.Null(tree.GetElement("nothing.here"));
             Assert.Throws<KeyNotFoundException>(() => tree.GetSubTree("nothing"));
             Assert.Throws<KeyNotFoundException>(() => tree.GetSubTreeList("includes"));
+            Assert.Equal("b.yaml", tree.GetSubTree("includes.files").GetElement("[1].b"));
+            Assert.Equal(new object[] { "files" }, tree.GetList("includes"));
 
             tree.SetElement(new[] { "data", "web", "package" }, "local/web:1.0.0");
             tree.SetElement("includes.files.[0].a", "c.yaml");

@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.IO;
+using Mivavia.Archive;
 
 namespace Mivavia.Jalvabex.Tests
 {
@@ -90,6 +92,14 @@ namespace Mivavia.Jalvabex.Tests
             CommandTests.Entries(Path.Combine(sandbox.Work, "mirrored.jalvabex"), unpacked);
             Assert.Contains("image: mirror.local/localhost/public/alice/docker.io/library/nginx", File.ReadAllText(Path.Combine(unpacked, "package.yaml")));
             Assert.Contains("mirror.local/localhost/public/alice/docker.io/library/nginx:1.25", sandbox.Podman("pushed"));
+
+            string v2 = sandbox.Write("v2/package.yaml", "apiversion: mivavia/jalvabex/package/v2\nname: ancient\ndescription: d\nversion: 0.9.0\n" +
+                "includes:\n  files:\n  - package: package.yaml\n  containers:\n    db:\n      image: redis\n      tag: \"7\"\ninstallation:\n  tasks: []\n");
+            Directory.CreateDirectory(Path.Combine(sandbox.Home, "hubdata", "public", "bob"));
+            Tgz.Compress(Path.Combine(sandbox.Home, "hubdata", "public", "bob", "ancient_0.9.0.jalvabex"), new Dictionary<string, string> { { "package.yaml", v2 } });
+            sandbox.Jalvabex("pull", "bob/ancient:0.9.0", "-o", "old", "-r", "mirror.local", "--public");
+            CommandTests.Entries(Path.Combine(sandbox.Work, "old.jalvabex"), unpacked);
+            Assert.Contains("image: mirror.local/redis", File.ReadAllText(Path.Combine(unpacked, "package.yaml")));
         }
 
         [Fact]

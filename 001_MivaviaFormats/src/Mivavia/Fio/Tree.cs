@@ -76,13 +76,20 @@ namespace Mivavia.Fio
             }
         }
 
+        /// <summary>
+        /// The map at path; a list comes back as a copy keyed "[0]", "[1]", …
+        /// </summary>
         public ITree GetSubTree(string path)
         {
-            if (Find(path) is JObject map)
+            switch (Find(path))
             {
-                return new Tree(map);
+                case JObject map:
+                    return new Tree(map);
+                case JArray list:
+                    return new Tree(new JObject(list.Select((item, index) => new JProperty("[" + index + "]", item))));
+                default:
+                    throw new KeyNotFoundException("No map at " + path);
             }
-            throw new KeyNotFoundException("No map at " + path);
         }
 
         /// <summary>
@@ -108,10 +115,15 @@ namespace Mivavia.Fio
         }
 
         /// <summary>
-        /// Scalars come back as strings, maps as JObject.
+        /// Scalars come back as strings, maps as JObject; a map at path gives the names of its
+        /// entries.
         /// </summary>
         public IList<object> GetList(string path)
         {
+            if (Find(path) is JObject map)
+            {
+                return map.Properties().Select(property => (object)property.Name).ToList();
+            }
             return FindList(path).Select(item => item is JValue ? Text(item) : (object)item).ToList();
         }
 

@@ -39,11 +39,10 @@ namespace Mivavia.Project.BatchEngine
             IFile file = new Fio.File();
             file.Reader.Read(content.ToArray());
             string name = file.Tree.GetElement("name");
-            if (!ApiVersions.Contains((string)file.Tree.GetElement("apiversion")) || string.IsNullOrWhiteSpace(name))
+            if (!ApiVersions.Contains((string)file.Tree.GetElement("apiversion")) || string.IsNullOrWhiteSpace(name) || file.Tree.Map["run"] is not JArray)
             {
-                throw new Exception("batch.yaml needs a known apiversion and a name.");
+                throw new Exception("batch.yaml needs a known apiversion, a name and a run list.");
             }
-            file.Tree.GetList("run"); // throws when run is no list
 
             Workspace.Info folder = workspace.Create(name);
             System.IO.File.WriteAllBytes(Path.Combine(folder.Path, "batch.yaml"), content.ToArray());
