@@ -12,9 +12,24 @@ namespace Mivavia.Jalvabex.Tests
     /// </summary>
     public class CommandTests
     {
-        internal const string UserV1 = "apiversion: mivavia/kubeops/jalvabex/user/v1\nname: old\ndescription: an old package\nversion: 1.0.0\n" +
+        private const string UserV1 = "apiversion: mivavia/kubeops/jalvabex/user/v1\nname: old\ndescription: an old package\nversion: 1.0.0\n" +
             "includes:\n  files:\n    manifest: manifest.yaml\ninstallation:\n  tasks:\n  - kubectl:\n      operation: apply\n      file: manifest\n";
 
+        /// <summary>
+        /// A new user who built a user/v1 package in Work.
+        /// </summary>
+        private static Sandbox BuiltUserV1()
+        {
+            Sandbox sandbox = new Sandbox();
+            sandbox.Write("package.yaml", UserV1);
+            sandbox.Write("manifest.yaml", "kind: ConfigMap\n");
+            sandbox.Jalvabex("build");
+            return sandbox;
+        }
+
+        /// <summary>
+        /// The entry names of a .jalvabex or .batch archive, extracted into a folder if one is given.
+        /// </summary>
         internal static List<string> Entries(string archive, string extractTo = null)
         {
             using GZipStream unzipped = new GZipStream(File.OpenRead(archive), CompressionMode.Decompress);
@@ -78,10 +93,7 @@ namespace Mivavia.Jalvabex.Tests
         [Fact]
         public void BuildOfAUserV1PackageMakesPackageV3()
         {
-            using Sandbox sandbox = new Sandbox();
-            sandbox.Write("package.yaml", UserV1);
-            sandbox.Write("manifest.yaml", "kind: ConfigMap\n");
-            sandbox.Jalvabex("build");
+            using Sandbox sandbox = BuiltUserV1();
             string unpacked = Directory.CreateDirectory(Path.Combine(sandbox.Home, "unpacked")).FullName;
             Assert.Contains("installation.batch", Entries(Path.Combine(sandbox.Work, "package.jalvabex"), unpacked));
             Assert.Contains("apiversion: mivavia/kubeops/jalvabex/package/v3", File.ReadAllText(Path.Combine(unpacked, "package.yaml")));
@@ -109,10 +121,7 @@ namespace Mivavia.Jalvabex.Tests
         [Fact]
         public void InstallRunsTheBatchOfPackageV3AndOfPackageV2()
         {
-            using Sandbox sandbox = new Sandbox();
-            sandbox.Write("package.yaml", UserV1);
-            sandbox.Write("manifest.yaml", "kind: ConfigMap\n");
-            sandbox.Jalvabex("build");
+            using Sandbox sandbox = BuiltUserV1();
             sandbox.Jalvabex("install", "-p", "package.jalvabex", "--dname", "v3");
             Assert.True(File.Exists(sandbox.Cluster("default", "manifest.yaml")));
 
@@ -128,10 +137,7 @@ namespace Mivavia.Jalvabex.Tests
         [Fact]
         public void DeleteWithoutADeleteSectionAndUpdateWithoutDnameAreRefused()
         {
-            using Sandbox sandbox = new Sandbox();
-            sandbox.Write("package.yaml", UserV1);
-            sandbox.Write("manifest.yaml", "kind: ConfigMap\n");
-            sandbox.Jalvabex("build");
+            using Sandbox sandbox = BuiltUserV1();
             Assert.Contains("There are no delete-section for this package.", sandbox.Jalvabex("delete", "-p", "package.jalvabex", "--dname", "old"));
 
             Directory.CreateDirectory(Path.Combine(sandbox.Work, "v4"));
