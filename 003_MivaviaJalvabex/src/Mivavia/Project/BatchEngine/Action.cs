@@ -64,10 +64,10 @@ namespace Mivavia.Project.BatchEngine
                 IFile batch = new Fio.File();
                 batch.Reader.Read(Path.Combine(folder.Path, "batch.yaml"));
                 JObject valuesMap = new JObject();
-                foreach (FileStream valuesFile in values ?? new List<FileStream>())
+                foreach (FileStream valuesFile in values)
                 {
                     IFile file = new Fio.File();
-                    file.Reader.Read(System.IO.File.ReadAllBytes(valuesFile.Name));
+                    file.Reader.Read(valuesFile.Name);
                     valuesMap.Merge(file.Tree.Map, new JsonMergeSettings { MergeArrayHandling = MergeArrayHandling.Replace });
                 }
                 JToken import = batch.Tree.Map["import"] ?? new JObject();
