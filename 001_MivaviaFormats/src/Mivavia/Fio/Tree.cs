@@ -65,7 +65,7 @@ namespace Mivavia.Fio
                 }
                 token = next;
             }
-            JToken item = value is JToken given ? given.DeepClone() : value == null ? JValue.CreateNull() : JToken.FromObject(value);
+            JToken item = ToToken(value);
             if (token is JArray list && IsIndex(path[^1], out int index))
             {
                 list[index] = item;
@@ -129,7 +129,7 @@ namespace Mivavia.Fio
 
         public void SetList(string path, IList<object> list)
         {
-            SetElement(path, new JArray(list.Select(item => item is JToken token ? token.DeepClone() : item == null ? JValue.CreateNull() : JToken.FromObject(item))));
+            SetElement(path, new JArray(list.Select(ToToken)));
         }
 
         /// <summary>
@@ -160,6 +160,11 @@ namespace Mivavia.Fio
             {
                 Collect(child.Value, prefix == null ? child.Name : prefix + "." + child.Name, keys);
             }
+        }
+
+        private static JToken ToToken(object value)
+        {
+            return value is JToken token ? token.DeepClone() : value == null ? JValue.CreateNull() : JToken.FromObject(value);
         }
 
         private static string Text(JToken token)
