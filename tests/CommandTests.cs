@@ -107,8 +107,10 @@ namespace Mivavia.Jalvabex.Tests
             sandbox.Jalvabex("build");
             string values = sandbox.Write("values.yaml", "replicas: \"3\"\n");
 
+            Assert.Contains("Installation Completed.", sandbox.Jalvabex("install", "-p", "package.jalvabex", "--dname", "webapp"));
             Assert.Contains("Installation Completed.", sandbox.Jalvabex("install", "-p", "package.jalvabex", "-f", values, "--dname", "web", "--namespace", "team"));
             Assert.True(File.Exists(sandbox.Cluster("team", "template.yaml")));
+            Assert.Contains("Deployment name web already exists", sandbox.Jalvabex("install", "-p", "package.jalvabex", "--dname", "web"));
             Assert.Contains("| web        | local/mypackage:0.1.0 | private   |", sandbox.Jalvabex("list"));
 
             Assert.Contains("Update completed.", sandbox.Jalvabex("update", "-p", "package.jalvabex", "--dname", "web", "--namespace", "team"));

@@ -58,9 +58,8 @@ namespace Mivavia.Jalvabex
         }
         public bool UpdateDeployment(string deploymentname, string packagename, bool isPublic)
         {
-            // This is a substring match on any key, so another deployment whose name contains this
-            // one also counts as found.
-            string searchserver = this.DeploymentFile.Tree.GetAllKeys().FirstOrDefault(s => s.Contains(deploymentname));
+            // Found only when a key lies under "data.<deploymentname>.".
+            string searchserver = this.DeploymentFile.Tree.GetAllKeys().FirstOrDefault(s => s.StartsWith("data." + deploymentname + "."));
 
             if (searchserver == null)
             {
@@ -116,9 +115,8 @@ namespace Mivavia.Jalvabex
 
         public StorageDataMapper GetDeploymentByDeploymentname(string deploymentname)
         {
-            // The same substring match as in UpdateDeployment. A name that only partially matches
-            // passes here, and the subtree read that follows may then find nothing.
-            if (DeploymentFile.Tree.GetAllKeys().FirstOrDefault(s => s.Contains(deploymentname)) == null)
+            // The same lookup under "data.<deploymentname>." as in UpdateDeployment.
+            if (DeploymentFile.Tree.GetAllKeys().FirstOrDefault(s => s.StartsWith("data." + deploymentname + ".")) == null)
             {
                 throw new AppException(99, "Deployment Key \"" + deploymentname + "\" in deployment.yaml not found.");
             }
@@ -177,12 +175,11 @@ namespace Mivavia.Jalvabex
 
         }
         /// <summary>
-        /// Substring match on all keys, including "data" itself, so short names such as "a" or
-        /// "dat" report as existing.
+        /// A deployment exists when a key lies under "data.&lt;deploymentname&gt;.".
         /// </summary>
         public bool ExistsDeploymentByDeploymentname(string deploymentname )
         {
-            if (DeploymentFile.Tree.GetAllKeys().FirstOrDefault(s => s.Contains(deploymentname)) == null)
+            if (DeploymentFile.Tree.GetAllKeys().FirstOrDefault(s => s.StartsWith("data." + deploymentname + ".")) == null)
             {
                 return false;
             }
