@@ -38,12 +38,13 @@ namespace Mivavia.Jalvabex.Tests
         public void PackageManagerReadsPackageV3AndSavesThroughItsWriter()
         {
             IFile file = Read("apiversion: mivavia/kubeops/jalvabex/package/v3\nname: web\ndescription: d\nversion: 1.0.0\n" +
-                "includes:\n  files:\n    package: package.yaml\n  containers:\n    web:\n      image: nginx\n      tag: \"1\"\n" +
+                "includes:\n  files:\n    package: package.yaml\n  containers:\n    web:\n      image: nginx\n    db:\n      image: redis\n" +
                 "installation:\n  batchengine:\n    file: installation.batch\n");
             Formats.Package.Manager manager = new Formats.Package.Manager(file);
             Assert.Equal("web", manager.GetName());
             Assert.Equal("package.yaml", manager.GetFiles()["package"]);
             Assert.Equal("nginx", manager.GetContainers()["web"]["image"]);
+            Assert.Equal("redis", manager.GetContainers()["db"]["image"]);
             Assert.Equal("installation.batch", manager.GetInstallation()["file"]);
 
             manager.SetVersion("1.1.0");
@@ -58,10 +59,12 @@ namespace Mivavia.Jalvabex.Tests
         {
             IFile file = Read("apiversion: mivavia/jalvabex/user/v3\nname: web\ndescription: d\nversion: 1.0.0\n" +
                 "includes:\n  files:\n    template: template.yaml\n" +
-                "installation:\n  includes:\n    files:\n    - template\n  tasks:\n  - kubectl:\n      operation: apply\n");
+                "installation:\n  includes:\n    files:\n    - template\n  tasks:\n  - kubectl:\n      operation: apply\n" +
+                "update:\n  includes:\n    files:\n    - template\n  tasks: []\nuninstall:\n  includes:\n    files: []\n  tasks: []\n");
             Formats.Package.Manager manager = new Formats.Package.Manager(file);
             Assert.True(manager.Validate());
             Assert.Equal("template.yaml", manager.GetInstallationFiles()["template"]);
+            Assert.Equal(new object[] { "template" }, manager.GetUpdateFilesKeys());
             Assert.Equal("apply", (string)((JObject)manager.GetTasks().GetList("tasks")[0])["kubectl"]["operation"]);
             Assert.Throws<NotSupportedException>(() => manager.GetInstallation());
 
@@ -73,8 +76,9 @@ namespace Mivavia.Jalvabex.Tests
         public void ConverterTurnsPackageV2IntoUserV3()
         {
             IFile v2 = Read("apiversion: mivavia/jalvabex/package/v2\nname: old\ndescription: d\nversion: 0.9.0\n" +
-                "includes:\n  files:\n  - manifest: manifest.yaml\n  - secret: secret.yaml\n  containers:\n    web:\n      image: nginx\n      tag: \"1\"\n" +
+                "includes:\n  files:\n  - manifest: manifest.yaml\n  - secret: secret.yaml\n  containers:\n    web:\n      image: nginx\n    db:\n      image: redis\n" +
                 "installation:\n  tasks:\n  - kubectl:\n      operation: apply\n");
+            Assert.Equal("redis", new Formats.Package.Manager(v2).GetContainers()["db"]["image"]);
             ITree v3 = new Formats.Package.Converter().ConvertV2toV3(v2).Tree;
             Assert.Equal("mivavia/jalvabex/user/v3", v3.GetElement("apiversion"));
             Assert.Equal("secret.yaml", v3.GetElement("includes.files.secret"));
@@ -101,11 +105,13 @@ namespace Mivavia.Jalvabex.Tests
         public void BatchManagerReadsAndWritesBatchV1()
         {
             IFile file = Read("apiversion: mivavia/batchengine/batch/v1\nname: installation\ndescription: d\nversion: 1.0.0\n" +
-                "import:\n  files:\n    template: ../template.yaml\n  containers:\n    web:\n      image: nginx\n      tag: \"1\"\n" +
-                "includes:\n  files:\n    template: template.yaml\nrun:\n- kubectl:\n    operation: apply\n");
+                "import:\n  files:\n    template: ../template.yaml\n  containers:\n    web:\n      image: nginx\n    db:\n      image: redis\n" +
+                "includes:\n  files:\n    template: template.yaml\n  containers:\n    web:\n      image: nginx\n    db:\n      image: redis\n" +
+                "run:\n- kubectl:\n    operation: apply\n");
             Formats.Batchengine.Batch.Manager batch = new Formats.Batchengine.Batch.Manager(file);
             Assert.Equal("../template.yaml", batch.GetImportFiles()["template"]);
-            Assert.Equal("nginx", batch.GetImportContainers()["web"]["image"]);
+            Assert.Equal("redis", batch.GetImportContainers()["db"]["image"]);
+            Assert.Equal("redis", batch.GetIncludeContainers()["db"]["image"]);
             Assert.Equal("template.yaml", batch.GetIncludeFiles()["template"]);
             Assert.Single(batch.GetRun().GetList("run"));
 
@@ -133,7 +139,7 @@ namespace Mivavia.Jalvabex.Tests
 
             IFile written = Saved(path => new Formats.Index.V1Writer(new Fio.File()).WriteWithDataEntry(path, new List<Formats.Index.DataEntry> { entry }));
             Assert.Equal("v1", written.Tree.GetElement("apiversion"));
-            Assert.Equal("db", written.Tree.GetElement("entries.[0].Name"));
+            Assert.Equal("alice/db_2.0.0.jalvabex", new Formats.Index.Manager(written).GetEntryByNameAndVersion("alice", "db", "2.0.0").Download);
         }
 
         [Fact]

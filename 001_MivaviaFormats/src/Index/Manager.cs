@@ -39,10 +39,12 @@ namespace Mivavia.Formats.Index
                 throw new FormatException("missing apiversion definition.");
             }
             string kind = file.Tree.GetElement("apiversion");
-            // Only the v2 identifier is accepted; "v1" is declared but falls into the default case
-            // and throws.
             switch (kind)
             {
+                case APIVersionV1:
+                    index = new V1Reader(file);
+                    break;
+
                 case APIVersionV2:
                     index = new V2Reader(file);
                     break;
@@ -67,7 +69,7 @@ namespace Mivavia.Formats.Index
             return index.Validate();
         }
         /// <summary>
-        /// Lookup by name, package and version, answered by the v2 reader.
+        /// Lookup by name, package and version, answered by the reader of the file's version.
         /// </summary>
         public DataEntry GetEntryByNameAndVersion(string name, string package, string version)
         {

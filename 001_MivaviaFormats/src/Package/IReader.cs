@@ -30,6 +30,7 @@ namespace Mivavia.Formats.Package
         /// </summary>
         IList <object> GetInstallationContainerKeys();
         IList<object> GetUninstallFilesKeys();
+        IList<object> GetUpdateFilesKeys();
         ITree GetUpdateTasks();
         ITree GetUninstallTasks();
         IList<object> GetUninstallContainerKeys();

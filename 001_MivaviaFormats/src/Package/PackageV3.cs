@@ -131,9 +131,8 @@ namespace Mivavia.Formats.Package
                     }
             }
 
-            // The second switch picks the writer and has no package/v2 case. A v2 file gets a
-            // reader, then reaches the default and throws, so this constructor never finishes for
-            // v2. ConvertV2toV3 uses V2Reader directly instead.
+            // The second switch picks the writer. A package/v2 file has no writer of its own and is
+            // written in the user/v3 layout it converts to (see ConvertV2toV3).
             switch (apiVersion)
             {
                 case APIVersionV3:
@@ -141,6 +140,7 @@ namespace Mivavia.Formats.Package
                         packageWriter = new V3Writer(file);
                         break;
                     }
+                case APIVersionV2:
                 case APIVersionV3User:
                     {
                         packageWriter = new V3UserWriter(file);
@@ -148,7 +148,6 @@ namespace Mivavia.Formats.Package
                     }
                 default:
                     {
-                        // Throwing here discards the reader assigned by the first switch.
                         throw new FormatException(ExceptionMessages.MESSAGE_INVALIDE_FORMAT + " package.yaml");
                     }
             }
@@ -252,7 +251,7 @@ namespace Mivavia.Formats.Package
         /// </summary>
         public IList<Object> GetUpdateFilesKeys()
         {
-            return package.GetUninstallFilesKeys();
+            return package.GetUpdateFilesKeys();
         }
 
         public IList<Object> GetUninstallContainerKeys()
@@ -396,14 +395,13 @@ namespace Mivavia.Formats.Package
 
         /// <summary>
         /// Builds name to value pairs from every map in includes.files. A key that repeats across
-        /// entries makes Add throw, and the catch below then returns the pairs collected so far.
+        /// entries makes Add throw to the caller.
         /// </summary>
         public Dictionary<String, String> GetFiles()
         {
             Dictionary<String, String> files = new Dictionary<String, String>();
 
-            // Missing or malformed includes.files gives an empty or partial dictionary rather than
-            // an exception.
+            // Missing includes.files gives an empty dictionary; a malformed one throws.
             try
             {
                 IList<Object> list = this.file.Tree.GetList("includes.files");
@@ -419,9 +417,9 @@ namespace Mivavia.Formats.Package
                     }
                 }
             }
-            catch (Exception)
+            catch (KeyNotFoundException)
             {
-                // Null Pointer Exception obviously happens. Because not all packages contains files.
+                // Not all packages contain files.
             }
             return files;
         }
@@ -451,8 +449,7 @@ namespace Mivavia.Formats.Package
                     {
                         String key = keys[k];
 
-                        // A key without a dot makes splitting[1] throw, and the catch stops all
-                        // processing of the remaining containers.
+                        // A key without a dot makes splitting[1] throw to the caller.
                         string[] splitting = key.Split('.');
                         containerName = splitting[0];
                         values.Add(splitting[1], (String)t.GetElement(key));
@@ -467,9 +464,9 @@ namespace Mivavia.Formats.Package
                     content.Add(containerName, values);
                 }
             }
-            catch (Exception)
+            catch (KeyNotFoundException)
             {
-                // Null Pointer Exception obviously happens. Because not all packages contains containers.
+                // Not all packages contain containers.
             }
 
             return content;
@@ -531,6 +528,11 @@ namespace Mivavia.Formats.Package
         }
 
         public IList<Object> GetUninstallFilesKeys()
+        {
+            throw new NotImplementedException();
+        }
+
+        public IList<Object> GetUpdateFilesKeys()
         {
             throw new NotImplementedException();
         }

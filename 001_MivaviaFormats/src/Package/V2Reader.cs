@@ -48,8 +48,8 @@ namespace Mivavia.Formats.Package
                 for (int i = 0; i < fileList.Count; i++)
                 {
                     // Each array element is a map, and all its keys are merged into one
-                    // dictionary. A file key repeated across elements makes Add throw, and the
-                    // catch below then returns only the entries added so far.
+                    // dictionary. A file key repeated across elements makes Add throw to the
+                    // caller.
                     var fileItem = file.Tree.GetSubTree("includes.files.[" + i + "]");
                     var fileItemKeys = fileItem.GetAllKeys();
                     foreach (var fileItemKey in fileItemKeys)
@@ -58,7 +58,7 @@ namespace Mivavia.Formats.Package
                     }
                 }
             }
-            catch(Exception)
+            catch(KeyNotFoundException)
             {
                 //No files? that is okay..
             }
@@ -74,17 +74,16 @@ namespace Mivavia.Formats.Package
             {
                 var containersTree = file.Tree.GetSubTree("includes.containers");
 
-                // Keys are assumed to come in pairs per container, as "name.image" and "name.tag",
-                // so every second key gives one container name. A container with more or fewer
-                // than two leaf keys shifts the pairing.
+                // Keys come as "name.image", "name.tag", ...; each container name is kept once,
+                // however many leaf keys its container has.
                 IList<string> keys = containersTree.GetAllKeys(); //may "inehrit" images and tags
                 IList<string> containerNames  = new List<string>();
                 //AllKeys
-                for (int i = 0; i < keys.Count; i += 2)
+                for (int i = 0; i < keys.Count; i++)
                 {
                     string[] key = keys[i].Split('.');
                     string containerName = key[0];
-                    containerNames.Add(containerName);
+                    if (!containerNames.Contains(containerName)) containerNames.Add(containerName);
                 }
 
                 foreach (var containerName in containerNames)
@@ -97,12 +96,10 @@ namespace Mivavia.Formats.Package
                     container.Add("image", image);
                     container.Add("tag", tag);
 
-                    // A repeated container name throws here, and the catch returns whatever was
-                    // collected before it.
                     containers.Add(containerName, container);
                 }
             }
-            catch (Exception)
+            catch (KeyNotFoundException)
             {
                 //No containers? That is okay..
             }
@@ -182,6 +179,11 @@ namespace Mivavia.Formats.Package
         }
 
         public IList<object> GetUninstallFilesKeys()
+        {
+            throw new NotSupportedException();
+        }
+
+        public IList<object> GetUpdateFilesKeys()
         {
             throw new NotSupportedException();
         }

@@ -103,17 +103,16 @@ namespace Mivavia.Formats.Package
                 ITree subtree = file.Tree.GetSubTree("includes.containers");
 
                 IList<string> keys = subtree.GetAllKeys();
-                // Same pairing assumption as the older reader: keys arrive as "name.image",
-                // "name.tag" per container, and every second key names the next container. For
-                // example, keys a.image, a.tag, b.image, b.tag give names a and b.
+                // Keys arrive as "name.image", "name.tag" per container, and each container name
+                // is kept once. For example, keys a.image, a.tag, b.image give names a and b.
                 IList<string> containerNames = new List<string>(); //may "inehrit" images and tags
 
                 //AllKeys
-                for (int i = 0; i < keys.Count; i += 2)
+                for (int i = 0; i < keys.Count; i++)
                 {
                     string[] key = keys[i].Split('.');
                     string containerName = key[0];
-                    containerNames.Add(containerName);
+                    if (!containerNames.Contains(containerName)) containerNames.Add(containerName);
                 }
 
                 foreach (var containerName in containerNames)
@@ -128,8 +127,6 @@ namespace Mivavia.Formats.Package
                     container.Add("image", image);
                     container.Add("tag", tag);
 
-                    // A duplicate container name throws, which here is rethrown instead of being
-                    // swallowed as in the older reader.
                     containers.Add(containerName, container);
                 }
 
@@ -316,6 +313,11 @@ namespace Mivavia.Formats.Package
         }
 
         public IList<object> GetUninstallFilesKeys()
+        {
+            throw new NotSupportedException();
+        }
+
+        public IList<object> GetUpdateFilesKeys()
         {
             throw new NotSupportedException();
         }

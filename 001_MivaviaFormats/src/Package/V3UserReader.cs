@@ -140,15 +140,13 @@ namespace Mivavia.Formats.Package
             IList<string> keys = subTree.GetAllKeys();
             IList<string> objects = new List<string>();
 
-            // Keys are taken in steps of two, on the assumption that each container entry
-            // contributes exactly two flattened keys ("name.image" and "name.tag"); the object
-            // name is the part before the first dot. If an entry has more or fewer than two
-            // fields, names get skipped or repeated.
-            for (int i = 0; i < keys.Count; i = i + 2)
+            // Each flattened key ("name.image", "name.tag", ...) gives its object name, the part
+            // before the first dot, and each name is kept once whatever the number of fields.
+            for (int i = 0; i < keys.Count; i++)
             {
                 string[] arrObjects = keys[i].Split('.');
                 string obj = arrObjects[0];
-                objects.Add(obj);
+                if (!objects.Contains(obj)) objects.Add(obj);
             }
             foreach (var obj in objects)
             {
@@ -157,8 +155,6 @@ namespace Mivavia.Formats.Package
                 string tag = (string)subTree.GetSubTree(obj).GetElement("tag");
                 container.Add("image", image);
                 container.Add("tag", tag);
-                // Dictionary.Add throws ArgumentException on a duplicate key, so two stepped keys
-                // that resolve to the same object name stop the whole read.
                 containers.Add(obj, container);
             }
 
@@ -196,13 +192,8 @@ namespace Mivavia.Formats.Package
             foreach (dynamic item in files)
             {
                 string key = (string)item;
-                // JsonConvert.ToString returns the value as a quoted JSON string literal with
-                // escapes applied; the two Remove calls below strip the surrounding quotes,
-                // leaving the escaped form. For example, the name a"b becomes "a\"b" and then
-                // a\"b.
-                string keyFixed = JsonConvert.ToString(key);
-                keyFixed = keyFixed.Remove(0, 1);
-                keyFixed = keyFixed.Remove(keyFixed.Length - 1);
+                // The name is used as written, so a name such as a"b is looked up as a"b.
+                string keyFixed = key;
                 // The key is looked up under the top-level "includes.files", so every name in the
                 // installation list must also be declared there. Add throws if the same name
                 // appears twice in the list.
@@ -271,9 +262,7 @@ namespace Mivavia.Formats.Package
             foreach (dynamic item in objects)
             {
                 string key = (string)item;
-                string keyFixed = JsonConvert.ToString(key);
-                keyFixed = keyFixed.Remove(0, 1);
-                keyFixed = keyFixed.Remove(keyFixed.Length - 1);
+                string keyFixed = key;
                 // GetContainers re-reads the whole "includes.containers" section on every pass
                 // through this loop.
                 Dictionary<string, Dictionary<string, string>> containers = GetContainers();
@@ -316,9 +305,7 @@ namespace Mivavia.Formats.Package
             foreach (dynamic item in objects)
             {
                 string key = (string)item;
-                string keyFixed = JsonConvert.ToString(key);
-                keyFixed = keyFixed.Remove(0, 1);
-                keyFixed = keyFixed.Remove(keyFixed.Length - 1);
+                string keyFixed = key;
                 Dictionary<string, Dictionary<string, string>> containers = GetContainers();
                 containers.TryGetValue(keyFixed, out temporaryContainer);
                 updateContainers.Add(keyFixed, temporaryContainer);
@@ -404,9 +391,7 @@ namespace Mivavia.Formats.Package
             foreach (dynamic item in files)
             {
                 string key = (string)item;
-                string keyFixed = JsonConvert.ToString(key);
-                keyFixed = keyFixed.Remove(0, 1);
-                keyFixed = keyFixed.Remove(keyFixed.Length - 1);
+                string keyFixed = key;
                 // Update file names also resolve against the top-level "includes.files" section.
                 updateFiles.Add(keyFixed, file.Tree.GetElement("includes.files." + keyFixed));
             }
@@ -441,9 +426,7 @@ namespace Mivavia.Formats.Package
             foreach (dynamic item in files)
             {
                 string key = (string)item;
-                string keyFixed = JsonConvert.ToString(key);
-                keyFixed = keyFixed.Remove(0, 1);
-                keyFixed = keyFixed.Remove(keyFixed.Length - 1);
+                string keyFixed = key;
                 // Uninstall file names also resolve against the top-level "includes.files"
                 // section.
                 uninstallFiles.Add(keyFixed, file.Tree.GetElement("includes.files." + keyFixed));
@@ -481,9 +464,7 @@ namespace Mivavia.Formats.Package
             foreach (dynamic item in objects)
             {
                 string key = (string)item;
-                string keyFixed = JsonConvert.ToString(key);
-                keyFixed = keyFixed.Remove(0, 1);
-                keyFixed = keyFixed.Remove(keyFixed.Length - 1);
+                string keyFixed = key;
                 Dictionary<string, Dictionary<string, string>> containers = GetContainers();
                 containers.TryGetValue(keyFixed, out temporaryContainer);
                 uninstallContainers.Add(keyFixed, temporaryContainer);

@@ -146,16 +146,15 @@ namespace Mivavia.Formats.Batchengine.Batch
                 }
                 var TreeKeys = Tree.GetAllKeys();
                 List<string> Containers = new List<string>();
-                // Steps by two on the assumption that each container has exactly two flattened
-                // keys, image and tag; a container with one or three keys shifts every later index
-                // and mixes up the names.
-                for(int i = 0;i< TreeKeys.Count;i+=2){
+                // Every flattened key is looked at once and each container name kept once, so a
+                // container with only an image, or with more fields, does not shift the others.
+                for(int i = 0;i< TreeKeys.Count;i++){
                     //get the index and the name of the containers
                     string[] StrKeys = TreeKeys[i].Split('.');
                     // The part before the first dot is the container name, e.g. "web.image" gives
                     // "web".
                     string strContainer = StrKeys[0];
-                    Containers.Add(strContainer);
+                    if (!Containers.Contains(strContainer)) Containers.Add(strContainer);
                 }
                 foreach(string container in Containers){
                     var DictContainer = new Dictionary<string, string>(); // prepare a new dictionary to hold the container values
@@ -163,7 +162,6 @@ namespace Mivavia.Formats.Batchengine.Batch
                     string tag = Tree.GetSubTree(container).GetElement("tag");
                     DictContainer.Add("image", image); //fill the new dictionary
                     DictContainer.Add("tag", tag);          
-                    // Add throws if the same container name was collected twice.
                     DictContainers.Add(container, DictContainer); // add the new dictionary with container name as key to the container dictionary
                 }  
             return DictContainers;
@@ -234,13 +232,12 @@ namespace Mivavia.Formats.Batchengine.Batch
                 }
                 var TreeKeys = Tree.GetAllKeys();
                 List<string> Containers = new List<string>();
-                // Same two-keys-per-container rule as in GetImportContainers: only image and tag
-                // may appear under each container.
-                for(int i = 0;i< TreeKeys.Count;i+=2){
+                // Each container name is kept once, as in GetImportContainers.
+                for(int i = 0;i< TreeKeys.Count;i++){
                     //get the index and the name of the containers
                     string[] StrKeys = TreeKeys[i].Split('.');
                     string strContainer = StrKeys[0];
-                    Containers.Add(strContainer);
+                    if (!Containers.Contains(strContainer)) Containers.Add(strContainer);
                 }
                 foreach(string container in Containers){
                     var DictContainer = new Dictionary<string, string>(); // prepare a new dictionary to hold the container values
@@ -276,8 +273,8 @@ namespace Mivavia.Formats.Batchengine.Batch
         /// <returns>a bool</returns>
         public bool Validate(){
                 // Single quotes are accepted by JSchema.Parse, and trailing commas are tolerated
-                // by its parser. Only "files" is declared under import.properties; "containers"
-                // sits beside "properties" and so is not declared as a property.
+                // by its parser. Both "files" and "containers" are declared under
+                // import.properties.
                 JSchema schema = JSchema.Parse(@"
                 {'type': 'object',
                 'properties': {
@@ -288,9 +285,8 @@ namespace Mivavia.Formats.Batchengine.Batch
                     'import' :{'type': 'object',
     	                'properties': {
         	                'files' : {'type': ['object','null']},
-             
+                            'containers': { 'type': ['object','null']},
                         },
-                        'containers': { 'type': ['object','null']},
                      },
   	                'includes': {'type': 'object',
     	                'properties': {
