@@ -137,6 +137,32 @@ namespace Mivavia.Jalvabex.Tests
         }
 
         [Fact]
+        public void FailuresAreShownAndEndWithExitCode1()
+        {
+            using Sandbox sandbox = new Sandbox();
+            sandbox.Jalvabex("create");
+            string package = Path.Combine(sandbox.Work, "package.yaml");
+            string created = File.ReadAllText(package);
+            File.WriteAllText(package, "apiversion: [\n");
+            Assert.Contains("[error] jalvabex: ", sandbox.Jalvabex("build"));
+            Assert.Equal(1, sandbox.ExitCode);
+
+            File.WriteAllText(package, created.Replace("operation: apply", "operation: explode"));
+            sandbox.Jalvabex("build");
+            string output = sandbox.Jalvabex("install", "-p", "package.jalvabex", "--dname", "web");
+            Assert.Contains("task 1 (kubectl) failed", output);
+            Assert.DoesNotContain("Installation Completed.", output);
+            Assert.Equal(1, sandbox.ExitCode);
+
+            sandbox.Jalvabex("install", "-p", "missing.jalvabex");
+            Assert.Equal(1, sandbox.ExitCode);
+            Assert.Contains("nope.yaml not found", sandbox.Jalvabex("update", "-p", "package.jalvabex", "-f", package, "-f", "nope.yaml", "--dname", "web"));
+            Assert.Equal(1, sandbox.ExitCode);
+            sandbox.Jalvabex("delete", "-p", "package.jalvabex", "-f", "nope.yaml", "--dname", "web");
+            Assert.Equal(1, sandbox.ExitCode);
+        }
+
+        [Fact]
         public void DeleteWithoutADeleteSectionAndUpdateWithoutDnameAreRefused()
         {
             using Sandbox sandbox = BuiltUserV1();

@@ -22,6 +22,11 @@ namespace Mivavia.Jalvabex.Tests
         public readonly string Plugins;
         private readonly Process hub;
 
+        /// <summary>
+        /// The exit code of the last jalvabex run.
+        /// </summary>
+        public int ExitCode { get; private set; }
+
         public Sandbox(bool withHub = false)
         {
             Work = Directory.CreateDirectory(Path.Combine(Home, "work")).FullName;
@@ -49,6 +54,7 @@ namespace Mivavia.Jalvabex.Tests
             process.StandardInput.Close();
             string output = process.StandardOutput.ReadToEndAsync().Result + process.StandardError.ReadToEnd();
             Assert.True(process.WaitForExit(120000), "jalvabex did not end");
+            ExitCode = process.ExitCode;
             return output;
         }
 

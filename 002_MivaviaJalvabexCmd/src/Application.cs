@@ -14,11 +14,13 @@ namespace Mivavia.Jalvabex.Cmd
 		static int Main(string[] args)
 		{
 			Manager Log = Manager.Instance;			
-			// The shared hub folder is created on first run; creating it under /var needs write
-			// permission there.
+			// The shared hub folder is created on first run; a user without write permission
+			// under /var goes on without it and reads ~/.jalvabex/config.yaml.
 			DirectoryInfo hubDir = new DirectoryInfo("/var/jalvabex");
 			if ( ! hubDir.Exists)
-				hubDir.Create();
+			{
+				try { hubDir.Create(); } catch (UnauthorizedAccessException) { }
+			}
 			// The per-user workspace is ~/.jalvabex/, created if absent, before the configuration
 			// reads its defaults.
 			DirectoryInfo workspaceDir = new DirectoryInfo(new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)).FullName+"/.jalvabex/");
@@ -271,7 +273,8 @@ namespace Mivavia.Jalvabex.Cmd
 			Log.Debug3("jalvabex", "add version command");	
 
 			// Parse the incoming args and invoke the handler
-			return rootCommand.Invoke(args);
+			// A command that failed has set Environment.ExitCode through Report.
+			return Math.Max(rootCommand.Invoke(args), Environment.ExitCode);
 		}
 
 		static void Login(Jalvabex Jalvabex, string username, string password)
@@ -359,8 +362,9 @@ namespace Mivavia.Jalvabex.Cmd
 				FileStream fileStream = File.OpenRead(pathToYaml);
 				Jalvabex.Build(fileStream);
 			}
-			catch (Exception)
+			catch (Exception e)
 			{
+				Report(e);
 			}
 		}
 
@@ -458,15 +462,16 @@ namespace Mivavia.Jalvabex.Cmd
 						{
 							// Only reached if a file vanishes between the check above and this
 							// loop.
-							throw new AppException(1000, string.Format("{0} not found", file));
+							throw new AppException(1000, string.Format("{0} not found", ymlFile));
 						}
 					}
 				}				
 				// The file list may be empty when no -f option is given; it is never null.
 				Jalvabex.Install(pub, packagename, localpackage, fileStreams, deploymentname, namespacename);
 			}
-			catch (Exception)
+			catch (Exception e)
 			{
+				Report(e);
 			}	
 		}
 
@@ -502,8 +507,8 @@ namespace Mivavia.Jalvabex.Cmd
 					return;
 				}
 				List<FileStream> fileStreams = new List<FileStream>();
-				// Here files are checked one at a time while being opened, so streams opened
-				// before a missing file stay open when the exception is thrown.
+				// Here files are checked one at a time while being opened; the streams opened
+				// before a missing file are closed when it is reported.
 				if (file != null && file.Length > 0)
 				{
 					foreach(string ymlFile in file)
@@ -514,9 +519,8 @@ namespace Mivavia.Jalvabex.Cmd
 						}
 						else
 						{
-							// The exception goes to the empty catch below, so a missing file ends
-							// update silently.
-							throw new AppException(1000, string.Format("{0} not found", file));
+							fileStreams.ForEach(stream => stream.Close());
+							throw new AppException(1000, string.Format("{0} not found", ymlFile));
 						}
 					}
 				}				
@@ -528,8 +532,9 @@ namespace Mivavia.Jalvabex.Cmd
 				}
 				Jalvabex.Update(pub, packagename, localpackage, fileStreams, deploymentname, namespacename);
 			}
-			catch (Exception)
+			catch (Exception e)
 			{
+				Report(e);
 			}	
 		}
 
@@ -564,8 +569,8 @@ namespace Mivavia.Jalvabex.Cmd
 					Console.WriteLine("");
 					return;
 				}
-				// As in update, streams opened before a missing -f file are left open when the
-				// exception is thrown.
+				// As in update, streams opened before a missing -f file are closed when it is
+				// reported.
 				List<FileStream> fileStreams = new List<FileStream>();
 				if (file != null && file.Length > 0)
 				{
@@ -577,15 +582,17 @@ namespace Mivavia.Jalvabex.Cmd
 						}
 						else
 						{
-							throw new AppException(1000, string.Format("{0} not found", file));
+							fileStreams.ForEach(stream => stream.Close());
+							throw new AppException(1000, string.Format("{0} not found", ymlFile));
 						}
 					}
 				}
 				// No existence check is made on localpackage here, unlike update.
 				Jalvabex.Delete(pub, packagename, localpackage, fileStreams, deploymentname, namespacename);
 			}
-			catch (Exception)
+			catch (Exception e)
 			{
+				Report(e);
 			}	
 		}
 
@@ -619,6 +626,19 @@ namespace Mivavia.Jalvabex.Cmd
 			catch (Exception)
 			{
 			}	
+		}
+
+		/// <summary>
+		/// Shows why a command failed, unless it is an AppException, which has logged its message
+		/// already, and makes jalvabex end with exit code 1.
+		/// </summary>
+		static void Report(Exception e)
+		{
+			if (e is not AppException)
+			{
+				Manager.Instance.Error("jalvabex", e.Message);
+			}
+			Environment.ExitCode = 1;
 		}
 	}
 }

@@ -514,14 +514,16 @@ namespace Mivavia.Jalvabex
                 // therefore aborts before any install step and reaches the observers as OnError.
                 this.SaveDeployment(value, packageLock);
                 observable.OnNext(value);
+                this.Log.Info("jalvabex", "Installation Completed.");
             }
             catch (Exception e)
             {
                 this.Log.Error("jalvabex", e.Message);
                 observable.OnError(e);
+                // jalvabex ends with exit code 1 (see Application.Report).
+                Environment.ExitCode = 1;
             }
             observable.OnCompleted();
-            this.Log.Info("jalvabex", "Installation Completed.");
             // The source stream is closed before the workspace is removed.
             storageFileStream.Close();
             workspace.Cleanup();
@@ -621,6 +623,7 @@ namespace Mivavia.Jalvabex
             {
                 this.Log.Error("jalvabex", e.Message);
                 observable.OnError(e);
+                Environment.ExitCode = 1;
                 // On failure the workspace is cleaned up and the method returns before
                 // OnCompleted, so observers see only OnError.
                 workspace.Cleanup();
@@ -717,14 +720,15 @@ namespace Mivavia.Jalvabex
             {
                 var value = new Data.Delete(this.Config, targetJalvabex, packageFile, Filestreamlist, Namespacename, Deploymentname);
                 observable.OnNext(value);
+                this.Log.Info("Delete", "Delete completed.");
             }
             catch (Exception e)
             {
                 this.Log.Error("jalvabex", e.Message);
                 observable.OnError(e);
+                Environment.ExitCode = 1;
             }
             observable.OnCompleted();
-            this.Log.Info("Delete", "Delete completed.");
             workspace.Cleanup();
         }
 
@@ -844,7 +848,7 @@ namespace Mivavia.Jalvabex
             var observable = new Observable.Build();
 
             // The build value goes to V1, then V2, then the API checker. A validation error in the
-            // package file reaches them as OnError.
+            // package file reaches them as OnError and is then thrown to the caller.
             var v1 = new V1();
             observable.Subscribe(v1);
 
@@ -863,6 +867,9 @@ namespace Mivavia.Jalvabex
             catch (Exception e)
             {
                 observable.OnError(e);
+                // The observers still clean up; the failure then goes on to the caller.
+                observable.OnCompleted();
+                throw;
             }
             observable.OnCompleted();
         }
