@@ -100,6 +100,31 @@ namespace Mivavia.Jalvabex.Tests
         }
 
         [Fact]
+        public void BuildKeepsContainersWithoutFilesTheirNamespacesAndFilesInSubfolders()
+        {
+            using Sandbox sandbox = new Sandbox();
+            string unpacked = Directory.CreateDirectory(Path.Combine(sandbox.Home, "unpacked")).FullName;
+            foreach (string user in new[] { "v1", "v2" })
+            {
+                sandbox.Write("package.yaml", "apiversion: mivavia/kubeops/jalvabex/user/" + user + "\nname: web\ndescription: d\nversion: 1.0.0\n" +
+                    "includes:\n  containers:\n    web:\n      image: docker.io/team/nginx\n    db:\n      image: redis\ninstallation:\n  tasks: []\n");
+                Assert.Contains("Package created.", sandbox.Jalvabex("build"));
+                Entries(Path.Combine(sandbox.Work, "package.jalvabex"), unpacked);
+                string package = File.ReadAllText(Path.Combine(unpacked, "package.yaml"));
+                Assert.Contains("image: docker.io/team/nginx", package);
+                Assert.Contains("image: docker.io/library/redis", package);
+            }
+
+            sandbox.Write("package.yaml", UserV1.Replace("manifest.yaml", "conf/manifest.yaml"));
+            sandbox.Write("conf/manifest.yaml", "kind: ConfigMap\n");
+            Assert.Contains("Package created.", sandbox.Jalvabex("build"));
+            Assert.Contains("conf/manifest.yaml", Entries(Path.Combine(sandbox.Work, "package.jalvabex")));
+
+            sandbox.Write("package.yaml", "apiversion: mivavia/kubeops/jalvabex/user/v1\nname: bare\ndescription: d\nversion: 1.0.0\ninstallation:\n  includes: {}\n  tasks: []\n");
+            Assert.Contains("Package created.", sandbox.Jalvabex("build"));
+        }
+
+        [Fact]
         public void InstallUpdateAndDeleteOfAPackageV4FollowTheDeployment()
         {
             using Sandbox sandbox = new Sandbox();

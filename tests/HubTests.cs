@@ -79,6 +79,19 @@ namespace Mivavia.Jalvabex.Tests
         }
 
         [Fact]
+        public void PushOfAPackageV3WhoseImageIsRefusedUploadsNothing()
+        {
+            using Sandbox sandbox = LoggedInWithPackage();
+            sandbox.Write("package.yaml", WithContainer.Replace("user/v2", "user/v1"));
+            sandbox.Write("deployment.yaml", "kind: Deployment\n");
+            sandbox.Jalvabex("build");
+            File.WriteAllText(Path.Combine(sandbox.Home, ".podman-standin", "denied"), "localhost\n");
+            string output = sandbox.Jalvabex("push", "--public");
+            Assert.Contains("Pushing image failed!", output);
+            Assert.DoesNotContain("Upload Completed.", output);
+        }
+
+        [Fact]
         public void PullWritesThePackageAndWithARegistryRewritesItsImages()
         {
             using Sandbox sandbox = LoggedInWithPackage(container: true);
@@ -100,6 +113,15 @@ namespace Mivavia.Jalvabex.Tests
             sandbox.Jalvabex("pull", "bob/ancient:0.9.0", "-o", "old", "-r", "mirror.local", "--public");
             CommandTests.Entries(Path.Combine(sandbox.Work, "old.jalvabex"), unpacked);
             Assert.Contains("image: mirror.local/redis", File.ReadAllText(Path.Combine(unpacked, "package.yaml")));
+
+            string withoutContainers = Directory.CreateDirectory(Path.Combine(sandbox.Work, "files")).FullName;
+            sandbox.JalvabexIn(withoutContainers, "create");
+            sandbox.Write("files/package.yaml", File.ReadAllText(Path.Combine(withoutContainers, "package.yaml")).Replace("    template: template.yaml", "    template: template.yaml\n    containerconfig: config.yaml"));
+            sandbox.Write("files/config.yaml", "kind: ConfigMap\n");
+            sandbox.JalvabexIn(withoutContainers, "build");
+            sandbox.JalvabexIn(withoutContainers, "push", "--public");
+            sandbox.Jalvabex("pull", "alice/mypackage:0.1.0", "-o", "files", "-r", "mirror.local", "--public");
+            Assert.Contains("config.yaml", CommandTests.Entries(Path.Combine(sandbox.Work, "files.jalvabex")));
         }
 
         [Fact]

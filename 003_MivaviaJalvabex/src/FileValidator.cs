@@ -55,10 +55,10 @@ namespace Mivavia.Jalvabex
         public static ITree Validate(FileStream filestream)
         {
             IFile fiofile = new Mivavia.Fio.File();
-            // Only the stream's Name is used. Content is read from disk by path, and the stream is
-            // closed right after, whatever the outcome.
-            fiofile.Reader.Read(filestream.Name);
+            // Only the stream's Name is used. The stream is closed first, whatever the outcome,
+            // and content is read from disk by path.
             filestream.Close();
+            fiofile.Reader.Read(filestream.Name);
             if (HasApiversion(fiofile))
             {
                 dynamic config = fiofile.Tree.GetElement("apiversion");

@@ -373,6 +373,7 @@ namespace Mivavia.Jalvabex
             {
                 System.IO.File.Copy(storageFileStream.Name, saveAs, true);
                 Log.Info("pull", "file location: " + saveAs);
+                workspace.Cleanup();
                 return;
             }
 
@@ -457,7 +458,7 @@ namespace Mivavia.Jalvabex
                 storageFileStream = System.IO.File.OpenRead(WS.Path + "/package.pull.jalvabex");
                 packageLock = package;
             }
-            else if (localPackage == null || localPackage.Length != 0)
+            else if (localPackage != null && localPackage.Length != 0)
             {
                 if (!System.IO.File.Exists(localPackage))
                 {
@@ -563,10 +564,10 @@ namespace Mivavia.Jalvabex
                 }
                 storageFileStream = System.IO.File.OpenRead(WS.Path + "/package.pull.jalvabex");
             }
-            else if (localPackage == null || localPackage.Length != 0)
+            else if (localPackage != null && localPackage.Length != 0)
             {
-                // No existence check is made here. A missing or null localPackage makes OpenRead
-                // throw to the caller.
+                // No existence check is made here. A missing localPackage makes OpenRead throw to
+                // the caller.
                 storageFileStream = System.IO.File.OpenRead(localPackage);
             }
             else
@@ -679,7 +680,7 @@ namespace Mivavia.Jalvabex
                 }
                 storageFileStream = System.IO.File.OpenRead(WS.Path + "/package.pull.jalvabex");
             }
-            else if (localPackage == null || localPackage.Length != 0)
+            else if (localPackage != null && localPackage.Length != 0)
             {
                 storageFileStream = System.IO.File.OpenRead(localPackage);
             }

@@ -80,14 +80,14 @@ namespace Mivavia.Jalvabex
         }
 
         /// <summary>
-        /// Deletion works on a JSON copy of the tree. It removes the first property anywhere in the
-        /// document whose name equals deploymentname, then reloads the file from the serialized
-        /// JSON and writes it back.
+        /// Deletion works on a JSON copy of the tree. It removes the deployment under "data" whose
+        /// name equals deploymentname, then reloads the file from the serialized JSON and writes it
+        /// back.
         /// </summary>
         public bool DeleteDeployment(string deploymentname )
         {
             JObject parsedData = JObject.Parse(DeploymentFile.Tree.Map.ToString());
-            var subtree = parsedData.Descendants().Where(t => t.Type == JTokenType.Property && ((JProperty)t).Name == deploymentname).Select(p => ((JProperty)p).Value).FirstOrDefault();
+            var subtree = parsedData["data"].Children().Where(t => t.Type == JTokenType.Property && ((JProperty)t).Name == deploymentname).Select(p => ((JProperty)p).Value).FirstOrDefault();
 
             if (subtree != null)
             {

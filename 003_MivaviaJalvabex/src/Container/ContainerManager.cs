@@ -22,7 +22,7 @@ namespace Mivavia.Jalvabex.Container
                 RedirectStandardError = true
             };
 
-            var process = new Process { StartInfo = processStartInfo };
+            using var process = new Process { StartInfo = processStartInfo };
 
             try
             {

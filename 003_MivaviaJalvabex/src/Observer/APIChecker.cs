@@ -68,7 +68,7 @@ namespace Mivavia.Jalvabex.Observer
         public void OnNext(Data.Push value)
         {
             // Push reads package.yaml from the push workspace itself rather than from a supplied
-            // tree, and it accepts only v3 and v4. The stream opened here is not disposed.
+            // tree, and it accepts only v3 and v4. FileValidator.Validate closes the stream.
             FileStream isPackagefile = System.IO.File.OpenRead( value.PushWorkspaceInfo.Path + "/package.yaml");
             ITree packageTree = FileValidator.Validate(isPackagefile);
             switch ( packageTree.GetElement("apiversion") )

@@ -23,7 +23,7 @@ namespace Mivavia.Container
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             };
-            var proc = new Process {StartInfo = processStartInfo};
+            using var proc = new Process {StartInfo = processStartInfo};
             proc.Start();
             // Standard output is read asynchronously while standard error is read synchronously.
             // If the child filled one pipe while this side blocked on the other, both processes

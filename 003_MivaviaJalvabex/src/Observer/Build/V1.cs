@@ -51,9 +51,10 @@ namespace Mivavia.Jalvabex.Observer.Build
                 batch.SetElement("version", (string)value.Tree.GetElement("version"));
 
 
-                // Presence checks use Contains on flattened keys, so any key that merely contains
-                // the word matches, not only a top-level property.
-                if (value.Tree.GetAllKeys().FirstOrDefault(s => s.Contains("includes")) == null)
+                // Presence checks below use Contains on flattened keys, so any key that merely
+                // contains the word matches; "includes" itself is matched as the top-level property,
+                // since installation.includes holds the word too.
+                if (value.Tree.GetAllKeys().FirstOrDefault(s => s.Split('.')[0] == "includes") == null)
                 {
                     Log.Debug1("jalvabex", "Property 'includes' does not exist.");
                     pkg.SetSubTree("includes", new Mivavia.Fio.Tree());
@@ -73,15 +74,14 @@ namespace Mivavia.Jalvabex.Observer.Build
                         IList<string> keys = containers.GetAllKeys();
                         IList<string> keyList = new List<string>();
 
-                        // Step of 2 over the flattened keys assumes each container contributes
-                        // exactly two leaf keys (image and tag); a container with more or fewer
-                        // keys shifts the stride and yields wrong or duplicate names.
-                        for (int i = 0; i < keys.Count; i += 2)
+                        // Every flattened key is looked at and each container name kept once, so a
+                        // container with only an image, or with more fields, shifts nothing.
+                        for (int i = 0; i < keys.Count; i++)
                         {
                             // Flattened keys look like "name.image"; the part before the first dot
                             // is the container name.
                             var oneKey = keys[i].Split('.')[0];
-                            keyList.Add(oneKey);
+                            if (!keyList.Contains(oneKey)) keyList.Add(oneKey);
                         }
 
                         foreach (var key in keyList)
@@ -99,17 +99,17 @@ namespace Mivavia.Jalvabex.Observer.Build
 
                                 string[] rootArrays = currNameArr.SkipLast(1).ToArray();
 
-                                // For any path whose first segment contains "docker.io", the
-                                // middle segments are replaced by "library", e.g.
-                                // "docker.io/foo/nginx" becomes "docker.io/library/nginx".
-                                if (currNameArr[0].Contains("docker.io"))
+                                // An official image named under docker.io gets "library", e.g.
+                                // "docker.io/nginx" becomes "docker.io/library/nginx"; a user or
+                                // organisation such as "docker.io/foo/nginx" is kept below.
+                                if (currNameArr[0].Contains("docker.io") && currNameArr.Length == 2)
                                 {
                                     sourceImageSetup = "docker.io/library";
                                 }
                                 else
                                 {
-                                    // Without a docker.io prefix every segment but the last is
-                                    // kept, e.g. "quay.io/org/app" stays "quay.io/org/app".
+                                    // Otherwise every segment but the last is kept, e.g.
+                                    // "quay.io/org/app" stays "quay.io/org/app".
                                     sourceImageSetup = string.Join("/", rootArrays);
                                 }
 
@@ -158,9 +158,8 @@ namespace Mivavia.Jalvabex.Observer.Build
                     files.SetElement("package", "package.yaml");
 
                     fileValues.SetSubTree("files", files);
-                    // Replaces the whole includes subtree, so any containers copied in above are
-                    // dropped from the package when no files were listed.
-                    pkg.SetSubTree("includes", fileValues);
+                    // Only includes.files is set, so containers copied in above stay.
+                    pkg.SetSubTree("includes.files", files);
                 }
                 else
                 {
@@ -287,7 +286,7 @@ namespace Mivavia.Jalvabex.Observer.Build
 
                 file.Writer.Write(workspaceBatch.Path+"/batch.yaml", batch);
 
-                if (value.Tree.GetAllKeys().FirstOrDefault(s => s.Contains("includes")) != null)
+                if (value.Tree.GetAllKeys().FirstOrDefault(s => s.Split('.')[0] == "includes") != null)
                 {
                     if (value.Tree.GetSubTree("includes").GetAllKeys().FirstOrDefault(s => s.Contains("files")) != null)
                     {
@@ -303,8 +302,9 @@ namespace Mivavia.Jalvabex.Observer.Build
 
                                 var target = workspace.Path+Path.DirectorySeparatorChar+files.GetElement(property);
                                 // Copy fails if the source is missing or the target already
-                                // exists; a file in a subfolder needs that folder in the workspace
+                                // exists; a file in a subfolder gets that folder in the workspace
                                 // first.
+                                Directory.CreateDirectory(Path.GetDirectoryName(target));
                                 System.IO.File.Copy(entry, target);
                             }
                         }
@@ -313,7 +313,7 @@ namespace Mivavia.Jalvabex.Observer.Build
                 
 
                 var actionv2Build = new Mivavia.Project.BatchEngine.Action(value.Config.GetSpecPlugins().FullName, new Mivavia.Workspace.Manager(workspaceBatch.Path, true), new Mivavia.Fio.Tree());
-                var fileStreamReader = System.IO.File.OpenRead(workspaceBatch.Path +"/batch.yaml");
+                using var fileStreamReader = System.IO.File.OpenRead(workspaceBatch.Path +"/batch.yaml");
                 // The batch engine is expected to produce installation.batch in the batch folder;
                 // the next copy fails otherwise.
                 actionv2Build.Build(fileStreamReader);

@@ -92,7 +92,7 @@ namespace Mivavia.Jalvabex.Observer.Build
                 {
                     // The file is read only far enough to compare its first 8 bytes with the PNG
                     // signature.
-                    using (FileStream fs = new FileStream(logo, FileMode.Open))
+                    using (FileStream fs = new FileStream(logo, FileMode.Open, FileAccess.Read))
                     {
                         // A file shorter than the signature cannot be a PNG, so the whole build
                         // stops here and no package is written.
@@ -145,8 +145,9 @@ namespace Mivavia.Jalvabex.Observer.Build
             Project.BatchEngine.Action batchAction = new Project.BatchEngine.Action(subengine.FullName, new Workspace.Manager(wsBatchEngine.Path, true), new Tree());
 
             // When the user gives no includes, an empty subtree is added so the lookups under
-            // "includes" below still find a node.
-            if (value.Tree.GetAllKeys().FirstOrDefault(s => s.Contains("includes")) == null)
+            // "includes" below still find a node. Only the top-level property counts, not
+            // installation.includes and the like.
+            if (value.Tree.GetAllKeys().FirstOrDefault(s => s.Split('.')[0] == "includes") == null)
             {
                 Log.Debug1("jalvabex", "Property 'includes' does not exist.");
                 package.SetSubTree("includes", new Tree());
@@ -166,15 +167,13 @@ namespace Mivavia.Jalvabex.Observer.Build
                     ITree containers = value.Tree.GetSubTree("includes.containers");
                     IList<string> keys = containers.GetAllKeys();
                     IList<string> containerKeys = new List<string>();
-                    // Stepping by two yields one name per container, which holds only while each
-                    // container under includes.containers has exactly two leaf keys (image and
-                    // tag) listed next to each other.
-                    for (int counter = 0; counter < keys.Count; counter += 2)
+                    // Each container name is kept once, whatever the number of its leaf keys.
+                    for (int counter = 0; counter < keys.Count; counter++)
                     {
                         // The key is a dotted path such as "web.image"; the part before the first
                         // dot is the container name.
                         string containerName = keys[counter].Split('.')[0];
-                        containerKeys.Add(containerName);
+                        if (!containerKeys.Contains(containerName)) containerKeys.Add(containerName);
                     }
                     foreach (string containerKey in containerKeys)
                     {
@@ -185,15 +184,14 @@ namespace Mivavia.Jalvabex.Observer.Build
                         string repository = "";
                         Log.Info("jalvabex", $"from: {image}");
 
-                        // Examples: "nginx" becomes "docker.io/library/nginx", "quay.io/org/app"
-                        // stays "quay.io/org/app", and "docker.io/bitnami/redis" becomes
-                        // "docker.io/library/redis", because any first segment containing
-                        // docker.io is replaced by docker.io/library. The tag is never rewritten.
+                        // Examples: "nginx" and "docker.io/nginx" become "docker.io/library/nginx",
+                        // while "quay.io/org/app" and "docker.io/bitnami/redis" stay as they are.
+                        // The tag is never rewritten.
                         if (image.Contains("/"))
                         {
                             string[] imageSplitLeft = image.Split("/");
                             string[] imageSplitLeft2 = imageSplitLeft.SkipLast(1).ToArray();
-                            if (imageSplitLeft[0].Contains("docker.io"))
+                            if (imageSplitLeft[0].Contains("docker.io") && imageSplitLeft.Length == 2)
                             {
                                 repository = $"docker.io/library";
                             }
@@ -353,7 +351,7 @@ namespace Mivavia.Jalvabex.Observer.Build
                 // All three sections reuse the same batch.yaml path, so each write replaces the
                 // previous definition before it is built.
                 fileWriter.Writer.Write(wsBatchEngine.Path + "/batch.yaml", installation);
-                FileStream ifs = File.OpenRead(wsBatchEngine.Path + "/batch.yaml");
+                using FileStream ifs = File.OpenRead(wsBatchEngine.Path + "/batch.yaml");
                 // Build is expected to produce <name>.batch in the batch engine workspace; the
                 // copy below fails if it is missing.
                 batchAction.Build(ifs);
@@ -448,7 +446,7 @@ namespace Mivavia.Jalvabex.Observer.Build
                 }
 
                 fileWriter.Writer.Write(wsBatchEngine.Path + "/batch.yaml", update);
-                FileStream ufs = File.OpenRead(wsBatchEngine.Path + "/batch.yaml");
+                using FileStream ufs = File.OpenRead(wsBatchEngine.Path + "/batch.yaml");
                 batchAction.Build(ufs);
                 ufs.Close();
                 // Same one-level-up copy as for installation; an existing update.batch makes it
@@ -541,7 +539,7 @@ namespace Mivavia.Jalvabex.Observer.Build
                 }
 
                 fileWriter.Writer.Write(wsBatchEngine.Path + "/batch.yaml", delete);
-                FileStream fs = File.OpenRead(wsBatchEngine.Path + "/batch.yaml");
+                using FileStream fs = File.OpenRead(wsBatchEngine.Path + "/batch.yaml");
                 batchAction.Build(fs);
                 fs.Close();
                 File.Copy(wsBatchEngine.Path + "/delete.batch", wsBatchEngine.Path + "/../delete.batch");
@@ -555,7 +553,7 @@ namespace Mivavia.Jalvabex.Observer.Build
             // package.yaml is written before the batch file names are added to includes.files
             // above, so only entries set before this line appear in it.
             fileWriter.Writer.Write(ws.Path + "/package.yaml", package);
-            if (value.Tree.GetAllKeys().FirstOrDefault(s => s.Contains("includes")) != null)
+            if (value.Tree.GetAllKeys().FirstOrDefault(s => s.Split('.')[0] == "includes") != null)
             {
                 if(value.Tree.GetSubTree("includes").GetAllKeys().FirstOrDefault(s => s.Contains("files")) != null)
                 {
@@ -572,7 +570,8 @@ namespace Mivavia.Jalvabex.Observer.Build
                             string includesBuildFile = Directory.GetCurrentDirectory() + Path.DirectorySeparatorChar + includesFiles.GetElement(value2);
                             string includesExtensionFile = ws.Path + Path.DirectorySeparatorChar + includesFiles.GetElement(value2);
                             // Copy without overwrite throws if a file of the same name already
-                            // exists in the workspace.
+                            // exists in the workspace; a file in a subfolder gets that folder first.
+                            Directory.CreateDirectory(Path.GetDirectoryName(includesExtensionFile));
                             System.IO.File.Copy(includesBuildFile, includesExtensionFile);
                         }
                     }

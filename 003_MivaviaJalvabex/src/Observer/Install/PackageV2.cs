@@ -87,7 +87,7 @@ namespace Mivavia.Jalvabex.Observer.Install
 
                     //create installation.batch file out of batch.yaml file
                     var action = new Mivavia.Project.BatchEngine.Action(value.Config.GetSpecPlugins().FullName, new Mivavia.Workspace.Manager(info.Path, true), new Tree());
-                    var filestream = System.IO.File.OpenRead(info.Path + "/batch.yaml");
+                    using var filestream = System.IO.File.OpenRead(info.Path + "/batch.yaml");
                     action.Build(filestream);
                     filestream.Close();
                     

@@ -56,10 +56,10 @@ namespace Mivavia.Jalvabex.Observer.Pull
 
             Mivavia.Container.PodmanManager podman = new Mivavia.Container.PodmanManager();
             // remove additionally attributes
-            for (int x = 0; x < containerPathList.Count; x += 2)
+            for (int x = 0; x < containerPathList.Count; x++)
             {
                 string path = containerPathList[x].Split(".")[0];
-                containerList.Add(path);
+                if (!containerList.Contains(path)) containerList.Add(path);
             }
 
             foreach (string containerName in containerList)
@@ -67,7 +67,7 @@ namespace Mivavia.Jalvabex.Observer.Pull
                 string imageName = containers.GetSubTree(containerName).GetElement("image");
                 string tagName = containers.GetSubTree(containerName).GetElement("tag");
                 Log.Info("pull", $"from: {imageName}");
-                string newImageName = registry + imageName;
+                string newImageName = registry + imageName.Replace(":", "_");
 
                 if (!IsImageReference(imageName, tagName))
                 {
@@ -94,7 +94,7 @@ namespace Mivavia.Jalvabex.Observer.Pull
                     }
                     catch (System.Exception e)
                     {
-                        Log.Info("pull", $"Podman response: {e.Message}");
+                        Log.Error("pull", $"Podman response: {e.Message}");
                         return;
                     }
                 }

@@ -62,10 +62,10 @@ namespace Mivavia.Jalvabex.Observer.Pull
                     System.Collections.Generic.IList<string> batchContainerPathList = batchContainers.GetAllKeys();
                     System.Collections.Generic.IList<string> batchContainerList = new System.Collections.Generic.List<string>();
                     // remove additionally attributes
-                    for (int x = 0; x < batchContainerPathList.Count; x += 2)
+                    for (int x = 0; x < batchContainerPathList.Count; x++)
                     {
                         string path = batchContainerPathList[x].Split(".")[0];
-                        batchContainerList.Add(path);
+                        if (!batchContainerList.Contains(path)) batchContainerList.Add(path);
                     }
 
                     foreach (string containerName in batchContainerList)
@@ -73,7 +73,9 @@ namespace Mivavia.Jalvabex.Observer.Pull
                         string imageName = batchContainers.GetSubTree(containerName).GetElement("image");
                         string tagName = batchContainers.GetSubTree(containerName).GetElement("tag");
                         Log.Info("pull", $"from: {imageName}");
-                        string newImageName = registry + imageName;
+                        // The colon becomes "_" as in the package.yaml below, so both name the
+                        // image that is pushed.
+                        string newImageName = registry + imageName.Replace(":", "_");
                         Log.Info("pull", $"rewrite to: {newImageName}");
                         batchFile.Tree.SetElement(new string[] { "import", "containers", containerName, "image" }, newImageName);
 
@@ -84,7 +86,7 @@ namespace Mivavia.Jalvabex.Observer.Pull
 
 
                 Project.BatchEngine.Action action = new Project.BatchEngine.Action(value.Config.GetSpecPlugins().FullName, new Manager(workspacePath.Path, true), new Fio.Tree());
-                System.IO.FileStream fileStreamCopy = System.IO.File.OpenRead(batchFilePath);
+                using System.IO.FileStream fileStreamCopy = System.IO.File.OpenRead(batchFilePath);
                 action.Build(fileStreamCopy);
                 fileStreamCopy.Close();
                 System.IO.File.Copy(workspacePath.Path + "/installation.batch", workspacePath.Path + "/../installation.batch", true);
@@ -107,10 +109,10 @@ namespace Mivavia.Jalvabex.Observer.Pull
 
             Mivavia.Container.PodmanManager podman = new Mivavia.Container.PodmanManager();
             // remove additionally attributes
-            for (int x = 0; x < containerPathList.Count; x += 2)
+            for (int x = 0; x < containerPathList.Count; x++)
             {
                 string path = containerPathList[x].Split(".")[0];
-                containerList.Add(path);
+                if (!containerList.Contains(path)) containerList.Add(path);
             }
 
             foreach (string containerName in containerList)
@@ -145,7 +147,7 @@ namespace Mivavia.Jalvabex.Observer.Pull
                     }
                     catch (System.Exception e)
                     {
-                        Log.Info("pull", $"Podman response: {e.Message}");
+                        Log.Error("pull", $"Podman response: {e.Message}");
                         return;
                     }
                 }

@@ -120,14 +120,12 @@ namespace Mivavia.Jalvabex.Observer.Pull
                     Fio.ITree ConTree = fileBatch.Tree.GetSubTree("import.containers");
                     IList<string> listOfKeys = ConTree.GetAllKeys();
                     IList<string> listOfContainers = new List<string>();
-                    // Keys come in pairs per container (image and tag), so every second key is
-                    // taken and cut at the first dot to get the container name. This relies on
-                    // each container holding exactly two keys and on GetAllKeys keeping them
-                    // grouped.
-                    for (int i = 0; i < listOfKeys.Count; i += 2)
+                    // Every key is cut at the first dot to get the container name, and each name is
+                    // kept once, whatever the number of keys of its container.
+                    for (int i = 0; i < listOfKeys.Count; i++)
                     {
                         string oldElement = listOfKeys[i].Split('.')[0];                        
-                        listOfContainers.Add(oldElement);
+                        if (!listOfContainers.Contains(oldElement)) listOfContainers.Add(oldElement);
                     }
 
                     foreach (string containerName in listOfContainers)
@@ -154,9 +152,8 @@ namespace Mivavia.Jalvabex.Observer.Pull
                 // Each batch is built in its own workspace. The build is expected to produce the
                 // .batch file that is copied up below.
                 Project.BatchEngine.Action buildAction = new Project.BatchEngine.Action(value.Config.GetSpecPlugins().FullName, new Workspace.Manager(createBatchSpace.Path, true), new Fio.Tree());
-                FileStream filestream = System.IO.File.OpenRead(batchpath);
+                using FileStream filestream = System.IO.File.OpenRead(batchpath);
                 buildAction.Build((Stream)filestream);
-                // The stream is not closed if Build throws.
                 filestream.Close();
             }
             if(update == true)
@@ -178,11 +175,11 @@ namespace Mivavia.Jalvabex.Observer.Pull
                     Fio.ITree ConTree = fileBatch.Tree.GetSubTree("import.containers");
                     IList<string> listOfKeys = ConTree.GetAllKeys();
                     IList<string> listOfContainers = new List<string>();
-                    // The same pairing assumption as the install batch: two keys per container.
-                    for (int i = 0; i < listOfKeys.Count; i += 2)
+                    // Each container name kept once, as for the install batch.
+                    for (int i = 0; i < listOfKeys.Count; i++)
                     {
                         string oldElement = listOfKeys[i].Split('.')[0];
-                        listOfContainers.Add(oldElement);
+                        if (!listOfContainers.Contains(oldElement)) listOfContainers.Add(oldElement);
                     }
 
                     foreach (string containerName in listOfContainers)
@@ -204,7 +201,7 @@ namespace Mivavia.Jalvabex.Observer.Pull
 
                 Project.BatchEngine.Action buildAction = new Project.BatchEngine.Action(value.Config.GetSpecPlugins().FullName, new Workspace.Manager(updateBatchSpace.Path, true), new Fio.Tree());
                 {
-                    FileStream filestream = System.IO.File.OpenRead(batchpath);
+                    using FileStream filestream = System.IO.File.OpenRead(batchpath);
                     buildAction.Build((Stream)filestream);
                     filestream.Close();
                 }
@@ -228,11 +225,11 @@ namespace Mivavia.Jalvabex.Observer.Pull
                     Fio.ITree ConTree = fileBatch.Tree.GetSubTree("import.containers");
                     IList<string> listOfKeys = ConTree.GetAllKeys();
                     IList<string> listOfContainers = new List<string>();
-                    // The same pairing assumption as the install batch: two keys per container.
-                    for (int i = 0; i < listOfKeys.Count; i += 2)
+                    // Each container name kept once, as for the install batch.
+                    for (int i = 0; i < listOfKeys.Count; i++)
                     {
                         string oldElement = listOfKeys[i].Split('.')[0];
-                        listOfContainers.Add(oldElement);
+                        if (!listOfContainers.Contains(oldElement)) listOfContainers.Add(oldElement);
                     }
 
                     foreach (string containerName in listOfContainers)
@@ -253,7 +250,7 @@ namespace Mivavia.Jalvabex.Observer.Pull
                 #endregion Rewrite includes
                 Project.BatchEngine.Action buildAction = new Project.BatchEngine.Action(value.Config.GetSpecPlugins().FullName, new Workspace.Manager(deleteBatchSpace.Path, true), new Fio.Tree());
                 {
-                    FileStream filestream = System.IO.File.OpenRead(batchpath);
+                    using FileStream filestream = System.IO.File.OpenRead(batchpath);
                     buildAction.Build((Stream)filestream);
                     filestream.Close();
                 }
@@ -284,12 +281,11 @@ namespace Mivavia.Jalvabex.Observer.Pull
             Fio.IFile file = new Fio.File();
             file.Reader.Read(Package);
             {
-                // With no container includes the method returns here, so the files archive below
-                // is never built either.
+                // With no container includes nothing is rewritten, and the files archive below is
+                // still built.
                 if (file.Tree.GetSubTree("includes").GetAllKeys().FirstOrDefault(s => s.Contains("containers")) == null)
                 {
                     Log.Info(group: "jalvabex", data: "Property 'includes.containers' does not exist.");
-                    return;
                 }
                 else
                 {
@@ -298,11 +294,11 @@ namespace Mivavia.Jalvabex.Observer.Pull
                     IList<string> listOfKeys = ConTree.GetAllKeys();
                     IList<string> listOfContainers = new List<string>();
                     PodmanManager podman = new PodmanManager();
-                    // The same pairing assumption: two keys per container, image and tag.
-                    for (int i = 0; i < listOfKeys.Count; i += 2)
+                    // Each container name kept once, as for the batches.
+                    for (int i = 0; i < listOfKeys.Count; i++)
                     {
                         string oldElement = listOfKeys[i].Split('.')[0];
-                        listOfContainers.Add(oldElement);
+                        if (!listOfContainers.Contains(oldElement)) listOfContainers.Add(oldElement);
                     }
 
                     foreach (string containerName in listOfContainers)
@@ -357,7 +353,7 @@ namespace Mivavia.Jalvabex.Observer.Pull
                             }
                             catch (Exception ex)
                             {
-                                Log.Info(group: "pull", data: "Podman response: " + ex.Message);
+                                Log.Error(group: "pull", data: "Podman response: " + ex.Message);
                                 return;
                             }
                         }

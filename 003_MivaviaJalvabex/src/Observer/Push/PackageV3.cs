@@ -110,12 +110,11 @@ namespace Mivavia.Jalvabex.Observer.Push
 					ITree subTree=fb.Tree.GetSubTree("import.containers");
 					IList<string> batchHostKeys=subTree.GetAllKeys();
 					IList<string> batchKeys=new List<string>();
-					// Stepping by two assumes each container contributes exactly two keys, for
-					// example "web.image" and "web.tag", so index 0 yields "web" and index 2 the
-					// next container. A container with more or fewer keys shifts the pairing.
-					for (int i = 0; i < batchHostKeys.Count; i+=2) {
+					// Each key such as "web.image" or "web.tag" gives its container name, and each
+					// name is kept once, whatever the number of keys of its container.
+					for (int i = 0; i < batchHostKeys.Count; i++) {
 						string container_name = batchHostKeys[i].Split('.')[0];
-						batchKeys.Add(container_name);
+						if (!batchKeys.Contains(container_name)) batchKeys.Add(container_name);
 					}
 					foreach(string s in batchKeys)
 					{
@@ -131,7 +130,7 @@ namespace Mivavia.Jalvabex.Observer.Push
 
 				Mivavia.Project.BatchEngine.Action a1=new Mivavia.Project.BatchEngine.Action(value.Config.GetSpecPlugins().FullName, new Mivavia.Workspace.Manager(wsfInfo.Path, true), new Tree());
 
-				Stream batchStream = System.IO.File.OpenRead(fileBatchPath);
+				using Stream batchStream = System.IO.File.OpenRead(fileBatchPath);
 
 				a1.Build(batchStream);
 				batchStream.Close();
@@ -161,11 +160,11 @@ namespace Mivavia.Jalvabex.Observer.Push
 				IList<string> keys=new List<string>();
 				// NEW CONTAINERS LIST
 				PodmanManager pm2=new PodmanManager();
-				// Same two-keys-per-container assumption as for batch.yaml; each key's part before
-				// the first '.' is the container name.
-				for (int i = 0; i < host_keys.Count; i+=2) {
+				// As for batch.yaml, each key's part before the first '.' is the container name,
+				// kept once.
+				for (int i = 0; i < host_keys.Count; i++) {
 					string container_name = host_keys[i].Split('.')[0];
-					keys.Add(container_name);
+					if (!keys.Contains(container_name)) keys.Add(container_name);
 				}
 				string images = pm2.RunProcessString("podman", "images", false);
 				Log.Debug1("jalvabex", images);
@@ -248,7 +247,9 @@ namespace Mivavia.Jalvabex.Observer.Push
 						string cm3 =                                                          "push " + imageNameNew + ":" + imageVersion;
 						Log.Debug1("jalvabex", cm3);
 						string exe3 = pm2.RunProcessString("podman", "push " + imageNameNew + ":" + imageVersion, false);
-						Regex r3 = new Regex(@"(?s:.)*(Error: unable to find)(?s:.)*");
+						// Any "Error: " in the push output counts as a failure, such as a refused
+						// access or a network error.
+						Regex r3 = new Regex(@"(?s:.)*(Error: )(?s:.)*");
 						if (r3.IsMatch(exe3))
 						{
 							Log.Error("jalvabex", "Pushing image failed! \n" + exe3);

@@ -97,12 +97,11 @@ namespace Mivavia.Jalvabex.Observer.Push
                 Log.Info("jalvabex", "rewrite container includes");
                 ITree containerlist2 = file2.Tree.GetSubTree("includes.containers");
                 IList<string> containerindex = containerlist2.GetAllKeys();
-                // Each container entry produces two keys, image and tag, so the loop takes every
-                // second key and keeps the part before the first dot. For example, "web.image" and
+                // Each key keeps the part before the first dot, once. For example, "web.image" and
                 // "web.tag" give the single id "web".
-                for (int i=0; i < containerindex.Count; i=i+2){
+                for (int i=0; i < containerindex.Count; i++){
                     string a = containerindex[i].Split('.')[0];
-                    containerlist.Add(a);
+                    if (!containerlist.Contains(a)) containerlist.Add(a);
                 }
                 PodmanManager manager = new PodmanManager();
                 string output = manager.RunProcessString("podman", "images", false);
@@ -296,10 +295,10 @@ namespace Mivavia.Jalvabex.Observer.Push
                     ITree containerlist = file.Tree.GetSubTree("import.containers");
                     IList<string> containerindex = containerlist.GetAllKeys();
                     IList<string> containercomplete = new List<string>();
-                    // This uses the same two-keys-per-entry stepping as the package containers.
-                    for (int i=0; i < containerindex.Count; i=i+2){
+                    // Each container id is kept once, as for the package containers.
+                    for (int i=0; i < containerindex.Count; i++){
                         string a = containerindex[i].Split('.')[0];
-                        containercomplete.Add(a);
+                        if (!containercomplete.Contains(a)) containercomplete.Add(a);
                     }
                     foreach (var el in containercomplete)
                     {
@@ -318,7 +317,7 @@ namespace Mivavia.Jalvabex.Observer.Push
 
                 // Build action from the new path
                 var action = new Mivavia.Project.BatchEngine.Action(value.Config.GetSpecPlugins().FullName, new Workspace.Manager(batchTructure.Path, true), new Tree()); 
-                Stream yaml = System.IO.File.OpenRead(newPath);
+                using Stream yaml = System.IO.File.OpenRead(newPath);
                 action.Build(yaml);
                 // The stream is closed before the copy and cleanup so that the file is no longer
                 // held open.
