@@ -152,12 +152,10 @@ namespace Mivavia.Jalvabex.Observer.Build
                 {
                     Log.Debug1("jalvabex", "Property 'includes.files' does not exist.");
 
-                    Mivavia.Fio.ITree fileValues = new Mivavia.Fio.Tree();
                     Mivavia.Fio.ITree files = new Mivavia.Fio.Tree();
 
                     files.SetElement("package", "package.yaml");
 
-                    fileValues.SetSubTree("files", files);
                     // Only includes.files is set, so containers copied in above stay.
                     pkg.SetSubTree("includes.files", files);
                 }
