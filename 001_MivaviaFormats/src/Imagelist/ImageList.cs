@@ -36,14 +36,12 @@ namespace Mivavia.Formats.Imagelist
                 }");
                 // Replaces the validator's schemata with this version-only schema.
                 file.Validator.SetSchemata(new Dictionary<string, JSchema>() { { "version", schemaVersion } });
-                bool valid = false;
-
-                valid = file.Validator.Validate("version");
+                bool valid = file.Validator.Validate("version");
 
                 // Rejects a file without an apiversion before any element is read from the tree.
                 if (!valid)
                 {
-                    throw new FormatException("missing apiversion definition.");
+                    throw new FormatException(ExceptionMessages.MESSAGE_APIVERSION_MISSING);
                 }
                 string version = file.Tree.GetElement("apiversion");
 
@@ -55,7 +53,7 @@ namespace Mivavia.Formats.Imagelist
                     default:
                         // Any other apiversion value, including differences in letter case, is
                         // rejected here.
-                        throw new FormatException("Invalide Format for  imagelist.yaml");
+                        throw new FormatException(ExceptionMessages.MESSAGE_INVALIDE_FORMAT + " imagelist.yaml");
                 }
             }
             
@@ -100,7 +98,7 @@ namespace Mivavia.Formats.Imagelist
 
         public Dictionary<int, ITree> GetImages()
         {
-            return this.file.Tree.GetSubTreeList("images"); ;
+            return this.file.Tree.GetSubTreeList("images");
         }
 
         public bool Validate()

@@ -36,7 +36,7 @@ namespace Mivavia.Formats.Index
             bool valid = file.Validator.Validate("version");
             if (!valid)
             {
-                throw new FormatException("missing apiversion definition.");
+                throw new FormatException(ExceptionMessages.MESSAGE_APIVERSION_MISSING);
             }
             string kind = file.Tree.GetElement("apiversion");
             switch (kind)
@@ -50,7 +50,7 @@ namespace Mivavia.Formats.Index
                     break;
                     
                 default:
-                    throw new FormatException("Invalide Format for  index.yaml");
+                    throw new FormatException(ExceptionMessages.MESSAGE_INVALIDE_FORMAT + " index.yaml");
             }
         }
     

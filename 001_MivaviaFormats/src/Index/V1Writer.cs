@@ -23,7 +23,7 @@ namespace Mivavia.Formats.Index
         /// </summary>
         public void WriteWithDataEntry(string absPathSavefile, List<DataEntry> listDataEntry)
         {
-            file.Tree.SetElement("apiversion", "v1");
+            file.Tree.SetElement("apiversion", Manager.APIVersionV1);
             var jsonEntries = listDataEntry.Select(entry => (object)JObject.FromObject(entry)).ToList();
 
             file.Tree.SetList("entries", jsonEntries);

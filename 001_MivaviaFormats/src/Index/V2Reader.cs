@@ -37,22 +37,22 @@ namespace Mivavia.Formats.Index
             // Dictionary.Add throw ArgumentException.
             Dictionary<string, List<DataEntry>> list = new Dictionary<string, List<DataEntry>>();
 
-            var treeL1List = this.file.Tree.GetSubTreeList("entries");
+            var userEntries = this.file.Tree.GetSubTreeList("entries");
             {
-                foreach (KeyValuePair<int, ITree> entry in treeL1List)
+                foreach (KeyValuePair<int, ITree> entry in userEntries)
                 {
                     string path = entry.Value.GetElement("path");
                     Dictionary<int, ITree> entries = entry.Value.GetSubTreeList("data");
                     List<DataEntry> data_entries = new List<DataEntry>();
-                    foreach (KeyValuePair<int, ITree> l2entry in entries)
+                    foreach (KeyValuePair<int, ITree> package in entries)
                     {
                         DataEntry e = new DataEntry()
                         {
                             User = path,
-                            Description = l2entry.Value.GetElement("description"),
-                            Name = l2entry.Value.GetElement("name"),
-                            Path = l2entry.Value.GetElement("path"),
-                            Version = l2entry.Value.GetElement("version"),
+                            Description = package.Value.GetElement("description"),
+                            Name = package.Value.GetElement("name"),
+                            Path = package.Value.GetElement("path"),
+                            Version = package.Value.GetElement("version"),
                         };
                         // Install reference is user/name:version, for example user "acme", name
                         // "web", version "1.2" gives "acme/web:1.2".
@@ -75,14 +75,11 @@ namespace Mivavia.Formats.Index
         /// </summary>
         public DataEntry GetEntryByNameAndVersion(string name, string package, string version)
         {
-            List<DataEntry> list = new List<DataEntry>();
-
             // The whole index is rebuilt on every lookup, so repeated lookups repeat the full
             // parse.
             Dictionary<string, List<DataEntry>> entries = this.GetEntries();
             foreach (KeyValuePair<string, List<DataEntry>> entry in entries)
             {
-                string version_name = entry.Key;
                 List<DataEntry> data_entries = entry.Value;
 
                 foreach (DataEntry data_entry in data_entries)

@@ -35,7 +35,7 @@ namespace Mivavia.Formats.Meta
 
             bool valid = file.Validator.Validate("version");
             if (!valid) { 
-                throw new FormatException("missing apiversion definition.");
+                throw new FormatException(ExceptionMessages.MESSAGE_APIVERSION_MISSING);
             }
             string kind = file.Tree.GetElement("apiversion");
             // Only "v1" is accepted; any other value stops construction with a FormatException.
@@ -47,7 +47,7 @@ namespace Mivavia.Formats.Meta
 
 
                 default:
-                    throw new FormatException("Invalide Format for  meta.yaml");
+                    throw new FormatException(ExceptionMessages.MESSAGE_INVALIDE_FORMAT + " meta.yaml");
             }
         }
 

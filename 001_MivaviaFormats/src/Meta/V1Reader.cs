@@ -1,10 +1,9 @@
 using Mivavia.Fio;
-using static Mivavia.Formats.Meta.Manager;
 
 namespace Mivavia.Formats.Meta
 {
     /// <summary>
-    /// Reads meta.yaml fields by fixed top-level keys; each getter casts the element to string.
+    /// Reads meta.yaml fields by fixed top-level keys.
     /// </summary>
     class V1Reader : IReader
     {
@@ -16,32 +15,32 @@ namespace Mivavia.Formats.Meta
         }
         public string GetAPIVersion()
         {
-            return (string)file.Tree.GetElement("apiversion");
+            return file.Tree.GetElement("apiversion");
         }
 
         public string GetDescription()
         {
-            return (string)file.Tree.GetElement("description");
+            return file.Tree.GetElement("description");
         }
 
         public string GetName()
         {
-            return (string)file.Tree.GetElement("name");
+            return file.Tree.GetElement("name");
         }
 
         public string GetPath()
         {
-            return (string)file.Tree.GetElement("path");
+            return file.Tree.GetElement("path");
         }
 
         public string GetUser()
         {
-            return (string)file.Tree.GetElement("user");
+            return file.Tree.GetElement("user");
         }
 
         public string GetVersion()
         {
-            return (string)file.Tree.GetElement("version");
+            return file.Tree.GetElement("version");
         }
 
         /// <summary>

@@ -29,7 +29,7 @@ namespace Mivavia.Formats.Package
         /// Update and uninstall take their own container and file key lists, separate from the
         /// installation ones, each as an untyped object list.
         /// </summary>
-        void SetUpdateFilesKeys(IList<object> installation_files);
+        void SetUpdateFilesKeys(IList<object> update_files);
         void SetUpdateContainerKeys(IList<object> update_container);
         void SetUninstallContainerKeys(IList<object> deinstall_container);
         void SetUninstallFilesKeys(IList<object> deinstall_files);

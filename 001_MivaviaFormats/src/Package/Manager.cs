@@ -28,7 +28,7 @@ namespace Mivavia.Formats.Package
             */
             V3UserWriter writer = new V3UserWriter(converted);
             // Written first so the output reports the user/v3 format before any content is added.
-            writer.SetAPIVersion("mivavia/jalvabex/user/v3");
+            writer.SetAPIVersion(Manager.APIVersionV3User);
             writer.SetName(reader.GetName());
             writer.SetDescription(reader.GetDescription());
             writer.SetVersion(reader.GetVersion());
@@ -154,7 +154,7 @@ namespace Mivavia.Formats.Package
         }
 
         /// <summary>
-        /// Gets the APIVersionparsen.
+        /// Gets the APIVersion.
         /// </summary>
         /// <returns>The APIVersion.</returns>
         public string GetAPIVersion()
@@ -375,22 +375,22 @@ namespace Mivavia.Formats.Package
 
         public String GetAPIVersion()
         {
-            return (String)this.file.Tree.GetElement("apiversion");
+            return this.file.Tree.GetElement("apiversion");
         }
 
         public String GetDescription()
         {
-            return (String)this.file.Tree.GetElement("description");
+            return this.file.Tree.GetElement("description");
         }
 
         public String GetName()
         {
-            return (String)this.file.Tree.GetElement("name");
+            return this.file.Tree.GetElement("name");
         }
 
         public String GetVersion()
         {
-            return (String)this.file.Tree.GetElement("version");
+            return this.file.Tree.GetElement("version");
         }
 
         /// <summary>
@@ -413,7 +413,7 @@ namespace Mivavia.Formats.Package
                     IList<String> keys = t.GetAllKeys();
                     foreach (String key in keys)
                     {
-                        files.Add(key, (String)t.GetElement(key.ToString()));
+                        files.Add(key, (String)t.GetElement(key));
                     }
                 }
             }

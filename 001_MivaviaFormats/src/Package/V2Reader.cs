@@ -54,7 +54,7 @@ namespace Mivavia.Formats.Package
                     var fileItemKeys = fileItem.GetAllKeys();
                     foreach (var fileItemKey in fileItemKeys)
                     {
-                        files.Add(fileItemKey, fileItem.GetElement(fileItemKey.ToString()));
+                        files.Add(fileItemKey, fileItem.GetElement(fileItemKey));
                     }
                 }
             }
@@ -158,9 +158,7 @@ namespace Mivavia.Formats.Package
             // Replaces the validator's schemata with just this one, under the key that Validate
             // then looks up.
             file.Validator.SetSchemata(new Dictionary<string, JSchema> { { "version", schema } });
-            var result = file.Validator.Validate("version");
-
-            return result;
+            return file.Validator.Validate("version");
         }
 
         public Dictionary<string, string> GetInstallationFiles()

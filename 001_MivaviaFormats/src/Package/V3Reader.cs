@@ -286,9 +286,7 @@ namespace Mivavia.Formats.Package
             // Called from the constructor. It overwrites the validator's schemata with this single
             // entry each time.
             file.Validator.SetSchemata(new Dictionary<string, JSchema> { { "packageV3", schema } });
-            var result = file.Validator.Validate("packageV3");
-
-            return result;
+            return file.Validator.Validate("packageV3");
 
         }
 

@@ -51,7 +51,7 @@ namespace Mivavia.Formats.Package
         /// <returns></returns>
         public string GetAPIVersion()
         {
-            return (string)file.Tree.GetElement("apiversion");
+            return file.Tree.GetElement("apiversion");
         }
 
         /// <summary>
@@ -60,7 +60,7 @@ namespace Mivavia.Formats.Package
         /// <returns></returns>
         public string GetDescription()
         {
-            return (string)file.Tree.GetElement("description");
+            return file.Tree.GetElement("description");
         }
 
         /// <summary>
@@ -69,7 +69,7 @@ namespace Mivavia.Formats.Package
         /// <returns></returns>
         public string GetName()
         {
-            return (string)file.Tree.GetElement("name");
+            return file.Tree.GetElement("name");
         }
 
         /// <summary>
@@ -78,7 +78,7 @@ namespace Mivavia.Formats.Package
         /// <returns></returns>
         public string GetVersion()
         {
-            return (string)file.Tree.GetElement("version");
+            return file.Tree.GetElement("version");
         }
 
         /// <summary>
@@ -192,12 +192,10 @@ namespace Mivavia.Formats.Package
             foreach (dynamic item in files)
             {
                 string key = (string)item;
-                // The name is used as written, so a name such as a"b is looked up as a"b.
-                string keyFixed = key;
                 // The key is looked up under the top-level "includes.files", so every name in the
                 // installation list must also be declared there. Add throws if the same name
                 // appears twice in the list.
-                installationFiles.Add(keyFixed, file.Tree.GetElement("includes.files." + keyFixed));
+                installationFiles.Add(key, file.Tree.GetElement("includes.files." + key));
             }
             return installationFiles;
         }
@@ -262,15 +260,14 @@ namespace Mivavia.Formats.Package
             foreach (dynamic item in objects)
             {
                 string key = (string)item;
-                string keyFixed = key;
                 // GetContainers re-reads the whole "includes.containers" section on every pass
                 // through this loop.
                 Dictionary<string, Dictionary<string, string>> containers = GetContainers();
                 // When the name isn't declared under "includes.containers", TryGetValue sets the
                 // out value to null, so the entry is still added with a null container instead of
                 // being skipped.
-                containers.TryGetValue(keyFixed, out temporaryContainer);
-                installationContainers.Add(keyFixed, temporaryContainer);
+                containers.TryGetValue(key, out temporaryContainer);
+                installationContainers.Add(key, temporaryContainer);
             }
             return installationContainers;
         }
@@ -305,10 +302,9 @@ namespace Mivavia.Formats.Package
             foreach (dynamic item in objects)
             {
                 string key = (string)item;
-                string keyFixed = key;
                 Dictionary<string, Dictionary<string, string>> containers = GetContainers();
-                containers.TryGetValue(keyFixed, out temporaryContainer);
-                updateContainers.Add(keyFixed, temporaryContainer);
+                containers.TryGetValue(key, out temporaryContainer);
+                updateContainers.Add(key, temporaryContainer);
             }
             return updateContainers;
         }
@@ -391,9 +387,8 @@ namespace Mivavia.Formats.Package
             foreach (dynamic item in files)
             {
                 string key = (string)item;
-                string keyFixed = key;
                 // Update file names also resolve against the top-level "includes.files" section.
-                updateFiles.Add(keyFixed, file.Tree.GetElement("includes.files." + keyFixed));
+                updateFiles.Add(key, file.Tree.GetElement("includes.files." + key));
             }
             return updateFiles;
         }
@@ -426,10 +421,9 @@ namespace Mivavia.Formats.Package
             foreach (dynamic item in files)
             {
                 string key = (string)item;
-                string keyFixed = key;
                 // Uninstall file names also resolve against the top-level "includes.files"
                 // section.
-                uninstallFiles.Add(keyFixed, file.Tree.GetElement("includes.files." + keyFixed));
+                uninstallFiles.Add(key, file.Tree.GetElement("includes.files." + key));
             }
             return uninstallFiles;
         }
@@ -464,10 +458,9 @@ namespace Mivavia.Formats.Package
             foreach (dynamic item in objects)
             {
                 string key = (string)item;
-                string keyFixed = key;
                 Dictionary<string, Dictionary<string, string>> containers = GetContainers();
-                containers.TryGetValue(keyFixed, out temporaryContainer);
-                uninstallContainers.Add(keyFixed, temporaryContainer);
+                containers.TryGetValue(key, out temporaryContainer);
+                uninstallContainers.Add(key, temporaryContainer);
             }
             return uninstallContainers;
         }
@@ -536,9 +529,7 @@ namespace Mivavia.Formats.Package
             // The schema is registered under the name "version", and the same name is passed to
             // Validate, so the two strings must stay identical.
             file.Validator.SetSchemata(new Dictionary<string, JSchema>() { { "version", schema } });
-            bool result = file.Validator.Validate("version");
-
-            return result;
+            return file.Validator.Validate("version");
         }
 
         /// <summary>
@@ -548,11 +539,10 @@ namespace Mivavia.Formats.Package
         public ITree GetTasks()
         {
             ITree task = new Tree();
-            IList<object> t = new List<object>();
 
             // There is no presence check, so a descriptor without installation tasks leaves the
             // outcome to GetList.
-            t = file.Tree.GetList("installation.tasks");
+            IList<object> t = file.Tree.GetList("installation.tasks");
 
             // The list is wrapped in a fresh tree under the single key "tasks", so the tree
             // returned never carries the "installation." prefix.
@@ -568,10 +558,9 @@ namespace Mivavia.Formats.Package
         public ITree GetUpdateTasks()
         {
             ITree task = new Tree();
-            IList<object> t = new List<object>();
 
             // Same shape as GetTasks, but reads "update.tasks".
-            t = file.Tree.GetList("update.tasks");
+            IList<object> t = file.Tree.GetList("update.tasks");
 
             task.SetList("tasks", t);
 
@@ -586,10 +575,9 @@ namespace Mivavia.Formats.Package
         {
 
             ITree task = new Tree();
-            IList<object> t = new List<object>();
 
             // Same shape as GetTasks, but reads "uninstall.tasks".
-            t = file.Tree.GetList("uninstall.tasks");
+            IList<object> t = file.Tree.GetList("uninstall.tasks");
 
             task.SetList("tasks", t);
 

@@ -128,7 +128,7 @@ namespace Mivavia.Formats.Package
         /// <summary>
         /// Update counterpart of the installation file keys, under update.includes.files.
         /// </summary>
-        public void SetUpdateFilesKeys(IList<object> installation_files)
+        public void SetUpdateFilesKeys(IList<object> update_files)
         {
             if (file.Tree.GetAllKeys().FirstOrDefault(s => s.Contains("update")) == default(string))
             {
@@ -139,7 +139,7 @@ namespace Mivavia.Formats.Package
                 file.Tree.SetSubTree("update.includes", new Tree());
             }
 
-            file.Tree.SetList("update.includes.files", installation_files);
+            file.Tree.SetList("update.includes.files", update_files);
         }
 
         /// <summary>

@@ -170,7 +170,7 @@ namespace Mivavia.Formats.Package
             throw new NotSupportedException();
         }
 
-        public void SetUpdateFilesKeys(IList<object> installation_files)
+        public void SetUpdateFilesKeys(IList<object> update_files)
         {
             throw new NotSupportedException();
         }

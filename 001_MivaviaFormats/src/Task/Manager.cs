@@ -95,7 +95,7 @@ namespace Mivavia.Formats.Task
         }
         public string GetAPIVersion()
         {
-            return (string)this.file.Tree.GetElement("apiversion");
+            return this.file.Tree.GetElement("apiversion");
         }
 
         /// <summary>
@@ -111,13 +111,13 @@ namespace Mivavia.Formats.Task
         /// </summary>
         public bool Validate()
         {
-            bool isvalide = true;
+            bool valid = true;
 
-            if ((string)this.file.Tree.GetElement("apiversion") != "mivavia/jalvabex/taskrunner/v1")
+            if ((string)this.file.Tree.GetElement("apiversion") != Manager.APIVersionV1)
             {
-                isvalide = false;
+                valid = false;
             }
-            return isvalide;
+            return valid;
         }
     }
 
@@ -138,7 +138,7 @@ namespace Mivavia.Formats.Task
         public string Save(string absPath)
         {
             // Stamps the v1 apiversion on each save, so callers need not set it.
-            this.file.Tree.SetElement("apiversion", "mivavia/jalvabex/taskrunner/v1");
+            this.file.Tree.SetElement("apiversion", Manager.APIVersionV1);
             this.file.Writer.Write(absPath);
             return null;
         }

@@ -29,15 +29,13 @@ namespace Mivavia.Formats.Batchengine.Batch
             }");
             // Replaces the validator's schemata with this version-only schema.
             file.Validator.SetSchemata(new Dictionary<string, JSchema>() { { "version", schemaVersion } });
-            bool valid = false;
-
-            valid = file.Validator.Validate("version");
+            bool valid = file.Validator.Validate("version");
 
             // Throws before any reader is created, so a file without an apiversion never yields a
             // Manager.
             if (!valid)
             {
-                throw new FormatException("missing apiversion definition.");
+                throw new FormatException(ExceptionMessages.MESSAGE_APIVERSION_MISSING);
             }
             string version = file.Tree.GetElement("apiversion");
 
@@ -49,7 +47,7 @@ namespace Mivavia.Formats.Batchengine.Batch
                     batch = new V1Reader(file);
                     break;
                 default:
-                    throw new FormatException("Invalide Format for  batch.yaml");
+                    throw new FormatException(ExceptionMessages.MESSAGE_INVALIDE_FORMAT + " batch.yaml");
             }
 
             // The writer is bound to the same file as the reader, so setters change the tree that
@@ -62,7 +60,7 @@ namespace Mivavia.Formats.Batchengine.Batch
                 default:
                     // An unrecognised version always throws in the first switch, so this branch is
                     // not reached.
-                    throw new FormatException("Invalide Format for  package.yaml");
+                    throw new FormatException(ExceptionMessages.MESSAGE_INVALIDE_FORMAT + " package.yaml");
             }
         }
 

@@ -88,7 +88,7 @@ namespace Mivavia.Formats.Batchengine.Batch
         /// <returns>a dictionary with all import files</returns>
         public Dictionary<string, string> GetImportFiles(){
             var DictFiles = new Dictionary<string, string>();
-            Tree Tree = new Tree();
+            ITree subTree = new Tree();
             // Contains matches any key holding the text "import", not only the exact key, so a key
             // such as "imports" also passes this test.
             if (file.Tree.GetAllKeys().FirstOrDefault(s => s.Contains("import")) == null)  // if the key "import" does not exist return an empty dictionary
@@ -103,19 +103,18 @@ namespace Mivavia.Formats.Batchengine.Batch
             }
             try
             {
-                // The cast to Tree assumes GetSubTree returns that concrete class; any failure,
-                // including a null "files" value allowed by the schema, lands in the catch and
-                // gives an empty result.
-                Tree = (Tree)file.Tree.GetSubTree("import.files"); // if there is an empty element "files" then return an empty dictionary
+                // Any failure, including a null "files" value allowed by the schema, lands in the
+                // catch and gives an empty result.
+                subTree = file.Tree.GetSubTree("import.files"); // if there is an empty element "files" then return an empty dictionary
             }
                 catch
             {
                 return DictFiles;
             }
-                var TreeKeys = Tree.GetAllKeys();
+                var TreeKeys = subTree.GetAllKeys();
                 foreach(string key in TreeKeys){
                     // Dictionary.Add throws if GetAllKeys ever yields the same key twice.
-                    DictFiles.Add(key, Tree.GetElement(key));
+                    DictFiles.Add(key, subTree.GetElement(key));
                 }
             return DictFiles;
         }
@@ -126,8 +125,7 @@ namespace Mivavia.Formats.Batchengine.Batch
         /// <returns>a dictionary with all import containers</returns>
         public Dictionary<string,Dictionary<string,string>> GetImportContainers(){
             var DictContainers = new Dictionary<string,Dictionary<string,string>>();
-            // Typed as ITree, unlike the files readers, so no cast is needed here.
-            ITree Tree = new Mivavia.Fio.Tree();
+            ITree subTree = new Mivavia.Fio.Tree();
             if (file.Tree.GetAllKeys().FirstOrDefault(s => s.Contains("import")) == null) // if the key "import" does not exist return an empty dictionary
             {
                 return DictContainers;
@@ -138,13 +136,13 @@ namespace Mivavia.Formats.Batchengine.Batch
             }
                 try
                 {
-                    Tree = file.Tree.GetSubTree("import.containers"); // if there is an empty element "containers" then return an empty dictionary
+                    subTree = file.Tree.GetSubTree("import.containers"); // if there is an empty element "containers" then return an empty dictionary
                 }
                 catch
                 {
                     return DictContainers;
                 }
-                var TreeKeys = Tree.GetAllKeys();
+                var TreeKeys = subTree.GetAllKeys();
                 List<string> Containers = new List<string>();
                 // Every flattened key is looked at once and each container name kept once, so a
                 // container with only an image, or with more fields, does not shift the others.
@@ -158,8 +156,8 @@ namespace Mivavia.Formats.Batchengine.Batch
                 }
                 foreach(string container in Containers){
                     var DictContainer = new Dictionary<string, string>(); // prepare a new dictionary to hold the container values
-                    string image = Tree.GetSubTree(container).GetElement("image"); // get the values
-                    string tag = Tree.GetSubTree(container).GetElement("tag");
+                    string image = subTree.GetSubTree(container).GetElement("image"); // get the values
+                    string tag = subTree.GetSubTree(container).GetElement("tag");
                     DictContainer.Add("image", image); //fill the new dictionary
                     DictContainer.Add("tag", tag);          
                     DictContainers.Add(container, DictContainer); // add the new dictionary with container name as key to the container dictionary
@@ -181,7 +179,7 @@ namespace Mivavia.Formats.Batchengine.Batch
         /// <returns>a dictionary with all include files</returns>
         public Dictionary<string, string> GetIncludeFiles(){
             var DictFiles = new Dictionary<string, string>();
-            Tree Tree = new Tree();
+            ITree subTree = new Tree();
             // As in GetImportFiles, a substring match on "includes" decides whether the section
             // exists.
             if (file.Tree.GetAllKeys().FirstOrDefault(s => s.Contains("includes")) == null) // if the key "includes" does not exist return an empty dictionary
@@ -194,15 +192,15 @@ namespace Mivavia.Formats.Batchengine.Batch
             }
             try
             {
-                Tree = (Tree)file.Tree.GetSubTree("includes.files"); // if there is an empty element "files" then return an empty dictionary
+                subTree = file.Tree.GetSubTree("includes.files"); // if there is an empty element "files" then return an empty dictionary
             }
                 catch
             {
                 return DictFiles;
             }
-                var TreeKeys = Tree.GetAllKeys();
+                var TreeKeys = subTree.GetAllKeys();
                 foreach(string key in TreeKeys){
-                    DictFiles.Add(key, Tree.GetElement(key));
+                    DictFiles.Add(key, subTree.GetElement(key));
                 }
             return DictFiles;
         }
@@ -213,7 +211,7 @@ namespace Mivavia.Formats.Batchengine.Batch
         /// <returns>a dictionary with all include containers</returns>
         public Dictionary<string,Dictionary<string,string>> GetIncludeContainers(){
             var DictContainers = new Dictionary<string,Dictionary<string,string>>();
-            ITree Tree = new Mivavia.Fio.Tree();
+            ITree subTree = new Mivavia.Fio.Tree();
             if (file.Tree.GetAllKeys().FirstOrDefault(s => s.Contains("includes")) == null) // if the key "includes" does not exist return an empty dictionary
             {
                 return DictContainers;
@@ -224,13 +222,13 @@ namespace Mivavia.Formats.Batchengine.Batch
             }
                 try
                 {
-                    Tree = file.Tree.GetSubTree("includes.containers"); // if there is an empty element "containers" then return an empty dictionary
+                    subTree = file.Tree.GetSubTree("includes.containers"); // if there is an empty element "containers" then return an empty dictionary
                 }
                 catch
                 {
                     return DictContainers;
                 }
-                var TreeKeys = Tree.GetAllKeys();
+                var TreeKeys = subTree.GetAllKeys();
                 List<string> Containers = new List<string>();
                 // Each container name is kept once, as in GetImportContainers.
                 for(int i = 0;i< TreeKeys.Count;i++){
@@ -241,8 +239,8 @@ namespace Mivavia.Formats.Batchengine.Batch
                 }
                 foreach(string container in Containers){
                     var DictContainer = new Dictionary<string, string>(); // prepare a new dictionary to hold the container values
-                    string image = Tree.GetSubTree(container).GetElement("image"); // get the values
-                    string tag = Tree.GetSubTree(container).GetElement("tag");
+                    string image = subTree.GetSubTree(container).GetElement("image"); // get the values
+                    string tag = subTree.GetSubTree(container).GetElement("tag");
                     DictContainer.Add("image", image); //fill the new dictionary
                     DictContainer.Add("tag", tag);          
                     DictContainers.Add(container, DictContainer); // add the new dictionary with container name as key to the container dictionary
@@ -258,10 +256,7 @@ namespace Mivavia.Formats.Batchengine.Batch
             // The list is wrapped in a new Tree under the key "run", so callers read it back with
             // GetList("run").
             ITree RunObject = new Tree();
-            IList<object> Run = new List<object>();
-            IList<object> RunTree = new List<object>();
-            // This replaces the empty list made on the line above.
-            RunTree = file.Tree.GetList("run");
+            IList<object> RunTree = file.Tree.GetList("run");
             RunObject.SetList("run", RunTree);
             return RunObject;
         }

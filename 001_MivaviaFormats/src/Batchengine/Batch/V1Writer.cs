@@ -88,8 +88,6 @@ namespace Mivavia.Formats.Batchengine.Batch
         /// </example>
         /// <param name="container">a Dictionary structure - see Glue.cs for more information</param>
         public void SetImportContainers(Dictionary<string, Dictionary<string,string>> container){
-            // This value is never read afterwards.
-            var keys = file.Tree.GetAllKeys();
             if (file.Tree.GetAllKeys().FirstOrDefault(s => s.Contains("import")) == null) // if there ist no key "import" create a new subtree in the tree with the key "import"
             {
                 file.Tree.SetSubTree("import", new Tree() );   
