@@ -63,8 +63,7 @@ namespace Mivavia.Jalvabex
             // Validation closes the stream and rereads the file by its path, so filestream must
             // not be used after this call.
             Tree = FileValidator.Validate(filestream);
-            dynamic config = Tree.GetElement("apiversion");
-            string apiversion = config;
+            string apiversion = Tree.GetElement("apiversion");
             // The validator also accepts user and package versions. Only the two config versions
             // are allowed past this point, so a package file placed as config.yaml is rejected
             // here.
@@ -122,14 +121,12 @@ namespace Mivavia.Jalvabex
             {
                 case FileDefinition.CONFIG_V1:
                 {
-                    dynamic config = Tree.GetElement("spec.hub");
-                    var uriString = (string) config;
+                    string uriString = Tree.GetElement("spec.hub");
                     return new Uri(uriString);
                 }
                 case FileDefinition.CONFIG_V2:
                 {
-                    dynamic config = Tree.GetElement("spec.hub");
-                    var uriString = (string) config;
+                    string uriString = Tree.GetElement("spec.hub");
                     return new Uri(uriString);
                 }
                 // This branch is reached only if ReadDefault never ran or failed. An empty string
@@ -152,15 +149,13 @@ namespace Mivavia.Jalvabex
             {
                 case FileDefinition.CONFIG_V1:
                 {
-                    dynamic config = Tree.GetElement("spec.plugins");
-                    var uriString = (string) config;
-                    return new DirectoryInfo(uriString);
+                    string path = Tree.GetElement("spec.plugins");
+                    return new DirectoryInfo(path);
                 }
                 case FileDefinition.CONFIG_V2:
                 {
-                    dynamic config = Tree.GetElement("spec.plugins");
-                    var uriString = (string) config;
-                    return new DirectoryInfo(uriString);
+                    string path = Tree.GetElement("spec.plugins");
+                    return new DirectoryInfo(path);
                 }
                 default:
                 {
@@ -176,15 +171,13 @@ namespace Mivavia.Jalvabex
             {
                 case FileDefinition.CONFIG_V1:
                 {
-                    dynamic config = Tree.GetElement("spec.workspace");
-                    var uriString = (string) config;
-                    return new DirectoryInfo(uriString);
+                    string path = Tree.GetElement("spec.workspace");
+                    return new DirectoryInfo(path);
                 }
                 case FileDefinition.CONFIG_V2:
                 {
-                    dynamic config = Tree.GetElement("spec.workspace");
-                    var uriString = (string) config;
-                    return new DirectoryInfo(uriString);
+                    string path = Tree.GetElement("spec.workspace");
+                    return new DirectoryInfo(path);
                 }
                 default:
                 {
@@ -199,23 +192,19 @@ namespace Mivavia.Jalvabex
         /// </summary>
         public string GetSpecLogging()
         {
-            dynamic config;
             switch (ConfigApiversion)
             {
                 case FileDefinition.CONFIG_V1:
                 {
-                    config = string.Empty;
-                    return config;
+                    return string.Empty;
                 }
                 case FileDefinition.CONFIG_V2:
                 {
-                    config = Tree.GetElement("spec.logging");
-                    return config;
+                    return Tree.GetElement("spec.logging");
                 }
                 default:
                 {
-                    config = string.Empty;
-                    return config;
+                    return string.Empty;
                 }
             }       
         }
@@ -225,24 +214,19 @@ namespace Mivavia.Jalvabex
         /// </summary>
         public string GetSpecHousekeeping()
         {
-           
-            dynamic config;
             switch (ConfigApiversion)
             {
                 case FileDefinition.CONFIG_V1:
                 {
-                    config = "true";
-                    return config;
+                    return "true";
                 }
                 case FileDefinition.CONFIG_V2:
                 {
-                    config = Tree.GetElement("spec.housekeeping");
-                    return config;
+                    return Tree.GetElement("spec.housekeeping");
                 }
                 default:
                 {
-                    config = string.Empty;
-                    return config;
+                    return string.Empty;
                 }
             }       
         }

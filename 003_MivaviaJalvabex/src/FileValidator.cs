@@ -61,8 +61,7 @@ namespace Mivavia.Jalvabex
             fiofile.Reader.Read(filestream.Name);
             if (HasApiversion(fiofile))
             {
-                dynamic config = fiofile.Tree.GetElement("apiversion");
-                string apiversion = config;
+                string apiversion = fiofile.Tree.GetElement("apiversion");
                 // Matching is exact and case-sensitive. Any unlisted apiversion, including one
                 // that differs only in case, ends in the default branch.
                 switch (apiversion)

@@ -54,11 +54,11 @@ namespace Mivavia.Jalvabex
             Storage storage = new Storage(this.Config);
             List<StorageDataMapper> deploymentList = storage.GetAllDeployments();
             ConsoleTable consoleTable = new ConsoleTable("Deployment", "Package", "PublicHub");
-            string IsPrivate;
+            string hub;
             foreach (StorageDataMapper item in deploymentList)
             {
-                IsPrivate = item.IsPrivate == false ? "public" : "private";
-                consoleTable.AddRow(item.DeploymentName, item.Package, IsPrivate);
+                hub = item.IsPrivate == false ? "public" : "private";
+                consoleTable.AddRow(item.DeploymentName, item.Package, hub);
             }
             consoleTable.Write(ConsoleTables.Format.MarkDown);
         }
@@ -67,9 +67,7 @@ namespace Mivavia.Jalvabex
         {
             // The "2" is passed to the Network constructor as it stands; the user directory and
             // spec hub come from the config.
-            Network.Network network = new Network.Network(this.Config.GetUserDirectory(), this.Config.GetSpecHub(), "2", AppVersion, AppSessionUID);
-
-            return network;
+            return new Network.Network(this.Config.GetUserDirectory(), this.Config.GetSpecHub(), "2", AppVersion, AppSessionUID);
         }
         /// <summary>
         /// Returns the first six hex characters of a new GUID without dashes, e.g. "3f2a9c". A

@@ -122,11 +122,11 @@ namespace Mivavia.Jalvabex
             // the hub observer, then the runtime observer.
             var observable = new Observable.Login();
             
-            var loginHmacSignature = new Observer.Actions.Login.Hub();
-            observable.Subscribe(loginHmacSignature);
+            var hubObserver = new Observer.Actions.Login.Hub();
+            observable.Subscribe(hubObserver);
 
-            var loginObserverRuntime = new Observer.Actions.Login.Runtime();
-            observable.Subscribe(loginObserverRuntime);
+            var runtimeObserver = new Observer.Actions.Login.Runtime();
+            observable.Subscribe(runtimeObserver);
 
             // A failure while building the network client or the login data goes to the observers
             // through OnError instead of being thrown to the caller.
@@ -178,27 +178,27 @@ namespace Mivavia.Jalvabex
 
             try
             {
-                var tree1Core = result.GetSubTreeList("entries");
+                var entries = result.GetSubTreeList("entries");
                 // An empty entry list is turned into an AppException. The generic catch below then
                 // wraps it again with code 500.
-                if (tree1Core.Count <= 0)
+                if (entries.Count <= 0)
                 {
                     throw new AppException(500, "Package entries is empty!");
                 }
 
                 Log.Debug1("search", "filter:" + Filter);
                 var table = new ConsoleTable(new[] { "User", "Name", "Version", "Description", "Install" });
-                foreach (var tree1 in tree1Core)
+                foreach (var entry in entries)
                 {
-                    string path = (string)tree1.Value.GetElement("path");
+                    string path = (string)entry.Value.GetElement("path");
                     string name = "";
                     string version = "";
                     string description = "";
-                    foreach (var tree2 in tree1.Value.GetSubTreeList("data"))
+                    foreach (var data in entry.Value.GetSubTreeList("data"))
                     {
-                        name = (string)tree2.Value.GetElement("name");
-                        version = (string)tree2.Value.GetElement("version");
-                        description = (string)tree2.Value.GetElement("description");
+                        name = (string)data.Value.GetElement("name");
+                        version = (string)data.Value.GetElement("version");
+                        description = (string)data.Value.GetElement("description");
                         // An empty Filter matches every row, because every string contains "".
                         // Matching ignores case.
                         if (path.ToLower().Contains(Filter.ToLower()) ||
@@ -241,17 +241,17 @@ namespace Mivavia.Jalvabex
         /// <param name="filestream"></param>
         public void Push(bool PublicHub, FileStream filestream)
         {
-            // Three observers receive the push value in order: PackageV3, PackageV4, then the 4xx
-            // API checker.
+            // Three observers receive the push value in order: PackageV3, PackageV4, then the API
+            // checker.
             var observable = new Observable.Push();
-            var PushHmacSignature = new Observer.Push.PackageV3();
-            observable.Subscribe(PushHmacSignature);
+            var packageV3Observer = new Observer.Push.PackageV3();
+            observable.Subscribe(packageV3Observer);
 
-            var PushObserverRuntime = new Observer.Push.PackageV4();
-            observable.Subscribe(PushObserverRuntime);
+            var packageV4Observer = new Observer.Push.PackageV4();
+            observable.Subscribe(packageV4Observer);
 
-            var APIChecker4xx = new Observer.APIChecker();
-            observable.Subscribe(APIChecker4xx);
+            var apiChecker = new Observer.APIChecker();
+            observable.Subscribe(apiChecker);
 
             this.Workspace = new Manager(this.Config.GetSpecWorkspace().FullName, Convert.ToBoolean(this.Config.GetSpecHousekeeping()));
 
@@ -287,12 +287,12 @@ namespace Mivavia.Jalvabex
         {
             if (package == null)
             {
-                throw new AppException(000, "Required argument missing: <package>");
+                throw new AppException(0, "Required argument missing: <package>");
             }
 
             if (filename == null)
             {
-                throw new AppException(000, "Required argument missing: <filename>");
+                throw new AppException(0, "Required argument missing: <filename>");
             }
 
             var observable = new Observable.Pull();
@@ -300,17 +300,17 @@ namespace Mivavia.Jalvabex
             // the file is "package.pull.jalvabex", which Install, Update and Delete look for.
             var saveAs = saveLocation.FullName + "/" + filename + ".jalvabex";
 
-            var PullHmacSignature = new Observer.Pull.PackageV2();
-            observable.Subscribe(PullHmacSignature);
+            var packageV2Observer = new Observer.Pull.PackageV2();
+            observable.Subscribe(packageV2Observer);
 
-            var PullObserverRuntime = new Observer.Pull.PackageV3();
-            observable.Subscribe(PullObserverRuntime);
+            var packageV3Observer = new Observer.Pull.PackageV3();
+            observable.Subscribe(packageV3Observer);
 
-            var PullObserverRuntimeV4 = new Observer.Pull.PackageV4();
-            observable.Subscribe(PullObserverRuntimeV4);
+            var packageV4Observer = new Observer.Pull.PackageV4();
+            observable.Subscribe(packageV4Observer);
 
-            var APIChecker4xx = new Observer.APIChecker();
-            observable.Subscribe(APIChecker4xx);
+            var apiChecker = new Observer.APIChecker();
+            observable.Subscribe(apiChecker);
 
             string username, packagename, version;
             // Expected form is user/package:version. For example, "user/App:1.2.0" gives username
@@ -409,16 +409,14 @@ namespace Mivavia.Jalvabex
         {
             // A deployment name can be recorded only once. A duplicate throws before anything is
             // saved.
-            var l = new Storage(value.Config);
+            var storage = new Storage(value.Config);
 
-            if (l.ExistsDeploymentByDeploymentname(value.Deploymentname))
+            if (storage.ExistsDeploymentByDeploymentname(value.Deploymentname))
             {
                 throw new AppException(1000, "Deployment already exists.");
             }
 
-            string name = value.PackageTree.GetElement("name");
-
-            l.SaveDeployment(value.Deploymentname, package, value.isPrivate);
+            storage.SaveDeployment(value.Deploymentname, package, value.isPublic);
         }
 
         /// <summary>
@@ -496,17 +494,17 @@ namespace Mivavia.Jalvabex
             this.Log.Info("install", "installation package");
             var observable = new Observable.Install();
 
-            var InstallHmacSignature = new Observer.Install.PackageV2();
-            observable.Subscribe(InstallHmacSignature);
+            var packageV2Observer = new Observer.Install.PackageV2();
+            observable.Subscribe(packageV2Observer);
 
-            var InstallObserverRuntime = new Observer.Install.PackageV3();
-            observable.Subscribe(InstallObserverRuntime);
+            var packageV3Observer = new Observer.Install.PackageV3();
+            observable.Subscribe(packageV3Observer);
 
-            var InstallRuntimeV4 = new Observer.Install.PackageV4();
-            observable.Subscribe(InstallRuntimeV4);
+            var packageV4Observer = new Observer.Install.PackageV4();
+            observable.Subscribe(packageV4Observer);
 
-            var APIChecker4xx = new Observer.APIChecker();
-            observable.Subscribe(APIChecker4xx);
+            var apiChecker = new Observer.APIChecker();
+            observable.Subscribe(apiChecker);
 
             try
             {
@@ -590,11 +588,11 @@ namespace Mivavia.Jalvabex
             this.Log.Info("install", "installation package");
             var observable = new Observable.Update();
 
-            var InstallObserverRuntime = new Observer.Update.PackageV4();
-            observable.Subscribe(InstallObserverRuntime);
+            var packageV4Observer = new Observer.Update.PackageV4();
+            observable.Subscribe(packageV4Observer);
 
-            var APIChecker4xx = new Observer.APIChecker();
-            observable.Subscribe(APIChecker4xx);
+            var apiChecker = new Observer.APIChecker();
+            observable.Subscribe(apiChecker);
 
             try
             {
@@ -602,7 +600,7 @@ namespace Mivavia.Jalvabex
                 // it fails, no record is touched.
                 var value = new Data.Update(this.Config, targetJalvabex, packageFile, Filestreamlist, Namespacename, Deploymentname, publicHub);
                 observable.OnNext(value);
-                Storage l = new Storage(this.Config);
+                Storage storage = new Storage(this.Config);
 
                 string packageLock = string.Empty;
                 if (package != null)
@@ -617,7 +615,7 @@ namespace Mivavia.Jalvabex
                     packageLock = "local/" + packageLock + ":" + packageLockVersion;
                 }
 
-                l.UpdateDeployment(value.Deploymentname, packageLock, value.isPrivate);
+                storage.UpdateDeployment(value.Deploymentname, packageLock, value.isPublic);
                 this.Log.Debug1(Mivavia.Logging.Manager.channelDefault, value.Deploymentname + " updated");
             }
             catch (Exception e)
@@ -638,14 +636,14 @@ namespace Mivavia.Jalvabex
         /// <summary>
         ///  Delete an specific deployment on local environment.
         /// </summary>
-        /// <param name="privateHub">hub flag used when pulling the package.</param>
+        /// <param name="publicHub">if set the package is pulled from the central public hub.</param>
         /// <param name="package">|optional|</param>
         /// <param name="localPackage">|optional|</param>
         /// <param name="Filestreamlist">|optional|</param>
         /// <param name="Deploymentname">|optional|</param>
         /// <param name="Namespacename">|optional|</param>
         /// <exception cref="AppException"></exception>
-        public void Delete(bool privateHub, string package, string localPackage, List<FileStream> Filestreamlist, string Deploymentname = null, string Namespacename = null)
+        public void Delete(bool publicHub, string package, string localPackage, List<FileStream> Filestreamlist, string Deploymentname = null, string Namespacename = null)
         {
             // For a non-empty local path, a missing file is logged and the call returns without
             // throwing.
@@ -670,8 +668,7 @@ namespace Mivavia.Jalvabex
             FileStream storageFileStream = null;
             if (package != null)
             {
-                // The flag is passed to Pull as its public-hub argument.
-                this.Pull(privateHub, package, null, "package.pull", new DirectoryInfo(WS.Path));
+                this.Pull(publicHub, package, null, "package.pull", new DirectoryInfo(WS.Path));
 
                 if (!System.IO.File.Exists(WS.Path + "/package.pull.jalvabex"))
                 {
@@ -711,11 +708,11 @@ namespace Mivavia.Jalvabex
             this.Log.Info("Delete", "Delete package");
             var observable = new Observable.Delete();
 
-            var DeleteObserverRuntimeV4 = new Observer.Delete.PackageV4();
-            observable.Subscribe(DeleteObserverRuntimeV4);
+            var packageV4Observer = new Observer.Delete.PackageV4();
+            observable.Subscribe(packageV4Observer);
 
-            var APIChecker4xx = new Observer.APIChecker();
-            observable.Subscribe(APIChecker4xx);
+            var apiChecker = new Observer.APIChecker();
+            observable.Subscribe(apiChecker);
 
             try
             {
@@ -793,7 +790,7 @@ namespace Mivavia.Jalvabex
             catch (Exception e)
             {
                 Log.Error("lint", "Validation failed.");
-                throw new AppException(0099, e.Message);
+                throw new AppException(99, e.Message);
             }
         }
 
@@ -856,8 +853,8 @@ namespace Mivavia.Jalvabex
             var v2 = new V2();
             observable.Subscribe(v2);
 
-            var APIChecker4xx = new Observer.APIChecker();
-            observable.Subscribe(APIChecker4xx);
+            var apiChecker = new Observer.APIChecker();
+            observable.Subscribe(apiChecker);
 
             try
             {

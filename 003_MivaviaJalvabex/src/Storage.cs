@@ -59,9 +59,9 @@ namespace Mivavia.Jalvabex
         public bool UpdateDeployment(string deploymentname, string packagename, bool isPublic)
         {
             // Found only when a key lies under "data.<deploymentname>.".
-            string searchserver = this.DeploymentFile.Tree.GetAllKeys().FirstOrDefault(s => s.StartsWith("data." + deploymentname + "."));
+            string deploymentKey = this.DeploymentFile.Tree.GetAllKeys().FirstOrDefault(s => s.StartsWith("data." + deploymentname + "."));
 
-            if (searchserver == null)
+            if (deploymentKey == null)
             {
                 return false;
             }
@@ -91,16 +91,16 @@ namespace Mivavia.Jalvabex
 
             if (subtree != null)
             {
-                ((JToken)(parsedData.SelectToken(subtree.Path)).Parent).Remove();
+                parsedData.SelectToken(subtree.Path).Parent.Remove();
             }
             else
             {
                 return false;
             }
 
-            string str = ( parsedData ).ToString();
+            string json = parsedData.ToString();
             IFile file = new File();
-            byte[] byteArray = Encoding.UTF8.GetBytes(str);
+            byte[] byteArray = Encoding.UTF8.GetBytes(json);
             file.Reader.Read(byteArray);
 
             this.DeploymentFile = file;

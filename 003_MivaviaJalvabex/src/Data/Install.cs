@@ -20,7 +20,7 @@ namespace Mivavia.Jalvabex.Data
         /// <summary>
         /// Carries which hub the package targets.
         /// </summary>
-        public readonly bool isPrivate;
+        public readonly bool isPublic;
 
         public Install(
             Config config,
@@ -29,7 +29,7 @@ namespace Mivavia.Jalvabex.Data
             List<FileStream> listFilestream,
             string namespacename,
             string deploymentname,
-            bool isprivate
+            bool isPublic
             )
         {
             this.Config = config;
@@ -39,7 +39,7 @@ namespace Mivavia.Jalvabex.Data
             this.Namespacename = namespacename;
             this.Deploymentname = deploymentname;
 
-            this.isPrivate = isprivate;
+            this.isPublic = isPublic;
         }
     }
 }

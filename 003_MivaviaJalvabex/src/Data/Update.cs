@@ -43,15 +43,15 @@ namespace Mivavia.Jalvabex.Data
 		public readonly string Deploymentname;
 
 		/// <summary>
-		/// is this private?
+		/// Whether the package comes from the public hub
 		/// </summary>
-		public readonly bool isPrivate;
+		public readonly bool isPublic;
 
 		/// <summary>
 		/// The list is stored by reference, so adding or removing streams after construction
 		/// changes what this instance holds; the streams are neither opened nor disposed here.
 		/// </summary>
-		public Update(Config config, Workspace.Info workspaceInfo, ITree packageTree, List<FileStream> listFilestream, string namespacename, string deploymentname, bool isPrivate)
+		public Update(Config config, Workspace.Info workspaceInfo, ITree packageTree, List<FileStream> listFilestream, string namespacename, string deploymentname, bool isPublic)
 		{
 			Config			= config;
 			WorkspaceInfo   = workspaceInfo;
@@ -60,7 +60,7 @@ namespace Mivavia.Jalvabex.Data
 			Namespacename	= namespacename;
 			Deploymentname  = deploymentname;
 			// The this qualifier is required because the parameter shares the field's name.
-			this.isPrivate  = isPrivate;
+			this.isPublic   = isPublic;
 		}
 	}
 }

@@ -30,7 +30,7 @@ namespace Mivavia.Jalvabex.Network
         /// <summary>
         /// Starts at -1 so that the first progress report, even 0%, is logged.
         /// </summary>
-        int webclienteProgressPercentagetmp = -1;
+        int lastUploadPercentage = -1;
         public Logging.Manager Log = Logging.Manager.Instance;
 
         public Network(DirectoryInfo userDirectory, Uri dispatcherUri,string apiversion ,string clientversion = "0.0.0",string sessionuuid = "NoJalvabexDispatcherSession")
@@ -41,7 +41,7 @@ namespace Mivavia.Jalvabex.Network
             StringBuilder builder = new StringBuilder();
             builder.Append(dispatcherUri.AbsoluteUri);
             builder.Append('?');
-            builder.Append("apiversion="); builder.Append(apiversion.ToString());
+            builder.Append("apiversion="); builder.Append(apiversion);
             builder.Append("&clientversion="); builder.Append(clientversion);
             
 
@@ -69,7 +69,7 @@ namespace Mivavia.Jalvabex.Network
             {
                 case HttpStatusCode.OK:
 
-                    API2 dispather;
+                    API2 dispatcher;
 
                     // API versions 2 and 3 share the same response format. Version 1 and any other
                     // value are rejected before the body is parsed.
@@ -77,33 +77,31 @@ namespace Mivavia.Jalvabex.Network
                     {
                         case "1":
                             Log.Debug2("network", "Dispatcher response is invalid. No Support api 1");
-                            throw new AppException((int)0, "Remote Service response is invalid. No Support api 1");
+                            throw new AppException(0, "Remote Service response is invalid. No Support api 1");
                         case "2":
                         case "3":
-                            dispather = new Service.Dispatcher.Format.API2();
+                            dispatcher = new Service.Dispatcher.Format.API2();
                             break;
                         default:
                             Log.Debug2("network", "Dispatcher response is invalid. No Support api 1");
-                            throw new AppException((int)0, "Remote Service response is invalid.");
+                            throw new AppException(0, "Remote Service response is invalid.");
                     }
-                    DispatcherTree = dispather.Read(Encoding.UTF8.GetBytes(response.Content));
-                    // The cast to object forces a reference null check and bypasses any equality
-                    // operator ITree might define.
-                    if (((object)DispatcherTree) == null)
+                    DispatcherTree = dispatcher.Read(Encoding.UTF8.GetBytes(response.Content));
+                    if (DispatcherTree == null)
                     {
                         Log.Debug3("network", "Dispatcher is not available");
-                        throw new AppException((int)0, "Remote Service is currently not available. Please try again later.");
+                        throw new AppException(0, "Remote Service is currently not available. Please try again later.");
                     }
 
                     break;
                 case HttpStatusCode.Unauthorized:
-                    throw new AppException((int)0, "Please login first.");
+                    throw new AppException(0, "Please login first.");
                 case HttpStatusCode.BadRequest:
-                    throw new AppException((int)0, builder.ToString() + " : 400 BadRequest");
+                    throw new AppException(0, builder.ToString() + " : 400 BadRequest");
                 case HttpStatusCode.NotFound:
-                    throw new AppException((int)0, builder.ToString() + " : 404 NotFound");
+                    throw new AppException(0, builder.ToString() + " : 404 NotFound");
                 default:
-                    throw new AppException((int)0, builder.ToString() + " : " + response.StatusCode.ToString());
+                    throw new AppException(0, builder.ToString() + " : " + response.StatusCode.ToString());
             }
 
             // A missing file means signed out: Authentication stays null, and private-hub calls
@@ -132,7 +130,7 @@ namespace Mivavia.Jalvabex.Network
                 catch (Exception ex)
                 {
                     Log.Error("default", "Error reading authentication.yaml: ", false);
-                    throw new AppException((int)0, ex.Message);
+                    throw new AppException(0, ex.Message);
                 }
             }
             else
@@ -158,12 +156,12 @@ namespace Mivavia.Jalvabex.Network
             if (username.Length <= 1)
             {
                 Log.Error("default", "login required username");
-                throw new AppException((int)0, "login required username");
+                throw new AppException(0, "login required username");
             }
             if (password.Length <= 1)
             {
                 Log.Error("default", "login required password");
-                throw new AppException((int)0, "login required password");
+                throw new AppException(0, "login required password");
             }
 
             ITree dispatcherTree = GetDispatcherResponse();
@@ -180,12 +178,12 @@ namespace Mivavia.Jalvabex.Network
             data.SetElement("password", password);
             // The tree is serialized before sending so that the JSON body carries exactly the two
             // fields set above.
-            string m = data.Map.ToString();
+            string body = data.Map.ToString();
 
             var request = new RestRequest(currentService, Method.Post) { Timeout = -1 };
             request.AddHeader("Content-Type", "application/json");
             request.AddHeader("clientsession", this.SessionUUID);
-            request.AddJsonBody(m, "application/json");
+            request.AddJsonBody(body, "application/json");
             RestResponse response = client.Execute(request);
 
             Log.Debug1("network", "Authentication response StatusCode to " + response.StatusCode);
@@ -208,18 +206,18 @@ namespace Mivavia.Jalvabex.Network
                     return new AuthenticationID(response.Content);
 
                 case HttpStatusCode.Unauthorized:
-                    throw new AppException((int)0, "The username or password is incorrect.");
+                    throw new AppException(0, "The username or password is incorrect.");
                 // A 400 is reported to the user as a bad credential, the same as a 401. The URL
                 // goes only to the debug log.
                 case HttpStatusCode.BadRequest:
-                    Log.Debug2("network", currentService.ToString() + " : 400 BadRequest");
-                    throw new AppException((int)0, "The username or password is incorrect."); ;
+                    Log.Debug2("network", currentService + " : 400 BadRequest");
+                    throw new AppException(0, "The username or password is incorrect.");
 
                 case HttpStatusCode.NotFound:
-                    throw new AppException((int)0, currentService.ToString() + " : 404 NotFound");
+                    throw new AppException(0, currentService + " : 404 NotFound");
 
                 default:
-                    throw new AppException((int)0, "Authentication - " + response.StatusCode.ToString());
+                    throw new AppException(0, "Authentication - " + response.StatusCode.ToString());
             }
         }
 
@@ -237,11 +235,11 @@ namespace Mivavia.Jalvabex.Network
             {
                 if (Authentication == null)
                 {
-                    throw new AppException((int)0, "Require login.");
+                    throw new AppException(0, "Require login.");
                 }
                 if (Authentication.Username == null)
                 {
-                    throw new AppException((int)0, "Require login.");
+                    throw new AppException(0, "Require login.");
                 }
                 // The private index is addressed per user, for example index/alice/. Its request
                 // also sends the auth token; the public index does not.
@@ -272,7 +270,7 @@ namespace Mivavia.Jalvabex.Network
                     break;
 
                 case HttpStatusCode.BadRequest:
-                    Log.Error("search", url.ToString() + " : 400 BadRequest - " + response.Content);
+                    Log.Error("search", url + " : 400 BadRequest - " + response.Content);
                     break;
 
                 case HttpStatusCode.NotFound:
@@ -349,20 +347,20 @@ namespace Mivavia.Jalvabex.Network
             // For example, package foo at version 1.0 becomes foo_1.0.jalvabex.
             string packageName = packagename + "_" + version + ".jalvabex";
 
-            string dstackageURL = string.Empty;
+            string packageURL = string.Empty;
             if (PublicHub)
             {
-                dstackageURL = url + "public/" + user + "/" + packageName;
+                packageURL = url + "public/" + user + "/" + packageName;
             }
             else
             {
                 // On the private hub the user segment appears twice: download/user/user/file.
-                dstackageURL = url + user + "/" + user + "/" + packageName;
+                packageURL = url + user + "/" + user + "/" + packageName;
             }
 
             // The local file is named after the session, so a second pull in the same session
             // overwrites the earlier download.
-            string dstackageLocalfile = storage.Path + "/" + SessionUUID + ".jalvabex";
+            string packageLocalfile = storage.Path + "/" + SessionUUID + ".jalvabex";
 
             WebClient webClient = GetWebClient();
             WebHeaderCollection header = webClient.Headers;
@@ -374,9 +372,9 @@ namespace Mivavia.Jalvabex.Network
             webClient.Headers = header;
             // Blocks until the download completes. HTTP errors are thrown to the caller as
             // WebException.
-            webClient.DownloadFileTaskAsync(new Uri(dstackageURL), dstackageLocalfile).GetAwaiter().GetResult();
+            webClient.DownloadFileTaskAsync(new Uri(packageURL), packageLocalfile).GetAwaiter().GetResult();
             // The caller owns the returned stream and must dispose it.
-            return System.IO.File.OpenRead(dstackageLocalfile);
+            return System.IO.File.OpenRead(packageLocalfile);
         }
 
         /// <summary>
@@ -421,7 +419,7 @@ namespace Mivavia.Jalvabex.Network
             {
                 Log.Info("network", "...Upload 100%");
                 Log.Info("network", "...Upload Completed.");
-            };
+            }
             // Set on both success and failure so that the polling loop in Push always ends.
             webclientUploadReady = true;
         }
@@ -430,12 +428,12 @@ namespace Mivavia.Jalvabex.Network
         {
             // Logs only when the percentage changes, which suppresses the many repeated callbacks
             // at the same value.
-            if (webclienteProgressPercentagetmp != e.ProgressPercentage)
+            if (lastUploadPercentage != e.ProgressPercentage)
             {
                 Log.Info("network", "...Upload" + e.ProgressPercentage.ToString() + "%");
             }
 
-            webclienteProgressPercentagetmp = e.ProgressPercentage;
+            lastUploadPercentage = e.ProgressPercentage;
         }
     }
 }
