@@ -25,11 +25,11 @@ namespace Mivavia.Jalvabex.Observer
             // Install and Pull accept package v2, v3 and v4.
             switch ( value.PackageTree.GetElement("apiversion") )
             {
-                case "mivavia/jalvabex/package/v2":
+                case FileDefinition.PACKAGE_V2:
                     break;
-                case "mivavia/kubeops/jalvabex/package/v3":
+                case FileDefinition.PACKAGE_V3:
                     break;
-                case "mivavia/kubeops/jalvabex/package/v4":
+                case FileDefinition.PACKAGE_V4:
                     break;
                 default:
                     throw new AppException( 99, "Apiversion is not supported." );
@@ -41,9 +41,9 @@ namespace Mivavia.Jalvabex.Observer
             // Build checks the user file's apiversion, not a package apiversion.
             switch ( value.Tree.GetElement("apiversion") )
             {
-                case "mivavia/kubeops/jalvabex/user/v1":
+                case FileDefinition.USER_V1:
                     break;
-                case "mivavia/kubeops/jalvabex/user/v2":
+                case FileDefinition.USER_V2:
                     break;
                 default:
                     throw new AppException( 99, "Apiversion is not supported." );
@@ -54,11 +54,11 @@ namespace Mivavia.Jalvabex.Observer
         {
             switch ( value.PackageTree.GetElement("apiversion") )
             {
-                case "mivavia/jalvabex/package/v2":
+                case FileDefinition.PACKAGE_V2:
                     break;
-                case "mivavia/kubeops/jalvabex/package/v3":
+                case FileDefinition.PACKAGE_V3:
                     break;
-                case "mivavia/kubeops/jalvabex/package/v4":
+                case FileDefinition.PACKAGE_V4:
                     break;
                 default:
                     throw new AppException( 99, "Apiversion is not supported." );
@@ -69,13 +69,13 @@ namespace Mivavia.Jalvabex.Observer
         {
             // Push reads package.yaml from the push workspace itself rather than from a supplied
             // tree, and it accepts only v3 and v4. FileValidator.Validate closes the stream.
-            FileStream isPackagefile = System.IO.File.OpenRead( value.PushWorkspaceInfo.Path + "/package.yaml");
-            ITree packageTree = FileValidator.Validate(isPackagefile);
+            FileStream packageFile = System.IO.File.OpenRead( value.PushWorkspaceInfo.Path + "/package.yaml");
+            ITree packageTree = FileValidator.Validate(packageFile);
             switch ( packageTree.GetElement("apiversion") )
             {
-                case "mivavia/kubeops/jalvabex/package/v3":
+                case FileDefinition.PACKAGE_V3:
                     break;
-                case "mivavia/kubeops/jalvabex/package/v4":
+                case FileDefinition.PACKAGE_V4:
                     break;
                 default:
                     throw new AppException ( 99, "Apiversion is not supported." );
@@ -87,7 +87,7 @@ namespace Mivavia.Jalvabex.Observer
             // Update and Delete require package v4.
             switch ( value.PackageTree.GetElement("apiversion") )
             {
-                case "mivavia/kubeops/jalvabex/package/v4":
+                case FileDefinition.PACKAGE_V4:
                     break;
                 default:
                     throw new AppException( 99, "Apiversion is not supported." );
@@ -98,7 +98,7 @@ namespace Mivavia.Jalvabex.Observer
         {
             switch ( value.PackageTree.GetElement("apiversion") )
             {
-                case "mivavia/kubeops/jalvabex/package/v4":
+                case FileDefinition.PACKAGE_V4:
                     break;
                 default:
                     throw new AppException( 99, "Apiversion is not supported." );

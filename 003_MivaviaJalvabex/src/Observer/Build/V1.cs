@@ -30,7 +30,7 @@ namespace Mivavia.Jalvabex.Observer.Build
         {
             // Only descriptions with this exact apiversion are handled; others are ignored without
             // error.
-            if (value.Tree.GetElement("apiversion") != "mivavia/kubeops/jalvabex/user/v1"){ return; }
+            if (value.Tree.GetElement("apiversion") != FileDefinition.USER_V1){ return; }
             this.working = true;
             this.Workspace = new Mivavia.Workspace.Manager(value.Config.GetSpecWorkspace().FullName, Convert.ToBoolean(value.Config.GetSpecHousekeeping()));
             var workspace = this.Workspace.Create("build");
@@ -39,7 +39,7 @@ namespace Mivavia.Jalvabex.Observer.Build
                 Mivavia.Fio.ITree pkg = new Mivavia.Fio.Tree();
                 Mivavia.Fio.ITree batch = new Mivavia.Fio.Tree();
 
-                pkg.SetElement("apiversion", "mivavia/kubeops/jalvabex/package/v3");
+                pkg.SetElement("apiversion", FileDefinition.PACKAGE_V3);
                 pkg.SetElement("name", (string)value.Tree.GetElement("name"));
                 pkg.SetElement("description", (string)value.Tree.GetElement("description"));
                 pkg.SetElement("version", (string)value.Tree.GetElement("version"));
@@ -200,7 +200,7 @@ namespace Mivavia.Jalvabex.Observer.Build
                                 var newFileEntry = (string)fileEntry.GetElement(str);
                                 // Paths get "../" because the batch is compiled in a subfolder one
                                 // level below the package folder.
-                                files.SetElement(str,  "../" + newFileEntry); ;
+                                files.SetElement(str,  "../" + newFileEntry);
                             }
 
                             content.SetSubTree("files", files);
@@ -310,11 +310,11 @@ namespace Mivavia.Jalvabex.Observer.Build
                 }
                 
 
-                var actionv2Build = new Mivavia.Project.BatchEngine.Action(value.Config.GetSpecPlugins().FullName, new Mivavia.Workspace.Manager(workspaceBatch.Path, true), new Mivavia.Fio.Tree());
+                var batchAction = new Mivavia.Project.BatchEngine.Action(value.Config.GetSpecPlugins().FullName, new Mivavia.Workspace.Manager(workspaceBatch.Path, true), new Mivavia.Fio.Tree());
                 using var fileStreamReader = System.IO.File.OpenRead(workspaceBatch.Path +"/batch.yaml");
                 // The batch engine is expected to produce installation.batch in the batch folder;
                 // the next copy fails otherwise.
-                actionv2Build.Build(fileStreamReader);
+                batchAction.Build(fileStreamReader);
                 fileStreamReader.Close();
 
                 // Moves the compiled batch up into the package folder before that subfolder is
@@ -327,23 +327,23 @@ namespace Mivavia.Jalvabex.Observer.Build
                 // attempted.
                 if (pkg.GetSubTree("includes").GetAllKeys().FirstOrDefault(s => s.Contains("files")) != null)
                 {
-                    var fileEntrys = pkg.GetSubTree("includes.files");
+                    var fileEntries = pkg.GetSubTree("includes.files");
 
 
-                    IList<string> keys = fileEntrys.GetAllKeys();
-                    Dictionary<String, string> archiv = new Dictionary<string, string>();
+                    IList<string> keys = fileEntries.GetAllKeys();
+                    Dictionary<String, string> archive = new Dictionary<string, string>();
 
                     foreach (var key in keys)
                     {
-                        var entry = (string)fileEntrys.GetElement(key);
+                        var entry = (string)fileEntries.GetElement(key);
                         
 
                         // Archive entry names equal the listed relative paths; two keys with the
                         // same path throw on Add.
-                        archiv.Add(entry, workspace.Path+Path.DirectorySeparatorChar+entry);
+                        archive.Add(entry, workspace.Path+Path.DirectorySeparatorChar+entry);
                     }
 
-                    Mivavia.Archive.Tgz.Compress(workspace.Path+Path.DirectorySeparatorChar+"package.jalvabex", archiv);
+                    Mivavia.Archive.Tgz.Compress(workspace.Path+Path.DirectorySeparatorChar+"package.jalvabex", archive);
                     // Overwrites any package.jalvabex left in the current directory by a previous run.
                     File.Copy(workspace.Path+Path.DirectorySeparatorChar+"package.jalvabex", Directory.GetCurrentDirectory()+Path.DirectorySeparatorChar+"package.jalvabex", true);
                 }

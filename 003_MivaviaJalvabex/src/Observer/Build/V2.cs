@@ -42,7 +42,7 @@ namespace Mivavia.Jalvabex.Observer.Build
         {
             // Only descriptions with this exact apiversion are built; any other version is ignored
             // here and leaves working false, so OnCompleted does no cleanup for it.
-            if (value.Tree.GetElement("apiversion") != "mivavia/kubeops/jalvabex/user/v2")
+            if (value.Tree.GetElement("apiversion") != FileDefinition.USER_V2)
             {
                 return;
             }
@@ -63,7 +63,7 @@ namespace Mivavia.Jalvabex.Observer.Build
             /*
              * build package
              */
-            package.SetElement("apiversion", "mivavia/kubeops/jalvabex/package/v4");
+            package.SetElement("apiversion", FileDefinition.PACKAGE_V4);
             package.SetElement("name", value.Tree.GetElement("name").ToLower());
             package.SetElement("description", value.Tree.GetElement("description"));
             package.SetElement("version", value.Tree.GetElement("version"));
@@ -75,7 +75,7 @@ namespace Mivavia.Jalvabex.Observer.Build
                 string docs = value.Tree.GetElement("docs");
                 if (File.Exists(docs))
                 {
-                    package.SetElement("docs", $"{value.Tree.GetElement("docs")}");
+                    package.SetElement("docs", docs);
                 }
                 else
                 {
@@ -137,12 +137,12 @@ namespace Mivavia.Jalvabex.Observer.Build
             //
             IFile fileWriter = new Fio.File();
 
-            DirectoryInfo subengine = value.Config.GetSpecPlugins();
+            DirectoryInfo plugins = value.Config.GetSpecPlugins();
             // The batch engine gets its own workspace nested inside the build workspace, so its
             // .batch output sits one level below ws.Path.
             Workspace.Manager batchWorkspace = new Workspace.Manager(ws.Path, true);
             Workspace.Info wsBatchEngine = batchWorkspace.Create("batchv3");
-            Project.BatchEngine.Action batchAction = new Project.BatchEngine.Action(subengine.FullName, new Workspace.Manager(wsBatchEngine.Path, true), new Tree());
+            Project.BatchEngine.Action batchAction = new Project.BatchEngine.Action(plugins.FullName, new Workspace.Manager(wsBatchEngine.Path, true), new Tree());
 
             // When the user gives no includes, an empty subtree is added so the lookups under
             // "includes" below still find a node. Only the top-level property counts, not
@@ -193,7 +193,7 @@ namespace Mivavia.Jalvabex.Observer.Build
                             string[] imageSplitLeft2 = imageSplitLeft.SkipLast(1).ToArray();
                             if (imageSplitLeft[0].Contains("docker.io") && imageSplitLeft.Length == 2)
                             {
-                                repository = $"docker.io/library";
+                                repository = "docker.io/library";
                             }
                             else
                             {
@@ -206,7 +206,7 @@ namespace Mivavia.Jalvabex.Observer.Build
                         }
                         else
                         {
-                            repository = $"docker.io/library";
+                            repository = "docker.io/library";
                             image = $"{repository}/{image}";
                         }
                         Log.Info("jalvabex", $"rewrite to: {image}");
@@ -286,35 +286,35 @@ namespace Mivavia.Jalvabex.Observer.Build
                     if (value.Tree.GetSubTree("installation.includes").GetAllKeys().FirstOrDefault(s => s.Contains("files")) != null)
                     {
                         // need to change the path for the packages, have to be outer path and add the install batch file path other package.yaml is/should be new created.
-                        IList<object> eList = installationIncludes.GetList("files");
-                        ITree eFile = new Tree();
-                        foreach (dynamic current in eList)
+                        IList<object> names = installationIncludes.GetList("files");
+                        ITree importFiles = new Tree();
+                        foreach (dynamic current in names)
                         {
                             // Each list entry names a key in includes.files; an entry with no such
                             // key gives no path to prefix.
                             string index = (string)current;
                             Log.Debug1("jalvabex", index);
                             ITree files = package.GetSubTree("includes.files");
-                            string value2 = files.GetElement(index);
-                            eFile.SetElement(index, $"../{value2}");
+                            string path = files.GetElement(index);
+                            importFiles.SetElement(index, $"../{path}");
                         }
-                        installationImport.SetSubTree("files", eFile);
+                        installationImport.SetSubTree("files", importFiles);
                     }
                     // The substring "container" also matches "containers".
                     if (value.Tree.GetSubTree("installation.includes").GetAllKeys().FirstOrDefault(s => s.Contains("container")) != null)
                     {
-                        IList<object> eList = installationIncludes.GetList("containers");
-                        ITree eContainerTree = new Tree();
-                        foreach (dynamic current in eList)
+                        IList<object> names = installationIncludes.GetList("containers");
+                        ITree importContainers = new Tree();
+                        foreach (dynamic current in names)
                         {
                             string index = (string)current;
                             Log.Debug1("jalvabex", index);
                             // Each name must exist under includes.containers; the image taken here
                             // is the already rewritten full path.
-                            ITree n1 = package.GetSubTree("includes.containers").GetSubTree(index);
-                            eContainerTree.SetSubTree(index, n1);
+                            ITree container = package.GetSubTree("includes.containers").GetSubTree(index);
+                            importContainers.SetSubTree(index, container);
                         }
-                        installationImport.SetSubTree("containers", eContainerTree);
+                        installationImport.SetSubTree("containers", importContainers);
                     }
                 }
                 else
@@ -323,13 +323,12 @@ namespace Mivavia.Jalvabex.Observer.Build
                     // including package.yaml.
                     ITree files = package.GetSubTree("includes.files");
                     ITree importFiles = new Tree();
-                    IList<string> l1 = files.GetAllKeys();
-                    foreach (string e1 in l1)
+                    IList<string> keys = files.GetAllKeys();
+                    foreach (string key in keys)
                     {
-                        Log.Debug1("jalvabex", e1);
-                        ITree rfiles = package.GetSubTree("includes.files");
-                        string rfile = rfiles.GetElement(e1);
-                        importFiles.SetElement(e1, $"../{rfile}");
+                        Log.Debug1("jalvabex", key);
+                        string path = files.GetElement(key);
+                        importFiles.SetElement(key, $"../{path}");
                     }
                     installationImport.SetSubTree("files", importFiles);
                 }
@@ -394,43 +393,42 @@ namespace Mivavia.Jalvabex.Observer.Build
                     if (value.Tree.GetSubTree("update.includes").GetAllKeys().FirstOrDefault(s => s.Contains("files")) != null)
                     {
                         // need to change the path for the packages, have to be outer path and add the install batch file path other package.yaml is/should be new created.
-                        IList<object> eList = updateIncludes.GetList("files");
-                        ITree eFile = new Tree();
-                        foreach(dynamic current in eList)
+                        IList<object> names = updateIncludes.GetList("files");
+                        ITree importFiles = new Tree();
+                        foreach(dynamic current in names)
                         {
                             string index = (string)current;
                             Log.Debug1("jalvabex", index);
                             ITree files = package.GetSubTree("includes.files");
-                            string value2 = files.GetElement(index);
-                            eFile.SetElement(index, $"../{value2}");
+                            string path = files.GetElement(index);
+                            importFiles.SetElement(index, $"../{path}");
                         }
-                        updateImport.SetSubTree("files", eFile);
+                        updateImport.SetSubTree("files", importFiles);
                     }
                     if (value.Tree.GetSubTree("update.includes").GetAllKeys().FirstOrDefault(s => s.Contains("container")) != null)
                     {
-                        IList<object> eList = updateIncludes.GetList("containers");
-                        ITree eContainerTree = new Tree();
-                        foreach (dynamic current in eList)
+                        IList<object> names = updateIncludes.GetList("containers");
+                        ITree importContainers = new Tree();
+                        foreach (dynamic current in names)
                         {
                             string index = (string)current;
                             Log.Debug1("jalvabex", index);
-                            ITree n1 = package.GetSubTree("includes.containers").GetSubTree(index);
-                            eContainerTree.SetSubTree(index, n1);
+                            ITree container = package.GetSubTree("includes.containers").GetSubTree(index);
+                            importContainers.SetSubTree(index, container);
                         }
-                        updateImport.SetSubTree("containers", eContainerTree);
+                        updateImport.SetSubTree("containers", importContainers);
                     }
                 }
                 else
                 {
                     ITree files = package.GetSubTree("includes.files");
                     ITree importFiles = new Tree();
-                    IList<string> l1 = files.GetAllKeys();
-                    foreach (string e1 in l1)
+                    IList<string> keys = files.GetAllKeys();
+                    foreach (string key in keys)
                     {
-                        Log.Debug1("jalvabex", e1);
-                        ITree rfiles = package.GetSubTree("includes.files");
-                        string rfile = rfiles.GetElement(e1);
-                        importFiles.SetElement(e1, $"../{rfile}");
+                        Log.Debug1("jalvabex", key);
+                        string path = files.GetElement(key);
+                        importFiles.SetElement(key, $"../{path}");
                     }
                     updateImport.SetSubTree("files", importFiles);
                 }
@@ -487,43 +485,42 @@ namespace Mivavia.Jalvabex.Observer.Build
                     if (value.Tree.GetSubTree("delete.includes").GetAllKeys().FirstOrDefault(s => s.Contains("files")) != null)
                     {
                         // need to change the path for the packages, have to be outer path and add the install batch file path other package.yaml is/should be new created.
-                        IList<object> eList = deleteIncludes.GetList("files");
-                        ITree eFile = new Tree();
-                        foreach (dynamic current in eList)
+                        IList<object> names = deleteIncludes.GetList("files");
+                        ITree importFiles = new Tree();
+                        foreach (dynamic current in names)
                         {
                             string index = (string)current;
                             Log.Debug1("jalvabex", index);
                             ITree files = package.GetSubTree("includes.files");
-                            string value2 = files.GetElement(index);
-                            eFile.SetElement(index, $"../{value2}");
+                            string path = files.GetElement(index);
+                            importFiles.SetElement(index, $"../{path}");
                         }
-                        deleteImport.SetSubTree("files", eFile);
+                        deleteImport.SetSubTree("files", importFiles);
                     }
                     if (value.Tree.GetSubTree("delete.includes").GetAllKeys().FirstOrDefault(s => s.Contains("container")) != null)
                     {
-                        IList<object> eList = deleteIncludes.GetList("containers");
-                        ITree eContainerTree = new Tree();
-                        foreach (dynamic current in eList)
+                        IList<object> names = deleteIncludes.GetList("containers");
+                        ITree importContainers = new Tree();
+                        foreach (dynamic current in names)
                         {
                             string index = (string)current;
                             Log.Debug1("jalvabex", index);
-                            ITree n1 = package.GetSubTree("includes.containers").GetSubTree(index);
-                            eContainerTree.SetSubTree(index, n1);
+                            ITree container = package.GetSubTree("includes.containers").GetSubTree(index);
+                            importContainers.SetSubTree(index, container);
                         }
-                        deleteImport.SetSubTree("containers", eContainerTree);
+                        deleteImport.SetSubTree("containers", importContainers);
                     }
                 }
                 else
                 {
                     ITree files = package.GetSubTree("includes.files");
                     ITree importFiles = new Tree();
-                    IList<string> l1 = files.GetAllKeys();
-                    foreach (string e1 in l1)
+                    IList<string> keys = files.GetAllKeys();
+                    foreach (string key in keys)
                     {
-                        Log.Debug1("jalvabex", e1);
-                        ITree rfiles = package.GetSubTree("includes.files");
-                        string rfile = rfiles.GetElement(e1);
-                        importFiles.SetElement(e1, $"../{rfile}");
+                        Log.Debug1("jalvabex", key);
+                        string path = files.GetElement(key);
+                        importFiles.SetElement(key, $"../{path}");
                     }
                     deleteImport.SetSubTree("files", importFiles);
                 }
@@ -559,16 +556,16 @@ namespace Mivavia.Jalvabex.Observer.Build
                 {
                     ITree includesFiles = value.Tree.GetSubTree("includes.files");
                     
-                    foreach (string value2 in includesFiles.GetAllKeys())
+                    foreach (string key in includesFiles.GetAllKeys())
                     {
                         // package.yaml already sits in the workspace, so it is not copied from the
                         // current folder.
-                        if (value2 != "package")
+                        if (key != "package")
                         {
                             // Included files are resolved relative to the current working folder,
                             // not the folder of the description file.
-                            string includesBuildFile = Directory.GetCurrentDirectory() + Path.DirectorySeparatorChar + includesFiles.GetElement(value2);
-                            string includesExtensionFile = ws.Path + Path.DirectorySeparatorChar + includesFiles.GetElement(value2);
+                            string includesBuildFile = Directory.GetCurrentDirectory() + Path.DirectorySeparatorChar + includesFiles.GetElement(key);
+                            string includesExtensionFile = ws.Path + Path.DirectorySeparatorChar + includesFiles.GetElement(key);
                             // Copy without overwrite throws if a file of the same name already
                             // exists in the workspace; a file in a subfolder gets that folder first.
                             Directory.CreateDirectory(Path.GetDirectoryName(includesExtensionFile));

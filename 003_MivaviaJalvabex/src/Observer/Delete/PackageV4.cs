@@ -25,7 +25,7 @@ namespace Mivavia.Jalvabex.Observer.Delete
 		{
 			// Only v4 package trees are handled here; any other apiversion returns silently so
 			// that observers for other package formats can take the same delete event.
-			if (value.PackageTree.GetElement("apiversion") != "mivavia/kubeops/jalvabex/package/v4")
+			if (value.PackageTree.GetElement("apiversion") != FileDefinition.PACKAGE_V4)
 			{
 				return;
 			}
@@ -40,7 +40,7 @@ namespace Mivavia.Jalvabex.Observer.Delete
 			string packagefilepath = value.WorkspaceInfo.Path + "/package.yaml";
 			Log.Debug2 (Manager.channelDefault, "readPackageFile: " + packagefilepath);
 
-			ITree provider = new Tree();
+			ITree properties = new Tree();
 
 			Storage storage = new Storage(value.Config);
 			// The lookup result is discarded; the call runs before any script, so its failure
@@ -49,30 +49,30 @@ namespace Mivavia.Jalvabex.Observer.Delete
 
 			string pluginDirectoryPath = value.Config.GetSpecPlugins().FullName;
 			Log.Debug2 (Manager.channelDefault, "getSpecPlugin: " + pluginDirectoryPath);
-			provider.SetElement("abspluginpath", pluginDirectoryPath);
+			properties.SetElement("abspluginpath", pluginDirectoryPath);
 
 			string pluginworkspace = value.WorkspaceInfo.Path + "/" ;
-			provider.SetElement("absworkingpath", pluginworkspace);
+			properties.SetElement("absworkingpath", pluginworkspace);
 			Log.Debug2(Manager.channelDefault, "workspace: " + pluginworkspace);
 
 			string userDirectoryPath = value.Config.GetUserDirectory().FullName;
-			provider.SetElement("absconfigpath", userDirectoryPath);
+			properties.SetElement("absconfigpath", userDirectoryPath);
 			Log.Debug2 (Manager.channelDefault, "userDirectoryPath: " + userDirectoryPath);
 
 			// Nothing is inserted between the directory and "config.yaml", so the key holds a
 			// valid file path only if FullName already ends with a separator.
 			string configfilepath = value.Config.GetUserDirectory().FullName + "config.yaml";
-			provider.SetElement("absconfigfilepath", configfilepath);
+			properties.SetElement("absconfigfilepath", configfilepath);
 			Log.Debug2 (Manager.channelDefault, "configfile: " + configfilepath);
 
-			provider.SetElement("namespace", value.Namespacename);
+			properties.SetElement("namespace", value.Namespacename);
 			Log.Debug2 (Manager.channelDefault, "namespace: " + value.Namespacename);
 
 			ITree delete = value.PackageTree.GetSubTree("delete.batchengine");
 			string file = delete.GetElement("file");
 			Log.Debug2 (Manager.channelDefault, "file: " + file);
 
-			Mivavia.Project.BatchEngine.Action action = new Mivavia.Project.BatchEngine.Action(value.Config.GetSpecPlugins().FullName, new Mivavia.Workspace.Manager(value.WorkspaceInfo.Path, true), provider);
+			Mivavia.Project.BatchEngine.Action action = new Mivavia.Project.BatchEngine.Action(value.Config.GetSpecPlugins().FullName, new Mivavia.Workspace.Manager(value.WorkspaceInfo.Path, true), properties);
 			action.Run (
 				System.IO.File.OpenRead(value.WorkspaceInfo.Path + "/" + file),
 				value.ListFilestream,

@@ -26,7 +26,7 @@ namespace Mivavia.Jalvabex.Observer.Install
 
         public void OnNext(Mivavia.Jalvabex.Data.Install value)
         {
-            if(value.PackageTree.GetElement("apiversion") == "mivavia/jalvabex/package/v2")
+            if(value.PackageTree.GetElement("apiversion") == FileDefinition.PACKAGE_V2)
             {
                 
                 Mivavia.Workspace.Manager wm = new Mivavia.Workspace.Manager(value.WorkspaceInfo.Path, true);
@@ -79,8 +79,8 @@ namespace Mivavia.Jalvabex.Observer.Install
                     tree.SetSubTree("import", includesTree);
 
                     //insert installation batchengine
-                    var test = value.PackageTree.GetSubTree("installation");
-                    tree.SetList("run", (IList<object>)test.GetList("tasks"));
+                    var installation = value.PackageTree.GetSubTree("installation");
+                    tree.SetList("run", installation.GetList("tasks"));
 
                     //write batch.yaml 
                     new Mivavia.Fio.File().Writer.Write(info.Path + "/batch.yaml", tree);

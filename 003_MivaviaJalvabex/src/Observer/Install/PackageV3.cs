@@ -25,7 +25,7 @@ namespace Mivavia.Jalvabex.Observer.Install
         public void OnNext(Mivavia.Jalvabex.Data.Install value)
         {
             
-            if(value.PackageTree.GetElement("apiversion") == "mivavia/kubeops/jalvabex/package/v3")
+            if(value.PackageTree.GetElement("apiversion") == FileDefinition.PACKAGE_V3)
             {
 
                 var properties = new Tree();

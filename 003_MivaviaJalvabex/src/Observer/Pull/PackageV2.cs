@@ -30,7 +30,7 @@ namespace Mivavia.Jalvabex.Observer.Pull
 
         public void OnNext(Mivavia.Jalvabex.Data.Pull value)
         {
-            if (value.PackageTree.GetElement("apiversion") != "mivavia/jalvabex/package/v2")
+            if (value.PackageTree.GetElement("apiversion") != FileDefinition.PACKAGE_V2)
             {
                 return;
             }
@@ -40,16 +40,16 @@ namespace Mivavia.Jalvabex.Observer.Pull
                 registry += "/";
             }
             string packageConfigPath = $@"{value.WorkspaceInfo.Path}/package.yaml";
-            Log.Debug1("pull", $"package.yaml registry retag");
+            Log.Debug1("pull", "package.yaml registry retag");
             Fio.IFile packageConfig = new Fio.File();
             packageConfig.Reader.Read(packageConfigPath);
 
             if (packageConfig.Tree.GetSubTree("includes").GetAllKeys().FirstOrDefault(s => s.Contains("containers")) == null)
             {
-                Log.Info("pull", $"Property 'includes.containers' does not exist.");
+                Log.Info("pull", "Property 'includes.containers' does not exist.");
                 return;
             }
-            Log.Info("pull", $"rewrite container includes");
+            Log.Info("pull", "rewrite container includes");
             Fio.ITree containers = packageConfig.Tree.GetSubTree("includes.containers");
             System.Collections.Generic.IList<string> containerPathList = containers.GetAllKeys();
             System.Collections.Generic.IList<string> containerList = new System.Collections.Generic.List<string>();
@@ -81,15 +81,15 @@ namespace Mivavia.Jalvabex.Observer.Pull
                     {
                         string arguments = $"pull {imageName}:{tagName}";
                         Log.Debug1("jalvabex", arguments);
-                        string result = podman.RunProcessString("podman", $"pull {imageName}:{tagName}", false);
+                        string result = podman.RunProcessString("podman", arguments, false);
                         Log.Info("jalvabex", result);
                         arguments = $"tag {imageName}:{tagName} {newImageName}:{tagName}";
                         Log.Debug1("jalvabex", arguments);
-                        result = podman.RunProcessString("podman", $"tag {imageName}:{tagName}" + $" {newImageName}:{tagName}", false);
+                        result = podman.RunProcessString("podman", arguments, false);
                         Log.Info("jalvabex", result);
                         arguments = $"push {newImageName}:{tagName}";
                         Log.Debug1("jalvabex", arguments);
-                        result = podman.RunProcessString("podman", $"push {newImageName}:{tagName}", false);
+                        result = podman.RunProcessString("podman", arguments, false);
                         Log.Info("jalvabex", result);
                     }
                     catch (System.Exception e)
@@ -100,7 +100,7 @@ namespace Mivavia.Jalvabex.Observer.Pull
                 }
                 else
                 {
-                    Log.Warning("pull", $"Podman installation required.");
+                    Log.Warning("pull", "Podman installation required.");
                     return;
                 }
                 Log.Info("pull", "Successfully pushed image " + imageName + ":" + tagName + " to " + value.Registry);
@@ -121,9 +121,9 @@ namespace Mivavia.Jalvabex.Observer.Pull
                 foreach (string file in fileInclusion)
                 {
                     string fileName = filesTree.GetElement(file);
-                    fileNames.Add(fileName, value.WorkspaceInfo.Path + System.IO.Path.DirectorySeparatorChar.ToString() + fileName);
+                    fileNames.Add(fileName, value.WorkspaceInfo.Path + System.IO.Path.DirectorySeparatorChar + fileName);
                 }
-                Archive.Tgz.Compress(value.WorkspaceInfo.Path + System.IO.Path.DirectorySeparatorChar.ToString() + "package.download", fileNames);
+                Archive.Tgz.Compress(value.WorkspaceInfo.Path + System.IO.Path.DirectorySeparatorChar + "package.download", fileNames);
             }
 }   
     }

@@ -31,7 +31,7 @@ namespace Mivavia.Jalvabex.Observer.Pull
 
         public void OnNext(Mivavia.Jalvabex.Data.Pull value)
         {
-            if (value.PackageTree.GetElement("apiversion") != "mivavia/kubeops/jalvabex/package/v3")
+            if (value.PackageTree.GetElement("apiversion") != FileDefinition.PACKAGE_V3)
             {
                 return;
             }
@@ -45,19 +45,19 @@ namespace Mivavia.Jalvabex.Observer.Pull
             if (System.IO.File.Exists(installationBatchPath))
             {
                 Manager manager = new Manager(value.WorkspaceInfo.Path, true);
-                var workspacePath = manager.CreateAndExtractTgz("installbatch", System.IO.File.OpenRead(installationBatchPath));
-                Log.Debug1("pull", $"Workspace: batch{workspacePath.Path}");
-                string batchFilePath = workspacePath.Path + "/batch.yaml";
+                var batchWorkspace = manager.CreateAndExtractTgz("installbatch", System.IO.File.OpenRead(installationBatchPath));
+                Log.Debug1("pull", $"Workspace: batch{batchWorkspace.Path}");
+                string batchFilePath = batchWorkspace.Path + "/batch.yaml";
                 Fio.IFile batchFile = new Fio.File();
                 batchFile.Reader.Read(batchFilePath);
 
                 if (batchFile.Tree.GetSubTree("import").GetAllKeys().FirstOrDefault(s => s.Contains("containers")) == null)
                 {
-                    Log.Info("pull", $"Property 'includes.containers' does not exist.");
+                    Log.Info("pull", "Property 'includes.containers' does not exist.");
                 } 
                 else 
                 {
-                    Log.Info("pull", $"rewrite container includes");
+                    Log.Info("pull", "rewrite container includes");
                     Fio.ITree batchContainers = batchFile.Tree.GetSubTree("import.containers");
                     System.Collections.Generic.IList<string> batchContainerPathList = batchContainers.GetAllKeys();
                     System.Collections.Generic.IList<string> batchContainerList = new System.Collections.Generic.List<string>();
@@ -85,24 +85,24 @@ namespace Mivavia.Jalvabex.Observer.Pull
                 }
 
 
-                Project.BatchEngine.Action action = new Project.BatchEngine.Action(value.Config.GetSpecPlugins().FullName, new Manager(workspacePath.Path, true), new Fio.Tree());
-                using System.IO.FileStream fileStreamCopy = System.IO.File.OpenRead(batchFilePath);
-                action.Build(fileStreamCopy);
-                fileStreamCopy.Close();
-                System.IO.File.Copy(workspacePath.Path + "/installation.batch", workspacePath.Path + "/../installation.batch", true);
+                Project.BatchEngine.Action action = new Project.BatchEngine.Action(value.Config.GetSpecPlugins().FullName, new Manager(batchWorkspace.Path, true), new Fio.Tree());
+                using System.IO.FileStream batchStream = System.IO.File.OpenRead(batchFilePath);
+                action.Build(batchStream);
+                batchStream.Close();
+                System.IO.File.Copy(batchWorkspace.Path + "/installation.batch", batchWorkspace.Path + "/../installation.batch", true);
                 manager.Cleanup();
             }
 
-            Log.Debug1("pull", $"package.yaml registry retag");
+            Log.Debug1("pull", "package.yaml registry retag");
             Fio.IFile packageConfig = new Fio.File();
             packageConfig.Reader.Read(packageConfigPath);
 
             if (packageConfig.Tree.GetSubTree("includes").GetAllKeys().FirstOrDefault(s => s.Contains("containers")) == null)
             {
-                Log.Info("jalvabex", $"Property 'includes.containers' does not exist.");
+                Log.Info("jalvabex", "Property 'includes.containers' does not exist.");
                 return;
             }
-            Log.Info("pull", $"rewrite container includes");
+            Log.Info("pull", "rewrite container includes");
             Fio.ITree containers = packageConfig.Tree.GetSubTree("includes.containers");
             System.Collections.Generic.IList<string> containerPathList = containers.GetAllKeys();
             System.Collections.Generic.IList<string> containerList = new System.Collections.Generic.List<string>();
@@ -134,15 +134,15 @@ namespace Mivavia.Jalvabex.Observer.Pull
                     {
                         string arguments = $"pull {imageName}:{tagName}";
                         Log.Debug1("jalvabex", arguments);
-                        string result = podman.RunProcessString("podman", $"pull {imageName}:{tagName}", false);
+                        string result = podman.RunProcessString("podman", arguments, false);
                         Log.Info("jalvabex", result);
                         arguments = $"tag {imageName}:{tagName} {newImageName}:{tagName}";
                         Log.Debug1("jalvabex", arguments);
-                        result = podman.RunProcessString("podman", $"tag {imageName}:{tagName}" + $" {newImageName}:{tagName}", false);
+                        result = podman.RunProcessString("podman", arguments, false);
                         Log.Info("jalvabex", result);
                         arguments = $"push {newImageName}:{tagName}";
                         Log.Debug1("jalvabex", arguments);
-                        result = podman.RunProcessString("podman", $"push {newImageName}:{tagName}", false);
+                        result = podman.RunProcessString("podman", arguments, false);
                         Log.Info("jalvabex", result);
                     }
                     catch (System.Exception e)
@@ -153,7 +153,7 @@ namespace Mivavia.Jalvabex.Observer.Pull
                 }
                 else
                 {
-                    Log.Warning("pull", $"Podman installation required.");
+                    Log.Warning("pull", "Podman installation required.");
                     return;
                 }
                 Log.Info("pull", "Successfully pushed image " + imageName + ":" + tagName + " to " + value.Registry);
@@ -174,9 +174,9 @@ namespace Mivavia.Jalvabex.Observer.Pull
                 foreach (string file in fileInclusion)
                 {
                     string fileName = filesTree.GetElement(file);
-                    fileNames.Add(fileName, value.WorkspaceInfo.Path + System.IO.Path.DirectorySeparatorChar.ToString() + fileName);
+                    fileNames.Add(fileName, value.WorkspaceInfo.Path + System.IO.Path.DirectorySeparatorChar + fileName);
                 }
-                Archive.Tgz.Compress(value.WorkspaceInfo.Path + System.IO.Path.DirectorySeparatorChar.ToString() + "package.download", fileNames);
+                Archive.Tgz.Compress(value.WorkspaceInfo.Path + System.IO.Path.DirectorySeparatorChar + "package.download", fileNames);
             }
         }
     }

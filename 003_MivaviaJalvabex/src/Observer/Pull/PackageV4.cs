@@ -30,7 +30,7 @@ namespace Mivavia.Jalvabex.Observer.Pull
         {
             // Only packages of this exact apiversion are handled. Every other package is left for
             // other observers.
-            if (value.PackageTree.GetElement("apiversion") != "mivavia/kubeops/jalvabex/package/v4")
+            if (value.PackageTree.GetElement("apiversion") != FileDefinition.PACKAGE_V4)
             {
                 Log.Debug1(group: "pull", data: "Pullv4 Observer does not match with package");
                 return;
@@ -46,13 +46,13 @@ namespace Mivavia.Jalvabex.Observer.Pull
 
             #region Variables
 
-            string Package = (string)value.WorkspaceInfo.Path + "/package.yaml";
-            string CreateBatch = (string)value.WorkspaceInfo.Path + "/installation.batch";
-            string UpdateBatch = (string)value.WorkspaceInfo.Path + "/update.batch";
-            string DeleteBatch = (string)value.WorkspaceInfo.Path + "/delete.batch";
+            string packagePath = value.WorkspaceInfo.Path + "/package.yaml";
+            string installationBatchPath = value.WorkspaceInfo.Path + "/installation.batch";
+            string updateBatchPath = value.WorkspaceInfo.Path + "/update.batch";
+            string deleteBatchPath = value.WorkspaceInfo.Path + "/delete.batch";
             #endregion Variables
             #region Worker
-            Workspace.Manager ws = new Workspace.Manager((string)value.WorkspaceInfo.Path, true);
+            Workspace.Manager ws = new Workspace.Manager(value.WorkspaceInfo.Path, true);
             Workspace.Info createBatchSpace = new Workspace.Info("installBatch", "", "");
             Workspace.Info updateBatchSpace = new Workspace.Info("updateBatch", "", "");
             Workspace.Info deleteBatchSpace = new Workspace.Info("deleteBatch", "", "");
@@ -60,15 +60,15 @@ namespace Mivavia.Jalvabex.Observer.Pull
             bool create = false;
             bool update = false;
             bool delete = false;
-            if (File.Exists(CreateBatch))
+            if (File.Exists(installationBatchPath))
             {
                 create = true;
             }
-            if (File.Exists(UpdateBatch))
+            if (File.Exists(updateBatchPath))
             {
                 update = true;
             }
-            if (File.Exists(DeleteBatch))
+            if (File.Exists(deleteBatchPath))
             {
                 delete = true;
             }
@@ -77,7 +77,7 @@ namespace Mivavia.Jalvabex.Observer.Pull
             {
                 // The batch archive is unpacked into a sub-workspace of the package folder. The
                 // batch.yaml read below is expected inside it.
-                createBatchSpace = ws.CreateAndExtractTgz("installbatch", File.OpenRead(CreateBatch));
+                createBatchSpace = ws.CreateAndExtractTgz("installbatch", File.OpenRead(installationBatchPath));
             }
             else
             {
@@ -85,7 +85,7 @@ namespace Mivavia.Jalvabex.Observer.Pull
             }
             if(update == true)
             {
-                updateBatchSpace = ws.CreateAndExtractTgz("updateBatch", File.OpenRead(UpdateBatch));
+                updateBatchSpace = ws.CreateAndExtractTgz("updateBatch", File.OpenRead(updateBatchPath));
             }
             else
             {
@@ -93,7 +93,7 @@ namespace Mivavia.Jalvabex.Observer.Pull
             }
             if (delete == true)
             {
-                deleteBatchSpace = ws.CreateAndExtractTgz("deleteBatch", File.OpenRead(DeleteBatch));
+                deleteBatchSpace = ws.CreateAndExtractTgz("deleteBatch", File.OpenRead(deleteBatchPath));
             }
             else
             {
@@ -117,31 +117,31 @@ namespace Mivavia.Jalvabex.Observer.Pull
                 else
                 {
                     Log.Info(group: "pull", data: "rewrite container includes");
-                    Fio.ITree ConTree = fileBatch.Tree.GetSubTree("import.containers");
-                    IList<string> listOfKeys = ConTree.GetAllKeys();
+                    Fio.ITree containers = fileBatch.Tree.GetSubTree("import.containers");
+                    IList<string> listOfKeys = containers.GetAllKeys();
                     IList<string> listOfContainers = new List<string>();
                     // Every key is cut at the first dot to get the container name, and each name is
                     // kept once, whatever the number of keys of its container.
                     for (int i = 0; i < listOfKeys.Count; i++)
                     {
-                        string oldElement = listOfKeys[i].Split('.')[0];                        
-                        if (!listOfContainers.Contains(oldElement)) listOfContainers.Add(oldElement);
+                        string name = listOfKeys[i].Split('.')[0];                        
+                        if (!listOfContainers.Contains(name)) listOfContainers.Add(name);
                     }
 
                     foreach (string containerName in listOfContainers)
                     {
                         //Image
-                        string imageToRetage = ConTree.GetSubTree(containerName).GetElement("image");
+                        string imageToRetag = containers.GetSubTree(containerName).GetElement("image");
                         //tag
-                        string imageTagToRetage = ConTree.GetSubTree(containerName).GetElement("tag");
-                        Log.Info(group: "pull", data: "from: " + imageToRetage);
+                        string imageTagToRetag = containers.GetSubTree(containerName).GetElement("tag");
+                        Log.Info(group: "pull", data: "from: " + imageToRetag);
 
                         // The registry prefix is added to the stored image name with no check. A
                         // value that already carries a registry gets a second one.
-                        imageToRetage = registry + imageToRetage;
+                        imageToRetag = registry + imageToRetag;
 
-                        Log.Info(group: "pull", data: "rewrite to: " + imageToRetage);
-                        fileBatch.Tree.SetElement(new string[] { "import", "containers", containerName, "image" }, imageToRetage);
+                        Log.Info(group: "pull", data: "rewrite to: " + imageToRetag);
+                        fileBatch.Tree.SetElement(new string[] { "import", "containers", containerName, "image" }, imageToRetag);
                     }
                     // The rewritten batch.yaml is saved before the build, so the build reads the
                     // registry-prefixed images.
@@ -153,7 +153,7 @@ namespace Mivavia.Jalvabex.Observer.Pull
                 // .batch file that is copied up below.
                 Project.BatchEngine.Action buildAction = new Project.BatchEngine.Action(value.Config.GetSpecPlugins().FullName, new Workspace.Manager(createBatchSpace.Path, true), new Fio.Tree());
                 using FileStream filestream = System.IO.File.OpenRead(batchpath);
-                buildAction.Build((Stream)filestream);
+                buildAction.Build(filestream);
                 filestream.Close();
             }
             if(update == true)
@@ -172,28 +172,28 @@ namespace Mivavia.Jalvabex.Observer.Pull
                 else
                 {
                     Log.Info(group: "pull", data: "rewrite container includes");
-                    Fio.ITree ConTree = fileBatch.Tree.GetSubTree("import.containers");
-                    IList<string> listOfKeys = ConTree.GetAllKeys();
+                    Fio.ITree containers = fileBatch.Tree.GetSubTree("import.containers");
+                    IList<string> listOfKeys = containers.GetAllKeys();
                     IList<string> listOfContainers = new List<string>();
                     // Each container name kept once, as for the install batch.
                     for (int i = 0; i < listOfKeys.Count; i++)
                     {
-                        string oldElement = listOfKeys[i].Split('.')[0];
-                        if (!listOfContainers.Contains(oldElement)) listOfContainers.Add(oldElement);
+                        string name = listOfKeys[i].Split('.')[0];
+                        if (!listOfContainers.Contains(name)) listOfContainers.Add(name);
                     }
 
                     foreach (string containerName in listOfContainers)
                     {
                         //Image
-                        string imageToRetage = ConTree.GetSubTree(containerName).GetElement("image");
+                        string imageToRetag = containers.GetSubTree(containerName).GetElement("image");
                         //tag
-                        string imageTagToRetage = ConTree.GetSubTree(containerName).GetElement("tag");
-                        Log.Info(group: "pull", data: "from: " + imageToRetage);
+                        string imageTagToRetag = containers.GetSubTree(containerName).GetElement("tag");
+                        Log.Info(group: "pull", data: "from: " + imageToRetag);
 
-                        imageToRetage = registry + imageToRetage;
+                        imageToRetag = registry + imageToRetag;
 
-                        Log.Info(group: "pull", data: "rewrite to: " + imageToRetage);
-                        fileBatch.Tree.SetElement(new string[] { "import", "containers", containerName, "image" }, imageToRetage);
+                        Log.Info(group: "pull", data: "rewrite to: " + imageToRetag);
+                        fileBatch.Tree.SetElement(new string[] { "import", "containers", containerName, "image" }, imageToRetag);
                     }
                     fileBatch.Writer.Write(batchpath, fileBatch.Tree);
                 }
@@ -202,7 +202,7 @@ namespace Mivavia.Jalvabex.Observer.Pull
                 Project.BatchEngine.Action buildAction = new Project.BatchEngine.Action(value.Config.GetSpecPlugins().FullName, new Workspace.Manager(updateBatchSpace.Path, true), new Fio.Tree());
                 {
                     using FileStream filestream = System.IO.File.OpenRead(batchpath);
-                    buildAction.Build((Stream)filestream);
+                    buildAction.Build(filestream);
                     filestream.Close();
                 }
             }
@@ -222,28 +222,28 @@ namespace Mivavia.Jalvabex.Observer.Pull
                 else
                 {
                     Log.Info(group: "pull", data: "rewrite container includes");
-                    Fio.ITree ConTree = fileBatch.Tree.GetSubTree("import.containers");
-                    IList<string> listOfKeys = ConTree.GetAllKeys();
+                    Fio.ITree containers = fileBatch.Tree.GetSubTree("import.containers");
+                    IList<string> listOfKeys = containers.GetAllKeys();
                     IList<string> listOfContainers = new List<string>();
                     // Each container name kept once, as for the install batch.
                     for (int i = 0; i < listOfKeys.Count; i++)
                     {
-                        string oldElement = listOfKeys[i].Split('.')[0];
-                        if (!listOfContainers.Contains(oldElement)) listOfContainers.Add(oldElement);
+                        string name = listOfKeys[i].Split('.')[0];
+                        if (!listOfContainers.Contains(name)) listOfContainers.Add(name);
                     }
 
                     foreach (string containerName in listOfContainers)
                     {
                         //Image
-                        string imageToRetage = ConTree.GetSubTree(containerName).GetElement("image");
+                        string imageToRetag = containers.GetSubTree(containerName).GetElement("image");
                         //tag
-                        string imageTagToRetage = ConTree.GetSubTree(containerName).GetElement("tag");
-                        Log.Info(group: "pull", data: "from: " + imageToRetage);
+                        string imageTagToRetag = containers.GetSubTree(containerName).GetElement("tag");
+                        Log.Info(group: "pull", data: "from: " + imageToRetag);
 
-                        imageToRetage = registry + imageToRetage;
+                        imageToRetag = registry + imageToRetag;
 
-                        Log.Info(group: "pull", data: "rewrite to: " + imageToRetage);
-                        fileBatch.Tree.SetElement(new string[] { "import", "containers", containerName, "image" }, imageToRetage);
+                        Log.Info(group: "pull", data: "rewrite to: " + imageToRetag);
+                        fileBatch.Tree.SetElement(new string[] { "import", "containers", containerName, "image" }, imageToRetag);
                     }
                     fileBatch.Writer.Write(batchpath, fileBatch.Tree);
                 }
@@ -251,7 +251,7 @@ namespace Mivavia.Jalvabex.Observer.Pull
                 Project.BatchEngine.Action buildAction = new Project.BatchEngine.Action(value.Config.GetSpecPlugins().FullName, new Workspace.Manager(deleteBatchSpace.Path, true), new Fio.Tree());
                 {
                     using FileStream filestream = System.IO.File.OpenRead(batchpath);
-                    buildAction.Build((Stream)filestream);
+                    buildAction.Build(filestream);
                     filestream.Close();
                 }
             }
@@ -279,7 +279,7 @@ namespace Mivavia.Jalvabex.Observer.Pull
             #region Rewrite includes
             Log.Debug1(group: "pull", data: "package.yaml registry retag");
             Fio.IFile file = new Fio.File();
-            file.Reader.Read(Package);
+            file.Reader.Read(packagePath);
             {
                 // With no container includes nothing is rewritten, and the files archive below is
                 // still built.
@@ -290,26 +290,26 @@ namespace Mivavia.Jalvabex.Observer.Pull
                 else
                 {
                     Log.Info(group: "pull", data: "rewrite container includes");
-                    Fio.ITree ConTree = file.Tree.GetSubTree("includes.containers");
-                    IList<string> listOfKeys = ConTree.GetAllKeys();
+                    Fio.ITree containers = file.Tree.GetSubTree("includes.containers");
+                    IList<string> listOfKeys = containers.GetAllKeys();
                     IList<string> listOfContainers = new List<string>();
                     PodmanManager podman = new PodmanManager();
                     // Each container name kept once, as for the batches.
                     for (int i = 0; i < listOfKeys.Count; i++)
                     {
-                        string oldElement = listOfKeys[i].Split('.')[0];
-                        if (!listOfContainers.Contains(oldElement)) listOfContainers.Add(oldElement);
+                        string name = listOfKeys[i].Split('.')[0];
+                        if (!listOfContainers.Contains(name)) listOfContainers.Add(name);
                     }
 
                     foreach (string containerName in listOfContainers)
                     {
                         //Image
-                        string imageToRetage = ConTree.GetSubTree(containerName).GetElement("image");
+                        string imageToRetag = containers.GetSubTree(containerName).GetElement("image");
                         //tag
-                        string imageTagToRetage = ConTree.GetSubTree(containerName).GetElement("tag");
-                        Log.Info(group: "pull", data: "from: " + imageToRetage);
+                        string imageTagToRetag = containers.GetSubTree(containerName).GetElement("tag");
+                        Log.Info(group: "pull", data: "from: " + imageToRetag);
 
-                        string newImage = registry + imageToRetage;
+                        string newImage = registry + imageToRetag;
 
                         Log.Info(group: "jalvabex", data: "Try to process docker image");
 
@@ -327,28 +327,28 @@ namespace Mivavia.Jalvabex.Observer.Pull
                                 // All three values are checked before any podman call. One bad
                                 // entry ends the whole method, so later containers are neither
                                 // mirrored nor rewritten, and package.yaml is not written.
-                                if (!IsSafeImageArgument(imageToRetage) || !IsSafeImageArgument(imageTagToRetage) || !IsSafeImageArgument(newImage))
+                                if (!IsSafeImageArgument(imageToRetag) || !IsSafeImageArgument(imageTagToRetag) || !IsSafeImageArgument(newImage))
                                 {
-                                    Log.Warning(group: "pull", data: "Invalid image reference: " + imageToRetage);
+                                    Log.Warning(group: "pull", data: "Invalid image reference: " + imageToRetag);
                                     return;
                                 }
 
                                 // The reference is "image:tag". With a tag of "x" and a registry
                                 // of "reg/", "app" is pulled as "app:x", tagged "reg/app:x" and
                                 // pushed there.
-                                string pullCommand = "pull " + imageToRetage + ":" + imageTagToRetage;
+                                string pullCommand = "pull " + imageToRetag + ":" + imageTagToRetag;
                                 Log.Debug1(group: "jalvabex", data: pullCommand);
-                                string pull = podman.RunProcessString("podman", "pull " + imageToRetage + ":" + imageTagToRetage);
+                                string pull = podman.RunProcessString("podman", pullCommand);
                                 Log.Info(group: "jalvabex", data: pull);
 
-                                string tagCommand = "tag " + imageToRetage + ":" + imageTagToRetage + " " + newImage + ":" + imageTagToRetage;
+                                string tagCommand = "tag " + imageToRetag + ":" + imageTagToRetag + " " + newImage + ":" + imageTagToRetag;
                                 Log.Debug1(group: "jalvabex", data: tagCommand);
-                                string tag = podman.RunProcessString("podman", "tag " + imageToRetage + ":" + imageTagToRetage + " " + newImage + ":" + imageTagToRetage);
+                                string tag = podman.RunProcessString("podman", tagCommand);
                                 Log.Info(group: "jalvabex", data: tag);
 
-                                string pushCommand = "push " + newImage + ":" + imageTagToRetage;
+                                string pushCommand = "push " + newImage + ":" + imageTagToRetag;
                                 Log.Debug1(group: "jalvabex", data: pushCommand);
-                                string push = podman.RunProcessString("podman", "push " + newImage + ":" + imageTagToRetage);
+                                string push = podman.RunProcessString("podman", pushCommand);
                                 Log.Info(group: "jalvabex", data: push);
                             }
                             catch (Exception ex)
@@ -362,25 +362,25 @@ namespace Mivavia.Jalvabex.Observer.Pull
                         // without throwing.
                         file.Tree.SetElement(new string[] { "includes", "containers", containerName, "image" }, newImage);
                     }
-                    file.Writer.Write(Package, file.Tree);
+                    file.Writer.Write(packagePath, file.Tree);
                 }
 
                 // This re-reads the tree in memory, so it sees the rewritten images as well.
                 if (file.Tree.GetSubTree("includes").GetAllKeys().FirstOrDefault(s => s.Contains("files")) != null)
                 {
                     #region Compress
-                    Fio.ITree FilesSubTree = file.Tree.GetSubTree("includes.files");
-                    IList<string> filesList = FilesSubTree.GetAllKeys();
+                    Fio.ITree filesTree = file.Tree.GetSubTree("includes.files");
+                    IList<string> filesList = filesTree.GetAllKeys();
                     Dictionary<string, string> toCompress = new Dictionary<string, string>();
                     foreach (string fileItem in filesList)
                     {
-                        string relativeFilepath = FilesSubTree.GetElement(fileItem);
+                        string relativeFilepath = filesTree.GetElement(fileItem);
 
                         Log.Debug1(group: "pull", data: "File to compress " + relativeFilepath);
                         string filePath = value.WorkspaceInfo.Path + Path.DirectorySeparatorChar + relativeFilepath;
                         // Entries that resolve outside the workspace are left out of the archive,
                         // with a warning, rather than failing the pull.
-                        if (!IsInsideFolder((string)value.WorkspaceInfo.Path, filePath))
+                        if (!IsInsideFolder(value.WorkspaceInfo.Path, filePath))
                         {
                             Log.Warning(group: "pull", data: "File outside of package workspace skipped: " + relativeFilepath);
                             continue;
@@ -394,7 +394,7 @@ namespace Mivavia.Jalvabex.Observer.Pull
                         // Docs and logo are added only when "includes.files" exists, because they
                         // sit inside that branch.
                         string docsPath = value.WorkspaceInfo.Path + Path.DirectorySeparatorChar + (string)file.Tree.GetElement("docs");
-                        if (IsInsideFolder((string)value.WorkspaceInfo.Path, docsPath))
+                        if (IsInsideFolder(value.WorkspaceInfo.Path, docsPath))
                         {
                             toCompress.Add((string)file.Tree.GetElement("docs"), docsPath);
                             Log.Debug1(group: "pull", data: "File to compress " + file.Tree.GetElement("docs"));
@@ -407,7 +407,7 @@ namespace Mivavia.Jalvabex.Observer.Pull
                     if (file.Tree.GetElement("logo") != null)
                     {
                         string logoPath = value.WorkspaceInfo.Path + Path.DirectorySeparatorChar + (string)file.Tree.GetElement("logo");
-                        if (IsInsideFolder((string)value.WorkspaceInfo.Path, logoPath))
+                        if (IsInsideFolder(value.WorkspaceInfo.Path, logoPath))
                         {
                             toCompress.Add((string)file.Tree.GetElement("logo"), logoPath);
                             Log.Debug1(group: "pull", data: "File to compress " + file.Tree.GetElement("logo"));

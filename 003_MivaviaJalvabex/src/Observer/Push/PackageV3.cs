@@ -49,28 +49,28 @@ namespace Mivavia.Jalvabex.Observer.Push
 
 			// Packages with any other apiversion are left to other observers and produce no upload
 			// here.
-			if(tree.GetElement("apiversion")!="mivavia/kubeops/jalvabex/package/v3")
+			if(tree.GetElement("apiversion")!=FileDefinition.PACKAGE_V3)
 				return;
 
-			string dir=value.PushWorkspaceInfo.Path+"/package.yaml";
+			string packagePath=value.PushWorkspaceInfo.Path+"/package.yaml";
 
 			//-----Registry	
 
 			ITree dispResponse=value.Network.GetDispatcherResponse();
 			if(dispResponse==null)
 				throw new AppException(0, "Login Service is currently not available. Please try again later.");
-			Mivavia.Jalvabex.Network.AuthenticationID a=value.Network.GetAuthenticationID();
+			Mivavia.Jalvabex.Network.AuthenticationID authentication=value.Network.GetAuthenticationID();
 
 			// The prefix ends in "<username>/" so it can be placed directly before an image name.
 			string registryPrefix=string.Empty;
 
 			//test, if publicHub and user !=null
-			if(a!=null && value.PublicHub) {
+			if(authentication!=null && value.PublicHub) {
 				// A null Username makes ToLower throw NullReferenceException, which is reported to
 				// the user as missing login.
 				try{
 					registryPrefix=dispResponse.GetElement("public_registry");
-					registryPrefix+=a.Username.ToLower()+"/";
+					registryPrefix+=authentication.Username.ToLower()+"/";
 					Log.Info("push", "Push to public Registry "+registryPrefix);
 				} catch(NullReferenceException) {
 					throw new AppException(400, "Push command requires login.");
@@ -82,7 +82,7 @@ namespace Mivavia.Jalvabex.Observer.Push
 				// fails here and surfaces as a login error.
 				try{
 					registryPrefix=dispResponse.GetElement("private_registry");
-					registryPrefix+=a.Username.ToLower()+"/";
+					registryPrefix+=authentication.Username.ToLower()+"/";
 					Log.Info("push", "Push to Private Registry "+registryPrefix);
 				} catch(NullReferenceException) {
 					throw new AppException(400, "Push command requires login.");
@@ -90,30 +90,30 @@ namespace Mivavia.Jalvabex.Observer.Push
 			}
 
 			Log.Debug1("push", "batch.yaml registry retag");
-			string temFilePath=value.PushWorkspaceInfo.Path+"/installation.batch";
-			if(System.IO.File.Exists(temFilePath))
+			string installationBatchPath=value.PushWorkspaceInfo.Path+"/installation.batch";
+			if(System.IO.File.Exists(installationBatchPath))
 			{
-				Mivavia.Workspace.Manager wst=new Mivavia.Workspace.Manager(value.PushWorkspaceInfo.Path, true);
-				Mivavia.Workspace.Info wsfInfo=wst.CreateAndExtractTgz("installbatch", System.IO.File.OpenRead(temFilePath));
-				Log.Debug1("push", "Workspace: batch"+wsfInfo.Path);
-				string fileBatchPath=wsfInfo.Path+"/batch.yaml";
-				Mivavia.Fio.File fb=new Mivavia.Fio.File();
-				fb.Reader.Read(fileBatchPath);
+				Mivavia.Workspace.Manager batchManager=new Mivavia.Workspace.Manager(value.PushWorkspaceInfo.Path, true);
+				Mivavia.Workspace.Info batchWorkspace=batchManager.CreateAndExtractTgz("installbatch", System.IO.File.OpenRead(installationBatchPath));
+				Log.Debug1("push", "Workspace: batch"+batchWorkspace.Path);
+				string fileBatchPath=batchWorkspace.Path+"/batch.yaml";
+				Mivavia.Fio.File batchFile=new Mivavia.Fio.File();
+				batchFile.Reader.Read(fileBatchPath);
 				//rewrite container
-				if(fb.Tree.GetSubTree("import").GetAllKeys().FirstOrDefault(s=>s.Contains("containers"))==null)
+				if(batchFile.Tree.GetSubTree("import").GetAllKeys().FirstOrDefault(s=>s.Contains("containers"))==null)
 				{
 					Log.Info("jalvabex", "Property 'import.containers' does not exist.");
 				}
 				else
 				{
 					Log.Info("jalvabex", "rewrite container includes");
-					ITree subTree=fb.Tree.GetSubTree("import.containers");
-					IList<string> batchHostKeys=subTree.GetAllKeys();
+					ITree subTree=batchFile.Tree.GetSubTree("import.containers");
+					IList<string> batchContainerKeys=subTree.GetAllKeys();
 					IList<string> batchKeys=new List<string>();
 					// Each key such as "web.image" or "web.tag" gives its container name, and each
 					// name is kept once, whatever the number of keys of its container.
-					for (int i = 0; i < batchHostKeys.Count; i++) {
-						string container_name = batchHostKeys[i].Split('.')[0];
+					for (int i = 0; i < batchContainerKeys.Count; i++) {
+						string container_name = batchContainerKeys[i].Split('.')[0];
 						if (!batchKeys.Contains(container_name)) batchKeys.Add(container_name);
 					}
 					foreach(string s in batchKeys)
@@ -123,56 +123,56 @@ namespace Mivavia.Jalvabex.Observer.Push
 						imageName=registryPrefix+imageName;
 						Log.Info("jalvabex", "rewrite to: "+imageName);
 						//rewrite
-						fb.Tree.SetElement(new[]{"import", "containers", s, "image"}, imageName);
+						batchFile.Tree.SetElement(new[]{"import", "containers", s, "image"}, imageName);
 					}
-					fb.Writer.Write(fileBatchPath, fb.Tree);
+					batchFile.Writer.Write(fileBatchPath, batchFile.Tree);
 				}
 
-				Mivavia.Project.BatchEngine.Action a1=new Mivavia.Project.BatchEngine.Action(value.Config.GetSpecPlugins().FullName, new Mivavia.Workspace.Manager(wsfInfo.Path, true), new Tree());
+				Mivavia.Project.BatchEngine.Action buildAction=new Mivavia.Project.BatchEngine.Action(value.Config.GetSpecPlugins().FullName, new Mivavia.Workspace.Manager(batchWorkspace.Path, true), new Tree());
 
 				using Stream batchStream = System.IO.File.OpenRead(fileBatchPath);
 
-				a1.Build(batchStream);
+				buildAction.Build(batchStream);
 				batchStream.Close();
 
 				// The rebuilt batch is copied one level up, out of the extraction folder, before
 				// Cleanup removes that folder.
-				System.IO.File.Copy($"{wsfInfo.Path}/installation.batch", $"{wsfInfo.Path}/../installation.batch", true);
-				wst.Cleanup();
+				System.IO.File.Copy($"{batchWorkspace.Path}/installation.batch", $"{batchWorkspace.Path}/../installation.batch", true);
+				batchManager.Cleanup();
 			}
 
 			// Set only when the package declares both containers and files; otherwise the original
 			// stream is uploaded unchanged.
 			bool retagPkg=false;
 			Log.Debug1("push", "package.yaml registry retag");
-			Mivavia.Fio.File fp=new Mivavia.Fio.File();
-			fp.Reader.Read(dir);
+			Mivavia.Fio.File packageFile=new Mivavia.Fio.File();
+			packageFile.Reader.Read(packagePath);
 			//rewrite container
-			if(fp.Tree.GetSubTree("includes").GetAllKeys().FirstOrDefault(s=>s.Contains("containers"))==null)
+			if(packageFile.Tree.GetSubTree("includes").GetAllKeys().FirstOrDefault(s=>s.Contains("containers"))==null)
 			{
 				Log.Info("jalvabex", "Property 'includes.containers' does not exist.");
 			}
 			else
 			{
 				Log.Info("jalvabex", "rewrite container includes");
-				ITree subTree2=fp.Tree.GetSubTree("includes.containers");
-				IList<string> host_keys=subTree2.GetAllKeys();
+				ITree containers=packageFile.Tree.GetSubTree("includes.containers");
+				IList<string> containerKeys=containers.GetAllKeys();
 				IList<string> keys=new List<string>();
 				// NEW CONTAINERS LIST
-				PodmanManager pm2=new PodmanManager();
+				PodmanManager podman=new PodmanManager();
 				// As for batch.yaml, each key's part before the first '.' is the container name,
 				// kept once.
-				for (int i = 0; i < host_keys.Count; i++) {
-					string container_name = host_keys[i].Split('.')[0];
+				for (int i = 0; i < containerKeys.Count; i++) {
+					string container_name = containerKeys[i].Split('.')[0];
 					if (!keys.Contains(container_name)) keys.Add(container_name);
 				}
-				string images = pm2.RunProcessString("podman", "images", false);
+				string images = podman.RunProcessString("podman", "images", false);
 				Log.Debug1("jalvabex", images);
 				string[] image_list = images.Split(Environment.NewLine);
 				foreach(string s in keys)
 				{
-					string imageName=subTree2.GetSubTree(s).GetElement("image");
-					string imageVersion=subTree2.GetSubTree(s).GetElement("tag");
+					string imageName=containers.GetSubTree(s).GetElement("image");
+					string imageVersion=containers.GetSubTree(s).GetElement("tag");
 
 					Log.Debug1("jalvabex", "from: "+imageName);
 					string imageNameNew=registryPrefix+imageName;
@@ -185,12 +185,12 @@ namespace Mivavia.Jalvabex.Observer.Push
 						Log.Error("jalvabex", "Invalid image reference: "+imageName+":"+imageVersion);
 						return;
 					}
-					if (pm2.CheckPodman())
+					if (podman.CheckPodman())
 					{
 					  // TAG THE CONTAINERS TO THE PRIVATE REGISTRY if the user owns the registry
 					  //check if container exist. 
 					  try{
-						bool download_container = false;
+						bool isImageAvailable = false;
 						// The names are escaped so dots and other characters in them match
 						// literally. The pattern expects repository and tag as the first two
 						// whitespace-separated columns of each line of the 'podman images'
@@ -205,59 +205,58 @@ namespace Mivavia.Jalvabex.Observer.Push
 
 							if (r.IsMatch(line))
 							{
-								// Despite its name, true here means the image is already present
-								// locally and the pull is skipped.
-								download_container = true;
+								// The image is already present locally, so the pull is skipped.
+								isImageAvailable = true;
 								Log.Debug1("jalvabex","Image "+imageName+":"+imageVersion+" is locally available. Skipping 'podman pull'...");
 								break;
 							}
 						}
-						if(!download_container){
-							string cm1 = "pull " + imageName+":"+imageVersion;
-							Log.Debug1("jalvabex", cm1);
-							string exe1 = pm2.RunProcessString("podman", "pull " + imageName + ":" + imageVersion, false);
+						if(!isImageAvailable){
+							string pullCommand = "pull " + imageName+":"+imageVersion;
+							Log.Debug1("jalvabex", pullCommand);
+							string pullOutput = podman.RunProcessString("podman", pullCommand, false);
 							// Failure is detected only by this text appearing in podman's output,
 							// so an error worded differently is treated as success.
-							Regex r1 = new Regex(@"(?s:.)*(Error: error pulling image)(?s:.)*");
-							if (r1.IsMatch(exe1))
+							Regex pullError = new Regex(@"(?s:.)*(Error: error pulling image)(?s:.)*");
+							if (pullError.IsMatch(pullOutput))
 							{
-								Log.Error("jalvabex", "Pulling image failed! \n" + exe1);
+								Log.Error("jalvabex", "Pulling image failed! \n" + pullOutput);
 								return;
 							}
 							else
 							{
-								Log.Debug1("jalvabex", "OutPutPull: " + exe1);
+								Log.Debug1("jalvabex", "OutPutPull: " + pullOutput);
 							}
 						}
 						// The new tag keeps the original version; only the name gains the registry
 						// prefix, for example "app:1.2" becomes "<prefix>app:1.2".
-						string cm2 =                          "tag " + imageName + ":" + imageVersion + " " + imageNameNew + ":" + imageVersion;
-						Log.Debug1("jalvabex", cm2);
-						string exe2 = pm2.RunProcessString("podman", "tag " + imageName + ":" + imageVersion + " " + imageNameNew + ":" + imageVersion, false);
-						Regex r2 = new Regex(@"(?s:.)*(Error: unable to find)(?s:.)*");
-						if (r2.IsMatch(exe2))
+						string tagCommand = "tag " + imageName + ":" + imageVersion + " " + imageNameNew + ":" + imageVersion;
+						Log.Debug1("jalvabex", tagCommand);
+						string tagOutput = podman.RunProcessString("podman", tagCommand, false);
+						Regex tagError = new Regex(@"(?s:.)*(Error: unable to find)(?s:.)*");
+						if (tagError.IsMatch(tagOutput))
 						{
-							Log.Error("jalvabex", "Tagging image failed! \n" + exe2);
+							Log.Error("jalvabex", "Tagging image failed! \n" + tagOutput);
 							return;
 						}
 						else
 						{
-							Log.Debug1("jalvabex", "OutPutTag: " + exe2);
+							Log.Debug1("jalvabex", "OutPutTag: " + tagOutput);
 						}
-						string cm3 =                                                          "push " + imageNameNew + ":" + imageVersion;
-						Log.Debug1("jalvabex", cm3);
-						string exe3 = pm2.RunProcessString("podman", "push " + imageNameNew + ":" + imageVersion, false);
+						string pushCommand = "push " + imageNameNew + ":" + imageVersion;
+						Log.Debug1("jalvabex", pushCommand);
+						string pushOutput = podman.RunProcessString("podman", pushCommand, false);
 						// Any "Error: " in the push output counts as a failure, such as a refused
 						// access or a network error.
-						Regex r3 = new Regex(@"(?s:.)*(Error: )(?s:.)*");
-						if (r3.IsMatch(exe3))
+						Regex pushError = new Regex(@"(?s:.)*(Error: )(?s:.)*");
+						if (pushError.IsMatch(pushOutput))
 						{
-							Log.Error("jalvabex", "Pushing image failed! \n" + exe3);
+							Log.Error("jalvabex", "Pushing image failed! \n" + pushOutput);
 							return;
 						}
 						else
 						{
-							Log.Debug1("jalvabex", "OutPutPush: " + exe3);
+							Log.Debug1("jalvabex", "OutPutPush: " + pushOutput);
 						}
 					  } catch(Exception e) {
 						throw new AppException(0,e.Message);
@@ -267,39 +266,39 @@ namespace Mivavia.Jalvabex.Observer.Push
 						return;
 					}
 					//rewrite
-					fp.Tree.SetElement(new[]{"includes", "containers", s, "image"}, imageNameNew);
+					packageFile.Tree.SetElement(new[]{"includes", "containers", s, "image"}, imageNameNew);
 				}
 				// Written only after every image has been tagged and pushed, so package.yaml never
 				// points at an image that failed to reach the registry.
-				fp.Writer.Write(dir, fp.Tree);
+				packageFile.Writer.Write(packagePath, packageFile.Tree);
 
 				//Upload Package
-				if(fp.Tree.GetSubTree("includes").GetAllKeys().FirstOrDefault(s=>s.Contains("files"))!=null)
+				if(packageFile.Tree.GetSubTree("includes").GetAllKeys().FirstOrDefault(s=>s.Contains("files"))!=null)
 				{
-					ITree temSubTree=fp.Tree.GetSubTree("includes.files");
-					IList<string> pKeys=temSubTree.GetAllKeys();
-					Dictionary<string, string> fsDic=new Dictionary<string, string>();
-					foreach(string s in pKeys)
+					ITree filesTree=packageFile.Tree.GetSubTree("includes.files");
+					IList<string> fileKeys=filesTree.GetAllKeys();
+					Dictionary<string, string> filesToCompress=new Dictionary<string, string>();
+					foreach(string s in fileKeys)
 					{
-						string f2=temSubTree.GetElement(s);
+						string fileName=filesTree.GetElement(s);
 						// Each archive entry is keyed by its path relative to the workspace; a
 						// file listed twice makes Add throw.
-						fsDic.Add(f2, value.PushWorkspaceInfo.Path+Path.DirectorySeparatorChar+f2);
+						filesToCompress.Add(fileName, value.PushWorkspaceInfo.Path+Path.DirectorySeparatorChar+fileName);
 					}
-					Tgz.Compress(value.PushWorkspaceInfo.Path+Path.DirectorySeparatorChar+"package.upload", fsDic);
+					Tgz.Compress(value.PushWorkspaceInfo.Path+Path.DirectorySeparatorChar+"package.upload", filesToCompress);
 					retagPkg=true;
 				}
 			}
 			//package or new package.upload
-			string upPath=string.Empty;
+			string uploadPath=string.Empty;
 			// When retagging happened but package.upload is missing, nothing is uploaded and no
 			// error is raised.
 			if(retagPkg)
 			{
-				upPath=value.PushWorkspaceInfo.Path+"/package.upload";
-				if(System.IO.File.Exists(upPath))
+				uploadPath=value.PushWorkspaceInfo.Path+"/package.upload";
+				if(System.IO.File.Exists(uploadPath))
 				{
-                  value.Network.Push(System.IO.File.OpenRead(upPath), value.PublicHub);
+                  value.Network.Push(System.IO.File.OpenRead(uploadPath), value.PublicHub);
 				}
 			}
 			//only batch exist

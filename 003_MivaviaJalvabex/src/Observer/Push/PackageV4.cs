@@ -32,20 +32,20 @@ namespace Mivavia.Jalvabex.Observer.Push
         public void OnNext(Data.Push value)
         {
             Log.Debug1("push", "Workspace: batch" + value.PushWorkspaceInfo.Path);
-            ITree file = FileValidator.Validate(System.IO.File.OpenRead(value.PushWorkspaceInfo.Path + "/package.yaml"));
+            ITree packageTree = FileValidator.Validate(System.IO.File.OpenRead(value.PushWorkspaceInfo.Path + "/package.yaml"));
             // Any other apiversion is left alone. This observer returns without retagging or
             // pushing.
-            if (file.GetElement("apiversion") != "mivavia/kubeops/jalvabex/package/v4") return;
+            if (packageTree.GetElement("apiversion") != FileDefinition.PACKAGE_V4) return;
 
-            string path = value.PushWorkspaceInfo.Path + "/package.yaml";
+            string packagePath = value.PushWorkspaceInfo.Path + "/package.yaml";
 
             Network.Network network = new Network.Network(value.Config.GetUserDirectory(), value.Config.GetSpecHub(), "3", value.AppVersion, value.AppSessionUID);
-            ITree resp = network.GetDispatcherResponse();
-            if(resp == null){
+            ITree dispatcherResponse = network.GetDispatcherResponse();
+            if(dispatcherResponse == null){
                 throw new AppException(0, "Login Service is currently not available. Please try again later.");
             }
             
-            string Registry = string.Empty;
+            string registry = string.Empty;
             AuthenticationID authenticationID = network.GetAuthenticationID();
             if(authenticationID == null)   {
                 throw new AppException(0, "You must be logged in to push packages");
@@ -54,12 +54,12 @@ namespace Mivavia.Jalvabex.Observer.Push
             // and private registry.
             if(authenticationID != null && value.PublicHub){
                 try {
-                    Registry = resp.GetElement("public_registry");
+                    registry = dispatcherResponse.GetElement("public_registry");
                     // The username is lowercased because OCI repository names must be lowercase.
                     // The registry prefix ends with "<user>/".
-                    Registry = Registry + authenticationID.Username.ToLower() + "/";
+                    registry = registry + authenticationID.Username.ToLower() + "/";
 
-                    Log.Info("push", "Push to public Registry" + Registry);
+                    Log.Info("push", "Push to public Registry" + registry);
                 } catch ( NullReferenceException ) {
                     // A NullReferenceException here means the dispatcher response had no registry
                     // entry. It is reported as a login problem with code 400.
@@ -67,41 +67,41 @@ namespace Mivavia.Jalvabex.Observer.Push
                 }
             } else {
                 try {
-                    Registry = resp.GetElement("private_registry");
-                    Registry = Registry + authenticationID.Username.ToLower() + "/";
+                    registry = dispatcherResponse.GetElement("private_registry");
+                    registry = registry + authenticationID.Username.ToLower() + "/";
 
-                    Log.Info("push", "Push to Private Registry" + Registry);
+                    Log.Info("push", "Push to Private Registry" + registry);
                 } catch ( NullReferenceException ) {
                     throw new AppException(400, "Push command requires login.");
                 }     
             }
 
             Log.Debug1("push", "batch.yaml registry retag");
-            string installation = value.PushWorkspaceInfo.Path + "/installation.batch";
-            string update = value.PushWorkspaceInfo.Path + "/update.batch";
-            string rollback = value.PushWorkspaceInfo.Path + "/delete.batch";
+            string installationBatch = value.PushWorkspaceInfo.Path + "/installation.batch";
+            string updateBatch = value.PushWorkspaceInfo.Path + "/update.batch";
+            string deleteBatch = value.PushWorkspaceInfo.Path + "/delete.batch";
             // The three batches are rewritten before package.yaml. A batch file that does not
             // exist is skipped without error.
-            retagBatchYaml(installation, value, Registry);
-            retagBatchYaml(update, value, Registry);
-            retagBatchYaml(rollback, value, Registry);
+            retagBatchYaml(installationBatch, value, registry);
+            retagBatchYaml(updateBatch, value, registry);
+            retagBatchYaml(deleteBatch, value, registry);
             
             Log.Debug1("push", "package.yaml registry retag");
-            IFile file2 = new Mivavia.Fio.File();
-            file2.Reader.Read(path);
-            var Push = false;
-            IList<string> containerlist = new List<string>();
-            if(file2.Tree.GetSubTree("includes").GetAllKeys().FirstOrDefault(s => s.Contains("containers")) == null){
+            IFile packageFile = new Mivavia.Fio.File();
+            packageFile.Reader.Read(packagePath);
+            var retagPkg = false;
+            IList<string> containerNames = new List<string>();
+            if(packageFile.Tree.GetSubTree("includes").GetAllKeys().FirstOrDefault(s => s.Contains("containers")) == null){
                 Log.Info("jalvabex", "Property 'includes.containers' does not exist.");
             }else{
                 Log.Info("jalvabex", "rewrite container includes");
-                ITree containerlist2 = file2.Tree.GetSubTree("includes.containers");
-                IList<string> containerindex = containerlist2.GetAllKeys();
+                ITree containers = packageFile.Tree.GetSubTree("includes.containers");
+                IList<string> containerKeys = containers.GetAllKeys();
                 // Each key keeps the part before the first dot, once. For example, "web.image" and
                 // "web.tag" give the single id "web".
-                for (int i=0; i < containerindex.Count; i++){
-                    string a = containerindex[i].Split('.')[0];
-                    if (!containerlist.Contains(a)) containerlist.Add(a);
+                for (int i=0; i < containerKeys.Count; i++){
+                    string containerName = containerKeys[i].Split('.')[0];
+                    if (!containerNames.Contains(containerName)) containerNames.Add(containerName);
                 }
                 PodmanManager manager = new PodmanManager();
                 string output = manager.RunProcessString("podman", "images", false);
@@ -109,16 +109,15 @@ namespace Mivavia.Jalvabex.Observer.Push
                 string[] outputArray = output.Split(Environment.NewLine);
 
 
-                foreach (var el in containerlist)
+                foreach (var containerName in containerNames)
                 {
-                    string id = el;
-                    string imagestring = containerlist2.GetSubTree(el).GetElement("image");
-                    string tag = containerlist2.GetSubTree(el).GetElement("tag");
+                    string imagestring = containers.GetSubTree(containerName).GetElement("image");
+                    string tag = containers.GetSubTree(containerName).GetElement("tag");
                     Log.Debug1("jalvabex", "from: " + imagestring);
                     // The colon becomes an underscore, so a registry port in the source name stays
-                    // inside the new repository path. For example, Registry "hub/alice/" with
+                    // inside the new repository path. For example, registry "hub/alice/" with
                     // image "host:5000/app" gives "hub/alice/host_5000/app".
-                    string newImage = Registry + imagestring.Replace(":","_");
+                    string newImage = registry + imagestring.Replace(":","_");
                     Log.Debug1("jalvabex", "rewrite to: " + newImage);
                     if(manager.CheckPodman()){
                         try
@@ -127,7 +126,7 @@ namespace Mivavia.Jalvabex.Observer.Push
                                 throw new Exception("Invalid image reference " + imagestring + ":" + tag);
 
                             string arguments;
-                            string ImageOutput;
+                            string imageOutput;
                             // If image is locally available, just tag and push it to the remote/private registry
                             // If image is NOT locally available:
                             // 1. Pull image
@@ -156,36 +155,36 @@ namespace Mivavia.Jalvabex.Observer.Push
                             {
                                 arguments = "pull " + imagestring + ":" + tag;
                                 Log.Debug1("jalvabex", arguments);
-                                ImageOutput = manager.RunProcessString("podman", "pull " + imagestring + ":" + tag, false);
-                                Log.Debug1("jalvabex", "OutPutPull: " + ImageOutput);
+                                imageOutput = manager.RunProcessString("podman", arguments, false);
+                                Log.Debug1("jalvabex", "OutPutPull: " + imageOutput);
 
                                 // RunProcessString returns only the text output, so a failure is
                                 // recognised by the error text podman prints, not by an exit code.
                                 Regex imageErrorPull = new Regex("(?s:.)*(Error: error pulling image)(?s:.)*");
 
-                                if (imageErrorPull.IsMatch(ImageOutput))
+                                if (imageErrorPull.IsMatch(imageOutput))
                                     throw new Exception("Pulling image " + imagestring +" failed");
                             }
 
                             arguments = "tag " + imagestring + ":" + tag + " " + newImage + ":" + tag;
                                 Log.Debug1("jalvabex", arguments);
-                                ImageOutput = manager.RunProcessString("podman", "tag " + imagestring + ":" + tag + " " + newImage + ":" + tag, false);
-                                Log.Debug1("jalvabex", "OutPutTag: " + ImageOutput);
+                                imageOutput = manager.RunProcessString("podman", arguments, false);
+                                Log.Debug1("jalvabex", "OutPutTag: " + imageOutput);
 
                                 Regex imageErrorTag = new Regex("(?s:.)*(Error: unable to find)(?s:.)*");
 
-                                if (imageErrorTag.IsMatch(ImageOutput))
+                                if (imageErrorTag.IsMatch(imageOutput))
                                     throw new Exception("Tagging image " + imagestring + " to " + newImage + " failed");
 
                                 arguments = "push " + newImage + ":" + tag;
                                 Log.Debug1("jalvabex", arguments);
-                                ImageOutput = manager.RunProcessString("podman", "push " + newImage + ":" + tag, false);
+                                imageOutput = manager.RunProcessString("podman", arguments, false);
 
                                 // Any "Error: " in the push output counts as a failure. This check
                                 // is broader than the pull and tag checks.
                                 Regex imageError = new Regex("(?s:.)*(Error: )(?s:.)*");
-                                Log.Debug1("jalvabex", "OutPutPush: " + ImageOutput);
-                                if (imageError.IsMatch(ImageOutput))
+                                Log.Debug1("jalvabex", "OutPutPush: " + imageOutput);
+                                if (imageError.IsMatch(imageOutput))
                                     throw new Exception("Pushing image " + newImage + " failed");
                         }
                         catch (Exception ex)
@@ -201,15 +200,15 @@ namespace Mivavia.Jalvabex.Observer.Push
                     // The image reference is rewritten only after its push succeeded. One failure
                     // aborts the whole method before the write below, so package.yaml stays
                     // unchanged on disk.
-                    file2.Tree.SetElement(new string[]{"includes","containers",id,"image"}, newImage);
+                    packageFile.Tree.SetElement(new string[]{"includes","containers",containerName,"image"}, newImage);
                 }
                 // package.yaml is saved with the new references before the archive is built, so a
                 // file listed under includes.files reads the rewritten version.
-                file2.Writer.Write(path, file2.Tree);
-                if(file2.Tree.GetSubTree("includes").GetAllKeys().FirstOrDefault(s => s.Contains("files")) != null){
+                packageFile.Writer.Write(packagePath, packageFile.Tree);
+                if(packageFile.Tree.GetSubTree("includes").GetAllKeys().FirstOrDefault(s => s.Contains("files")) != null){
 
 
-                    ITree fileset = file2.Tree.GetSubTree("includes.files");
+                    ITree fileset = packageFile.Tree.GetSubTree("includes.files");
 
                     IList<string> filelist = fileset.GetAllKeys();
 
@@ -226,32 +225,32 @@ namespace Mivavia.Jalvabex.Observer.Push
                         // ArgumentException.
                         filestocompress.Add(item , value.PushWorkspaceInfo.Path + Path.DirectorySeparatorChar +  item);
                     }
-                    if(file2.Tree.GetElement("docs") != null){
-                        filestocompress.Add( file2.Tree.GetElement("docs") ,
-                        value.PushWorkspaceInfo.Path + Path.DirectorySeparatorChar + file2.Tree.GetElement("docs") );
-                        Log.Debug1( "push",  "File to compress " + file2.Tree.GetElement("docs"));
+                    if(packageFile.Tree.GetElement("docs") != null){
+                        filestocompress.Add( packageFile.Tree.GetElement("docs") ,
+                        value.PushWorkspaceInfo.Path + Path.DirectorySeparatorChar + packageFile.Tree.GetElement("docs") );
+                        Log.Debug1( "push",  "File to compress " + packageFile.Tree.GetElement("docs"));
                     }       
 
-                        if(file2.Tree.GetElement("logo") != null){
-                        filestocompress.Add(  file2.Tree.GetElement("logo") ,
-                        value.PushWorkspaceInfo.Path + Path.DirectorySeparatorChar + file2.Tree.GetElement("logo") );
-                        Log.Debug1(  "push" , "File to compress " + file2.Tree.GetElement("logo"));
+                        if(packageFile.Tree.GetElement("logo") != null){
+                        filestocompress.Add(  packageFile.Tree.GetElement("logo") ,
+                        value.PushWorkspaceInfo.Path + Path.DirectorySeparatorChar + packageFile.Tree.GetElement("logo") );
+                        Log.Debug1(  "push" , "File to compress " + packageFile.Tree.GetElement("logo"));
                     }
                     Archive.Tgz.Compress(value.PushWorkspaceInfo.Path + Path.DirectorySeparatorChar + "package.upload", filestocompress);
-                    Push = true;
+                    retagPkg = true;
                 }
 
             }
 
             // Push
-            string Upload = string.Empty;
-            // Push is set only when includes.containers and includes.files both exist. Otherwise
+            string uploadPath = string.Empty;
+            // retagPkg is set only when includes.containers and includes.files both exist. Otherwise
             // the original value.Filestream is uploaded as received.
-            if(Push){
-                Upload = value.PushWorkspaceInfo.Path + "/package.upload";
+            if(retagPkg){
+                uploadPath = value.PushWorkspaceInfo.Path + "/package.upload";
                 // If the archive is missing, nothing is uploaded and no error is raised.
-                if(System.IO.File.Exists(Upload)){
-                    network.Push(System.IO.File.OpenRead(Upload), value.PublicHub);
+                if(System.IO.File.Exists(uploadPath)){
+                    network.Push(System.IO.File.OpenRead(uploadPath), value.PublicHub);
                 }
             }else{
                 network.Push(value.Filestream, value.PublicHub);
@@ -259,21 +258,21 @@ namespace Mivavia.Jalvabex.Observer.Push
         }
 
         /// <summary>
-        /// Extracts one batch archive, prefixes its imported container images with Registry,
+        /// Extracts one batch archive, prefixes its imported container images with registry,
         /// rebuilds it and copies the result back over the original file in the package workspace.
         /// </summary>
-        private void retagBatchYaml(string batch, Data.Push value, string Registry){
-            string tag = "";
+        private void retagBatchYaml(string batch, Data.Push value, string registry){
+            string workspaceName = "";
             string name = batch.Split("/").Last();
             switch(name){
             case "installation.batch":
-                tag = "installbatch";
+                workspaceName = "installbatch";
                 break;
             case "update.batch":
-                tag = "updatebatch";
+                workspaceName = "updatebatch";
                 break;
             case "delete.batch":
-                tag = "deletebatch";
+                workspaceName = "deletebatch";
                 break;
             default:
                 // Only installation.batch, update.batch and delete.batch are accepted. Each one
@@ -282,42 +281,41 @@ namespace Mivavia.Jalvabex.Observer.Push
             }
             if (System.IO.File.Exists(batch)){
                 Mivavia.Workspace.Manager extractor = new Mivavia.Workspace.Manager(value.PushWorkspaceInfo.Path, true);
-                Mivavia.Workspace.Info batchTructure = extractor.CreateAndExtractTgz(tag, System.IO.File.OpenRead(batch));
-                Log.Debug1("push", "Workspace: batch" + batchTructure.Path);
-                string newPath = batchTructure.Path + "/batch.yaml";
+                Mivavia.Workspace.Info batchWorkspace = extractor.CreateAndExtractTgz(workspaceName, System.IO.File.OpenRead(batch));
+                Log.Debug1("push", "Workspace: batch" + batchWorkspace.Path);
+                string batchYamlPath = batchWorkspace.Path + "/batch.yaml";
 
                 IFile file = new Mivavia.Fio.File();
-                file.Reader.Read(newPath);
+                file.Reader.Read(batchYamlPath);
                 if(file.Tree.GetSubTree("import").GetAllKeys().FirstOrDefault(s => s.Contains("containers")) == null){
                     Log.Info("jalvabex", "Property 'includes.containers' does not exist.");
                 }else{
                     Log.Info("jalvabex", "rewrite container includes");
-                    ITree containerlist = file.Tree.GetSubTree("import.containers");
-                    IList<string> containerindex = containerlist.GetAllKeys();
-                    IList<string> containercomplete = new List<string>();
+                    ITree containers = file.Tree.GetSubTree("import.containers");
+                    IList<string> containerKeys = containers.GetAllKeys();
+                    IList<string> containerNames = new List<string>();
                     // Each container id is kept once, as for the package containers.
-                    for (int i=0; i < containerindex.Count; i++){
-                        string a = containerindex[i].Split('.')[0];
-                        if (!containercomplete.Contains(a)) containercomplete.Add(a);
+                    for (int i=0; i < containerKeys.Count; i++){
+                        string containerName = containerKeys[i].Split('.')[0];
+                        if (!containerNames.Contains(containerName)) containerNames.Add(containerName);
                     }
-                    foreach (var el in containercomplete)
+                    foreach (var containerName in containerNames)
                     {
-                        string id = el;
-                        string imagestring = containerlist.GetSubTree(el).GetElement("image");
-                        string tag2 = containerlist.GetSubTree(el).GetElement("tag");
+                        string imagestring = containers.GetSubTree(containerName).GetElement("image");
+                        string tag = containers.GetSubTree(containerName).GetElement("tag");
                         Log.Info("jalvabex", "from: " + imagestring);
                         // Unlike package.yaml, batch image names keep their colon and only get the
                         // registry prefix. They are neither pulled nor pushed here.
-                        imagestring = Registry + imagestring;
+                        imagestring = registry + imagestring;
                         Log.Info("jalvabex", "rewrite to: " + imagestring);
-                        file.Tree.SetElement(new string[]{"import","containers",id,"image"}, imagestring);
+                        file.Tree.SetElement(new string[]{"import","containers",containerName,"image"}, imagestring);
                     }
-                    file.Writer.Write(newPath, file.Tree);
+                    file.Writer.Write(batchYamlPath, file.Tree);
                 }
 
                 // Build action from the new path
-                var action = new Mivavia.Project.BatchEngine.Action(value.Config.GetSpecPlugins().FullName, new Workspace.Manager(batchTructure.Path, true), new Tree()); 
-                using Stream yaml = System.IO.File.OpenRead(newPath);
+                var action = new Mivavia.Project.BatchEngine.Action(value.Config.GetSpecPlugins().FullName, new Workspace.Manager(batchWorkspace.Path, true), new Tree()); 
+                using Stream yaml = System.IO.File.OpenRead(batchYamlPath);
                 action.Build(yaml);
                 // The stream is closed before the copy and cleanup so that the file is no longer
                 // held open.
@@ -325,7 +323,7 @@ namespace Mivavia.Jalvabex.Observer.Push
                 // The rebuilt batch is copied one directory up to replace the original, with
                 // overwrite allowed. This must happen before Cleanup removes the extraction
                 // workspace.
-                System.IO.File.Copy(batchTructure.Path + "/" + name, batchTructure.Path + "/../" + name , true);
+                System.IO.File.Copy(batchWorkspace.Path + "/" + name, batchWorkspace.Path + "/../" + name , true);
                 extractor.Cleanup();
             }
         }

@@ -24,7 +24,7 @@ namespace Mivavia.Jalvabex.Observer.Update
         public void OnNext(Data.Update value)
         {
             // Check if apiversion is supported for this update
-            if (value.PackageTree.GetElement("apiversion") != "mivavia/kubeops/jalvabex/package/v4")
+            if (value.PackageTree.GetElement("apiversion") != FileDefinition.PACKAGE_V4)
             {
                 return;
             }

@@ -24,12 +24,12 @@ namespace Mivavia.Jalvabex.Observer.Actions.Login
                 PodmanManager podmanRunner = new PodmanManager();
                 if (podmanRunner.CheckPodman())
                 {
-                    var check = value.Network.GetDispatcherResponse();
-                    string registry = check.GetElement("public_registry");
+                    var dispatcherTree = value.Network.GetDispatcherResponse();
+                    string registry = dispatcherTree.GetElement("public_registry");
                     Log.Debug1("jalvabex", "login " + registry + " -u " + value.Username + " -p *****", false);
 
                     var result = podmanRunner.RunProcessString("podman", "login " + QuoteArgument(registry) + " -u " + QuoteArgument(value.Username) + " -p " + QuoteArgument(value.Password), false);
-                    if (result.Contains(("Login Succeeded")))
+                    if (result.Contains("Login Succeeded"))
                     {
                         Log.Info("jalvabex", "The login to registry was successful. You are now logged in as " + value.Username + " and can use the public and private registry.", false);
                     }
@@ -40,7 +40,7 @@ namespace Mivavia.Jalvabex.Observer.Actions.Login
 
                         var defaultresult = podmanRunner
                             .RunProcessString("podman", "login " + QuoteArgument(registry) + " -u unknownsina -p DEFAULT_REGISTRY_PASSWORD", false);
-                        if (defaultresult.Contains(("Login Succeeded")))
+                        if (defaultresult.Contains("Login Succeeded"))
                         {
                             Log.Info("jalvabex", "The login to registry was successful. You are now logged in as default user and can use the public hub.", false);
 
