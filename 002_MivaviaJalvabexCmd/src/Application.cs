@@ -351,8 +351,7 @@ namespace Mivavia.Jalvabex.Cmd
 			{
 				// The package.yaml is always taken from the current working directory, not from a
 				// path option.
-				string pathToYaml = Directory.GetCurrentDirectory();
-				pathToYaml += "/package.yaml";
+				string pathToYaml = Directory.GetCurrentDirectory() + "/package.yaml";
 				if ( ! File.Exists(pathToYaml))
 				{
 					Log.Error("jalvabex", "package.yaml not found or exists.");	
