@@ -7,7 +7,7 @@
 # Usage: ./jalvabex.sh COMMAND [OPTIONS]    for example: ./jalvabex.sh version
 set -euo pipefail
 root=$(cd "$(dirname "$0")" && pwd)
-out="$root/002_MivaviaJalvabexCmd/bin/Debug/net10.0"
+out="$root/Mivavia.Jalvabex.Cmd/bin/Debug/net10.0"
 hub="$root/stubs/hub/bin/Debug/net10.0"
 if [ ! -f "$out/jalvabex.dll" ] || [ ! -f "$hub/hub.dll" ]; then
   dotnet build "$root/Jalvabex.sln" --nologo -v q >&2

@@ -50,7 +50,7 @@ namespace Mivavia.Jalvabex.Tests
         /// </summary>
         public string JalvabexIn(string folder, params string[] args)
         {
-            using Process process = Start(Built("002_MivaviaJalvabexCmd", "jalvabex.dll"), folder, args);
+            using Process process = Start(Built("Mivavia.Jalvabex.Cmd", "jalvabex.dll"), folder, args);
             process.StandardInput.Close();
             string output = process.StandardOutput.ReadToEndAsync().Result + process.StandardError.ReadToEnd();
             Assert.True(process.WaitForExit(120000), "jalvabex did not end");

@@ -1,6 +1,6 @@
 // Example of the Formats library: reads a package.yaml through Package.Manager and converts a
 // mivavia/jalvabex/package/v2 file into a mivavia/jalvabex/user/v3 one.
-// dotnet run --project 001_MivaviaFormats/example -- PACKAGE.yaml V2-PACKAGE.yaml CONVERTED.yaml
+// dotnet run --project Mivavia.Formats/example -- PACKAGE.yaml V2-PACKAGE.yaml CONVERTED.yaml
 using System;
 using Mivavia.Fio;
 using Mivavia.Formats.Package;
