@@ -39,25 +39,25 @@ namespace Mivavia.Jalvabex.Observer.Update
             string packageFile = value.WorkspaceInfo.Path + "/package.yaml";
             Log.Debug2(Manager.channelDefault, "readPackageFile: " + packageFile, false);
             // Setting hostvariables for the action
-            Tree BatchEngineParams = new Tree();
+            Tree properties = new Tree();
 
             string abspluginpath = value.Config.GetSpecPlugins().FullName;
             Log.Debug2(Manager.channelDefault, "getSpecPlugin: " + abspluginpath, false);
-            BatchEngineParams.SetElement("abspluginpath", abspluginpath);
+            properties.SetElement("abspluginpath", abspluginpath);
 
             string absworkingpath = value.WorkspaceInfo.Path + "/";
-            BatchEngineParams.SetElement("absworkingpath", absworkingpath);
+            properties.SetElement("absworkingpath", absworkingpath);
             Log.Debug2(Manager.channelDefault, "workspace: " + absworkingpath, false);
 
             string absconfigpath = value.Config.GetUserDirectory().FullName;
-            BatchEngineParams.SetElement("absconfigpath", absconfigpath);
+            properties.SetElement("absconfigpath", absconfigpath);
             Log.Debug2(Manager.channelDefault, "userDirectoryPath: " + absconfigpath, false);
 
             string absconfigfilepath = value.Config.GetUserDirectory().FullName + "config.yaml";
-            BatchEngineParams.SetElement("absconfigfilepath", absconfigfilepath);
+            properties.SetElement("absconfigfilepath", absconfigfilepath);
             Log.Debug2(Manager.channelDefault, "configfile: " + absconfigfilepath, false);
 
-            BatchEngineParams.SetElement("namespace", value.Namespacename);
+            properties.SetElement("namespace", value.Namespacename);
             Log.Debug2(Manager.channelDefault, "namespace: " + value.Namespacename, false);
 
             // Setting up BatchEngine
@@ -66,7 +66,7 @@ namespace Mivavia.Jalvabex.Observer.Update
             String file = (string)instructions.GetElement("file");
             Log.Debug2(Manager.channelDefault, "file: " + file, false);
 
-            Project.BatchEngine.Action batchEngine = new Project.BatchEngine.Action(value.Config.GetSpecPlugins().FullName, new Mivavia.Workspace.Manager(value.WorkspaceInfo.Path, true), BatchEngineParams);
+            Project.BatchEngine.Action batchEngine = new Project.BatchEngine.Action(value.Config.GetSpecPlugins().FullName, new Mivavia.Workspace.Manager(value.WorkspaceInfo.Path, true), properties);
 
             // The instruction file stream opened here is passed to Run and is not closed in this
             // method.
