@@ -97,7 +97,7 @@ namespace Mivavia.Jalvabex.Observer.Build
                             {
                                 string[] currNameArr = sourceImageName.Split("/");
 
-                                string[] rootArrays = currNameArr.SkipLast(1).ToArray();
+                                string[] repositoryParts = currNameArr.SkipLast(1).ToArray();
 
                                 // An official image named under docker.io gets "library", e.g.
                                 // "docker.io/nginx" becomes "docker.io/library/nginx"; a user or
@@ -110,7 +110,7 @@ namespace Mivavia.Jalvabex.Observer.Build
                                 {
                                     // Otherwise every segment but the last is kept, e.g.
                                     // "quay.io/org/app" stays "quay.io/org/app".
-                                    sourceImageSetup = string.Join("/", rootArrays);
+                                    sourceImageSetup = string.Join("/", repositoryParts);
                                 }
 
 

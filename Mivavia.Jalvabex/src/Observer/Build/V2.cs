@@ -189,9 +189,9 @@ namespace Mivavia.Jalvabex.Observer.Build
                         // The tag is never rewritten.
                         if (image.Contains("/"))
                         {
-                            string[] imageSplitLeft = image.Split("/");
-                            string[] imageSplitLeft2 = imageSplitLeft.SkipLast(1).ToArray();
-                            if (imageSplitLeft[0].Contains("docker.io") && imageSplitLeft.Length == 2)
+                            string[] imageParts = image.Split("/");
+                            string[] repositoryParts = imageParts.SkipLast(1).ToArray();
+                            if (imageParts[0].Contains("docker.io") && imageParts.Length == 2)
                             {
                                 repository = "docker.io/library";
                             }
@@ -199,9 +199,9 @@ namespace Mivavia.Jalvabex.Observer.Build
                             {
                                 // All segments but the last form the repository, so the registry
                                 // host and any nested path are kept.
-                                repository = string.Join("/", imageSplitLeft2);
+                                repository = string.Join("/", repositoryParts);
                             }                            
-                            image = imageSplitLeft.Last();
+                            image = imageParts.Last();
                             image = $"{repository}/{image}";
                         }
                         else
